@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace MELRORO.Modules.Lighter.Models
+{
+    public sealed record AccountOrdersResponse
+    {
+        [JsonPropertyName("code")]
+        public int Code { get; set; }
+
+        [JsonPropertyName("orders")]
+        public List<AccountOrder> Orders { get; set; } = [];
+    }
+}

@@ -1,0 +1,10 @@
+namespace MELRORO
+{
+    /// <summary>
+    /// Settings container for a TCConnectionProgressBase instance.
+    /// </summary>
+    public abstract class TCConnectionProgressBaseSettings : TCOrdersBaseSettings
+    {
+    }
+
+}
