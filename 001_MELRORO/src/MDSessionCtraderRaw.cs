@@ -93,7 +93,7 @@ public sealed class MDSessionCtraderRaw
             username, password,
             senderId, targetId,
             senderSubId, targetSubId,
-            sendResetSeqNumFlag: true);
+            resetSeqNumOnLogon: true);
 
         OnLogInfo?.Invoke("cTrader RAW MD logon sent.");
     }

@@ -50,7 +50,7 @@ public class TCAdapterCtraderRaw : TCAdapterBase
             // Any state other than Established, including a drop, reports CONNECTING rather than
             // offline.
             _mdSession.OnStateChanged = state => SetStatus(state == FixRawSessionState.Established
-                ? TCConnectionStatus.ONLINE
+                ? TCConnectionStatus.CONNECTED
                 : TCConnectionStatus.CONNECTING);
             _mdSession.Connect(
                 Settings.MdHost, Settings.MdPort, Settings.MdUseSSL, Settings.MdHeartbeatIntervalSec,

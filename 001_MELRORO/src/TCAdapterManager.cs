@@ -100,14 +100,14 @@ public class TCAdapterManager : IDisposable
                     // One adapter's exception is reported as a system log and does not stop the
                     // rest from running.
                     OnLog?.Invoke(new TCLogRecord(
-                        timestamp: DateTime.UtcNow,
-                        accountId: adapter.InternalTradingAccountId.ToString(CultureInfo.InvariantCulture),
-                        adapterName: adapter.GetType().Name,
-                        origin: TCLogOrigin.SYS,
-                        level: TCLogLevel.ERROR,
-                        category: nameof(TCAdapterManager),
-                        operation: nameof(adapter.ProcessOnOneSecond),
-                        message: ex.Message));
+                        Ts: DateTime.UtcNow,
+                        AdapterID: adapter.InternalTradingAccountId.ToString(CultureInfo.InvariantCulture),
+                        AdapterType: adapter.GetType().Name,
+                        Origin: TCLogOrigin.SYS,
+                        Level: TCLogLevel.ERROR,
+                        BaseFeature: nameof(TCAdapterManager),
+                        Function: nameof(adapter.ProcessOnOneSecond),
+                        Message: ex.Message));
                 }
             }
         }

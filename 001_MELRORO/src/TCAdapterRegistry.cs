@@ -330,8 +330,8 @@ public static class TCAdapterRegistry
                     DisplayName: GetDisplayName(adapterType.Name),
                     SettingsTypeName: settingsType.Name,
                     SettingsType: settingsType,
-                    PropertyList: propertySchemaList,
-                    SvgContent: svgContent,
+                    Properties: propertySchemaList,
+                    SvgIconContent: svgContent,
                     MdContent: mdContent,
                     FeatureFlags: featureFlags);
 
@@ -372,10 +372,10 @@ public static class TCAdapterRegistry
             result.Add(new TCAdapterPropertySchema(
                 Name: prop.Name,
                 DisplayName: GetDisplayName(prop.Name),
-                ValueTypeName: GetPropertyTypeName(prop.PropertyType),
+                PropertyType: GetPropertyTypeName(prop.PropertyType),
                 IsRequired: !IsNullableType(prop.PropertyType) && prop.PropertyType != typeof(string),
                 DefaultValue: currentValue,
-                IsSecret: isSecret));
+                IsSensitive: isSecret));
         }
 
         // Ordinal sort gives a stable display order regardless of declaration order.

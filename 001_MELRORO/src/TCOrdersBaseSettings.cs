@@ -1,4 +1,3 @@
-using ProtoClient.Final;
 using System.Collections.Concurrent;
 
 namespace MELRORO

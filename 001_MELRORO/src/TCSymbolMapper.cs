@@ -874,7 +874,7 @@ namespace MELRORO
         /// null, blank or unknown names, so callers have to read a zero id as "not registered". The
         /// name is trimmed and compared ignoring case, so " xauusd " gives (3001, 2).
         /// </summary>
-        public static ValueTuple<ushort, byte> GetMappingIsmidAndDigits(string canonicalName)
+        public static (ushort Ismid, byte Digits) GetMappingIsmidAndDigits(string canonicalName)
         {
             if (string.IsNullOrWhiteSpace(canonicalName))
                 return new ValueTuple<ushort, byte>(0, 0);

@@ -78,8 +78,7 @@ namespace MELRORO
                 OnApplicationMessage = ProcessApplicationMessage,
             };
             _session.Connect(SessionWireLabel, host, port, useSSL, heartbeatIntervalSec,
-                             username, password, senderId, targetId, senderSubId, targetSubId,
-                             devModeAssumeLoggedIn: true);
+                             username, password, senderId, targetId, senderSubId, targetSubId);
             OnLogInfo?.Invoke("cTrader RAW TD logon sent.");
 
             // The send loop starts right after logon is sent; it idles until the session reports
@@ -185,17 +184,17 @@ namespace MELRORO
 
             var resp = new TCOrderResponse(
                 IsSuccess:       !isRejected && !isCanceled,
-                OrderId:         broker,
-                Symbol:          symbol,
-                AssetAmount:     lavPx,
-                FilledAssetQty:      lotSize,
+                OrderID:         broker,
+                SymbolKey:       symbol,
+                Price:           lavPx,
+                LotSize:             lotSize,
                 ErrorMessage:    isRejected ? (string.IsNullOrEmpty(text) ? "Rejected" : text) : isCanceled ? "Canceled" : "",
                 Comment:         "",
                 OrderType:       pending?.Item2 ?? TCOrderType.OPEN,
                 Direction:       direction,
-                AdapterId:       "<adapter_id>",
+                AdapterID:       "<adapter_id>",
                 AdapterType:     "<adapter_type>",
-                ResponseTime:    responseTime);   // local clock recorded at TrySendNewOrderSingle
+                SentAtUtc:       responseTime);   // local clock recorded at TrySendNewOrderSingle
 
             if (pending != null)
                 pending.Value.Item1.TrySetResult(resp);

@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Xml.Linq;
 using System.Linq.Expressions;
-using ProtoOA;
 using System.Runtime.InteropServices;
 using System.Net.Security;
 using System.Net.Sockets;
