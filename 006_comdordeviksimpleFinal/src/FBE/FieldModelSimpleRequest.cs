@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using com.dordevik.FBE.Final;
+using Buffer = com.dordevik.FBE.Final.Buffer;
 
 namespace com.dordevik.simple.Final.FBE
 {

@@ -256,28 +256,28 @@ namespace com.dordevik.simple.Final.FBE
             switch (obj)
             {
                 case SimpleRequest value:
-                    if (value.FBEType != SimpleRequestFinalModel.FBETYPE) break;
+                    if (value.FBEType != SimpleRequestFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case SimpleResponse value:
-                    if (value.FBEType != SimpleResponseFinalModel.FBETYPE) break;
+                    if (value.FBEType != SimpleResponseFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case SimpleReject value:
-                    if (value.FBEType != SimpleRejectFinalModel.FBETYPE) break;
+                    if (value.FBEType != SimpleRejectFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case SimpleNotify value:
-                    if (value.FBEType != SimpleNotifyFinalModel.FBETYPE) break;
+                    if (value.FBEType != SimpleNotifyFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case DisconnectRequest value:
-                    if (value.FBEType != DisconnectRequestFinalModel.FBETYPE) break;
+                    if (value.FBEType != DisconnectRequestFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case NewMdNotify value:
-                    if (value.FBEType != NewMdNotifyFinalModel.FBETYPE) break;
+                    if (value.FBEType != NewMdNotifyFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case GetSymbolRequest value:
-                    if (value.FBEType != GetSymbolRequestFinalModel.FBETYPE) break;
+                    if (value.FBEType != GetSymbolRequestFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 case GetSymbolResponse value:
-                    if (value.FBEType != GetSymbolResponseFinalModel.FBETYPE) break;
+                    if (value.FBEType != GetSymbolResponseFinalModel.FBETypeConst) break;
                     return SendListener(listener, value);
                 default:
                     break;
@@ -738,7 +738,7 @@ namespace com.dordevik.simple.Final.FBE
         {
             switch (type)
             {
-                case SimpleRequestFinalModel.FBETYPE:
+                case SimpleRequestFinalModel.FBETypeConst:
                 {
                     // The receiver model reads directly from the incoming buffer at offset. The
                     // value is decoded into a reused field, so it is replaced on every message of
@@ -757,7 +757,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(SimpleRequestReceiverValue);
                     return true;
                 }
-                case SimpleResponseFinalModel.FBETYPE:
+                case SimpleResponseFinalModel.FBETypeConst:
                 {
                     SimpleResponseReceiverModel.Attach(buffer, offset);
                     Debug.Assert(SimpleResponseReceiverModel.Verify(), "com.dordevik.simple.Final.SimpleResponse validation failed!");
@@ -771,7 +771,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(SimpleResponseReceiverValue);
                     return true;
                 }
-                case SimpleRejectFinalModel.FBETYPE:
+                case SimpleRejectFinalModel.FBETypeConst:
                 {
                     SimpleRejectReceiverModel.Attach(buffer, offset);
                     Debug.Assert(SimpleRejectReceiverModel.Verify(), "com.dordevik.simple.Final.SimpleReject validation failed!");
@@ -785,7 +785,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(SimpleRejectReceiverValue);
                     return true;
                 }
-                case SimpleNotifyFinalModel.FBETYPE:
+                case SimpleNotifyFinalModel.FBETypeConst:
                 {
                     SimpleNotifyReceiverModel.Attach(buffer, offset);
                     Debug.Assert(SimpleNotifyReceiverModel.Verify(), "com.dordevik.simple.Final.SimpleNotify validation failed!");
@@ -799,7 +799,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(SimpleNotifyReceiverValue);
                     return true;
                 }
-                case DisconnectRequestFinalModel.FBETYPE:
+                case DisconnectRequestFinalModel.FBETypeConst:
                 {
                     DisconnectRequestReceiverModel.Attach(buffer, offset);
                     Debug.Assert(DisconnectRequestReceiverModel.Verify(), "com.dordevik.simple.Final.DisconnectRequest validation failed!");
@@ -813,7 +813,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(DisconnectRequestReceiverValue);
                     return true;
                 }
-                case NewMdNotifyFinalModel.FBETYPE:
+                case NewMdNotifyFinalModel.FBETypeConst:
                 {
                     NewMdNotifyReceiverModel.Attach(buffer, offset);
                     Debug.Assert(NewMdNotifyReceiverModel.Verify(), "com.dordevik.simple.Final.NewMdNotify validation failed!");
@@ -827,7 +827,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(NewMdNotifyReceiverValue);
                     return true;
                 }
-                case GetSymbolRequestFinalModel.FBETYPE:
+                case GetSymbolRequestFinalModel.FBETypeConst:
                 {
                     GetSymbolRequestReceiverModel.Attach(buffer, offset);
                     Debug.Assert(GetSymbolRequestReceiverModel.Verify(), "com.dordevik.simple.Final.GetSymbolRequest validation failed!");
@@ -841,7 +841,7 @@ namespace com.dordevik.simple.Final.FBE
                     listener.OnReceive(GetSymbolRequestReceiverValue);
                     return true;
                 }
-                case GetSymbolResponseFinalModel.FBETYPE:
+                case GetSymbolResponseFinalModel.FBETypeConst:
                 {
                     GetSymbolResponseReceiverModel.Attach(buffer, offset);
                     Debug.Assert(GetSymbolResponseReceiverModel.Verify(), "com.dordevik.simple.Final.GetSymbolResponse validation failed!");

@@ -1,6 +1,7 @@
 using System;
 
 using com.dordevik.FBE.Final;
+using Buffer = com.dordevik.FBE.Final.Buffer;
 
 namespace com.dordevik.simple.Final.FBE
 {
@@ -23,7 +24,7 @@ public interface IFinalReceiverListener : IReceiverListener {
 /// reused value field, so a message stays there only until the next message of the same type
 /// arrives.
 /// </summary>
-public class FinalReceiver : Receiver, IFinalReceiverListener
+public class FinalReceiver : com.dordevik.FBE.Final.Receiver, IFinalReceiverListener
 {
     /// <summary>
     /// These fields are overwritten by each Deserialize. A listener that keeps a reference after

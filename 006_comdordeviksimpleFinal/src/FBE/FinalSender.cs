@@ -1,6 +1,7 @@
 using System;
 
 using com.dordevik.FBE.Final;
+using Buffer = com.dordevik.FBE.Final.Buffer;
 
 namespace com.dordevik.simple.Final.FBE
 {
@@ -9,7 +10,7 @@ namespace com.dordevik.simple.Final.FBE
 /// sender's one Buffer, so each Send overwrites what the previous one serialized; a send must
 /// finish before the next one starts.
 /// </summary>
-public class FinalSender : Sender, IFinalSenderListener
+public class FinalSender : com.dordevik.FBE.Final.Sender, IFinalSenderListener
 {
     public readonly SimpleRequestFinalModel SimpleRequestModel;
     public readonly SimpleResponseFinalModel SimpleResponseModel;

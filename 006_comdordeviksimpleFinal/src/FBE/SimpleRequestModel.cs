@@ -1,4 +1,5 @@
 using com.dordevik.FBE.Final;
+using Buffer = com.dordevik.FBE.Final.Buffer;
 using System.Diagnostics;
 
 namespace com.dordevik.simple.Final.FBE

@@ -525,7 +525,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
         // fail to compile rather than dispatch ambiguously.
         switch (type)
         {
-            case SimpleRequestModel.FBEType:
+            case SimpleRequestModel.FBETypeConst:
             {
                 // Attach must come before Verify, since Verify checks the bytes at the offset the
                 // model was just attached to.
@@ -554,7 +554,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 // propagates out instead of producing a false.
                 return true;
             }
-            case SimpleResponseModel.FBEType:
+            case SimpleResponseModel.FBETypeConst:
             {
                 SimpleResponseModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -576,7 +576,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(SimpleResponseValue);
                 return true;
             }
-            case SimpleRejectModel.FBEType:
+            case SimpleRejectModel.FBETypeConst:
             {
                 SimpleRejectModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -598,7 +598,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(SimpleRejectValue);
                 return true;
             }
-            case SimpleNotifyModel.FBEType:
+            case SimpleNotifyModel.FBETypeConst:
             {
                 SimpleNotifyModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -620,7 +620,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(SimpleNotifyValue);
                 return true;
             }
-            case DisconnectRequestModel.FBEType:
+            case DisconnectRequestModel.FBETypeConst:
             {
                 DisconnectRequestModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -642,7 +642,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(DisconnectRequestValue);
                 return true;
             }
-            case NewMdNotifyModel.FBEType:
+            case NewMdNotifyModel.FBETypeConst:
             {
                 NewMdNotifyModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -664,7 +664,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(NewMdNotifyValue);
                 return true;
             }
-            case GetSymbolRequestModel.FBEType:
+            case GetSymbolRequestModel.FBETypeConst:
             {
                 GetSymbolRequestModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -686,7 +686,7 @@ public class Receiver : com.dordevik.FBE.Final.Receiver, IReceiverListener
                 listener.OnReceive(GetSymbolRequestValue);
                 return true;
             }
-            case GetSymbolResponseModel.FBEType:
+            case GetSymbolResponseModel.FBETypeConst:
             {
                 GetSymbolResponseModel.Attach(buffer, offset);
                 // Same verify-before-deserialize rule as the SimpleRequest case.
@@ -859,7 +859,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
         // size instead of a decoded value.
         switch (type)
         {
-            case SimpleRequestModel.FBEType:
+            case SimpleRequestModel.FBETypeConst:
             {
                 // Attach and Verify come first, so a proxy handler only receives bytes that pass
                 // the model's layout check.
@@ -881,7 +881,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 SimpleRequestModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case SimpleResponseModel.FBEType:
+            case SimpleResponseModel.FBETypeConst:
             {
                 SimpleResponseModel.Attach(buffer, offset);
                 if (!SimpleResponseModel.Verify())
@@ -897,7 +897,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 SimpleResponseModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case SimpleRejectModel.FBEType:
+            case SimpleRejectModel.FBETypeConst:
             {
                 SimpleRejectModel.Attach(buffer, offset);
                 if (!SimpleRejectModel.Verify())
@@ -912,7 +912,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 SimpleRejectModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case SimpleNotifyModel.FBEType:
+            case SimpleNotifyModel.FBETypeConst:
             {
                 SimpleNotifyModel.Attach(buffer, offset);
                 if (!SimpleNotifyModel.Verify())
@@ -927,7 +927,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 SimpleNotifyModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case DisconnectRequestModel.FBEType:
+            case DisconnectRequestModel.FBETypeConst:
             {
                 DisconnectRequestModel.Attach(buffer, offset);
                 if (!DisconnectRequestModel.Verify())
@@ -942,7 +942,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 DisconnectRequestModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case NewMdNotifyModel.FBEType:
+            case NewMdNotifyModel.FBETypeConst:
             {
                 NewMdNotifyModel.Attach(buffer, offset);
                 if (!NewMdNotifyModel.Verify())
@@ -957,7 +957,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 NewMdNotifyModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case GetSymbolRequestModel.FBEType:
+            case GetSymbolRequestModel.FBETypeConst:
             {
                 GetSymbolRequestModel.Attach(buffer, offset);
                 if (!GetSymbolRequestModel.Verify())
@@ -972,7 +972,7 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                 GetSymbolRequestModel.model.GetEnd(proxyModel);
                 return true;
             }
-            case GetSymbolResponseModel.FBEType:
+            case GetSymbolResponseModel.FBETypeConst:
             {
                 GetSymbolResponseModel.Attach(buffer, offset);
                 if (!GetSymbolResponseModel.Verify())
