@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using TradingAPI.MT4Server;
-using static MELRORO.TCAuxiliaryFunctions;
 
 namespace MELRORO
 {
@@ -353,7 +352,7 @@ namespace MELRORO
                 Currency = _quoteClient.Account.currency ?? "";
                 AccountType = _quoteClient.AccountType == TradingAPI.MT4Server.AccountType.Demo
                     ? TCAccountType.DEMO
-                    : TCAccountType.REAL;
+                    : TCAccountType.LIVE;
             }
             catch (Exception ex)
             {
@@ -425,7 +424,7 @@ namespace MELRORO
                         Comment = order.Comment,
                         Direction = order.Type == Op.Buy ? TCTradeDirection.BUY :
                                    order.Type == Op.Sell ? TCTradeDirection.SELL :
-                                   TCTradeDirection.UNKNOWN,
+                                   TCTradeDirection.NONE,
                         AdapterID = Settings.ID,
                         AdapterType = GetType().Name,
                     };
@@ -460,7 +459,7 @@ namespace MELRORO
                     order.Symbol,
                     order.Symbol,
                     order.Type == Op.Buy ? TCTradeDirection.BUY :
-                    order.Type == Op.Sell ? TCTradeDirection.SELL : TCTradeDirection.UNKNOWN,
+                    order.Type == Op.Sell ? TCTradeDirection.SELL : TCTradeDirection.NONE,
                     order.Lots,
                     order.OpenPrice,
                     order.OpenTime,
@@ -638,10 +637,10 @@ namespace MELRORO
                 Comment = order.Comment,
                 OrderType = responseType == global::TradingAPI.MT4Server.ProgressType.Opened || responseType == global::TradingAPI.MT4Server.ProgressType.Accepted ? TCOrderType.OPEN :
                        responseType == global::TradingAPI.MT4Server.ProgressType.Closed || responseType == global::TradingAPI.MT4Server.ProgressType.ClosedBy || responseType == global::TradingAPI.MT4Server.ProgressType.MultipleClosedBy ? TCOrderType.CLOSE :
-                       TCOrderType.UNKNOWN,
+                       TCOrderType.NONE,
                 Direction = order.Type == global::TradingAPI.MT4Server.Op.Buy ? TCTradeDirection.BUY :
                                        order.Type == global::TradingAPI.MT4Server.Op.Sell ? TCTradeDirection.SELL :
-                                       TCTradeDirection.UNKNOWN,
+                                       TCTradeDirection.NONE,
 
                 AdapterID = Settings.ID,
                 AdapterType = GetType().Name

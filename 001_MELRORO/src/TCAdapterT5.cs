@@ -735,7 +735,7 @@ namespace MELRORO
                 var (bids, asks, pruned) = MapMt5Book(book.Bars.Values, contractSize, quoteBid, quoteAsk);
                 // The book is published before the dirty check, so consumers see it even when a
                 // resync is then requested.
-                UpdateOrderBook(key, bids, asks, pruned: pruned);
+                UpdateOrderBook(key, bids, asks, prunedLevels: pruned);
 
                 var dirty = DirtyReason(bids, asks, pruned);
                 if (dirty != null)

@@ -1,9 +1,5 @@
 using Newtonsoft.Json;
 using System.Net.Http;
-using TradingAPI.MT5;
-using TradingAPI.MT5.Misc;
-using static MELRORO.TCAuxiliaryFunctions;
-using Enums = TradingAPI.MT5.Enums;
 namespace MELRORO
 {
     public class TCAdapterT5Settings : TCAdapterBaseSettings
