@@ -213,7 +213,7 @@ public sealed class CrashLogger
     /// its own file and a line in error.log — so a recovering caller isn't shut out
     /// by a second crash arriving from another thread.
     /// </summary>
-    public string WriteCrash(string source, Exception? ex, bool isTerminating)
+    public string WriteCrash(string source, Exception? ex, bool isTerminating = false)
     {
         var now = DateTime.Now;
         // Crash file names resolve only to the millisecond, so two crashes in the same millisecond

@@ -108,10 +108,10 @@ public sealed class DuckDbSink : IDisposable
         _tcLogs.Enqueue(ToRow(rec));
         // Error and higher connector records are also echoed to the app log: Critical and above as
         // errors, the rest as warnings. This happens even when the row is queued.
-        if (rec.Level >= TCLogLevel.Error)
+        if (rec.Level >= TCLogLevel.ERROR)
         {
             var msg = InvariantText.Inv($"[{rec.AdapterType}/{rec.AdapterID}] {rec.Origin} {rec.BaseFeature}.{rec.Function}: {rec.Message}");
-            if (rec.Level >= TCLogLevel.Critical)
+            if (rec.Level >= TCLogLevel.FATAL)
                 AppLog.Error("melroro", msg);
             else
                 AppLog.Warn("melroro", msg);
@@ -144,7 +144,7 @@ public sealed class DuckDbSink : IDisposable
         TCLogRecord[] cached;
         // A failing cache read is ignored. Because the account is already marked, that backlog is
         // not retried.
-        try { cached = adapter.GetCachedLogs(clear: true); } catch { return; }
+        try { cached = adapter.GetCachedLogs(); adapter.ClearCachedLogs(); } catch { return; }
         foreach (var rec in cached)
         {
             // Records at or after the moment of attaching are skipped, since the live OnLog

@@ -44,7 +44,7 @@ public sealed class HistoryJob
     /// <summary>
     /// Queued and running jobs are not final; once final, the job is not expected to change state.
     /// </summary>
-    public bool IsFinal => State is HistoryJobState.Done or HistoryJobState.Canceled or HistoryJobState.Failed;
+    public bool IsFinal => State is HistoryJobState.Done or HistoryJobState.Cancelled or HistoryJobState.Failed;
     internal CancellationTokenSource Cts { get; } = new();
 }
 

@@ -119,7 +119,7 @@ public sealed class MarketHistoryService : IDisposable
         var what = jobs[0].What;
         AppLog.Info("history", $"{rec.Name}: queued {jobs.Count} download(s) · {what} · {from:yyyy-MM-dd HH:mm} → {to:yyyy-MM-dd HH:mm} UTC");
         foreach (var j in jobs)
-            TcLog(rec, TCLogLevel.Info, nameof(Enqueue),
+            TcLog(rec, TCLogLevel.INFO, nameof(Enqueue),
                 $"history download queued: {j.Who} {what} {from:yyyy-MM-dd HH:mm} → {to:yyyy-MM-dd HH:mm} UTC · job {j.Id}");
 
         var signal = _signals.GetOrAdd(accountId, _ => new SemaphoreSlim(0));
@@ -220,7 +220,7 @@ public sealed class MarketHistoryService : IDisposable
                 () => (first, last is { } l ? l.AddMinutes(1) : null));
             if (count == 0) throw new InvalidOperationException($"no {TCBarTimeframe.M1} bars stored for {symbolKey} — download them first");
             var result = new HistoryExport(symbolKey, TCBarTimeframe.M1.ToString(), path, count, first, last, sw.Elapsed.TotalMilliseconds);
-            TcLog(rec, TCLogLevel.Info, "ExportCsv",
+            TcLog(rec, TCLogLevel.INFO, "ExportCsv",
                 $"history export: {symbolKey} {tf} · {count} bar(s) {first:yyyy-MM-dd HH:mm} → {last:yyyy-MM-dd HH:mm} UTC → {path} · {result.Ms:0} ms");
             return result;
         }
@@ -228,7 +228,7 @@ public sealed class MarketHistoryService : IDisposable
         {
             // Expected failures such as "no bars stored" log as warnings. Anything unexpected logs
             // as an error.
-            TcLog(rec, ex is InvalidOperationException ? TCLogLevel.Warning : TCLogLevel.Error, "ExportCsv",
+            TcLog(rec, ex is InvalidOperationException ? TCLogLevel.WARN : TCLogLevel.ERROR, "ExportCsv",
                 $"history export failed: {symbolKey} {TCBarTimeframe.M1} · {ex.Message}");
             // Every failure reaches the caller as InvalidOperationException, with any other
             // exception kept as the inner one.
@@ -267,13 +267,13 @@ public sealed class MarketHistoryService : IDisposable
                     : _sink.StreamTicks(itaid, symbolKey, from, to), Digits(accountId, symbolKey)),
                 () => (first, last), venue ? null : "CAPTURED");
             var result = new HistoryExport(symbolKey, label, path, written, first, last, sw.Elapsed.TotalMilliseconds);
-            TcLog(rec, TCLogLevel.Info, "ExportCsv",
+            TcLog(rec, TCLogLevel.INFO, "ExportCsv",
                 $"tick export ({(venue ? "venue" : "captured")}): {symbolKey} · {written} tick(s) {first:yyyy-MM-dd HH:mm:ss} → {last:yyyy-MM-dd HH:mm:ss} UTC → {path} · {result.Ms:0} ms");
             return result;
         }
         catch (Exception ex)
         {
-            TcLog(rec, ex is InvalidOperationException ? TCLogLevel.Warning : TCLogLevel.Error, "ExportCsv",
+            TcLog(rec, ex is InvalidOperationException ? TCLogLevel.WARN : TCLogLevel.ERROR, "ExportCsv",
                 $"tick export ({(venue ? "venue" : "captured")}) failed: {symbolKey} · {ex.Message}");
             throw ex as InvalidOperationException ?? new InvalidOperationException(ex.Message, ex);
         }
@@ -343,7 +343,7 @@ public sealed class MarketHistoryService : IDisposable
         try
         {
             _sink.OnTcLog(new TCLogRecord(DateTime.UtcNow, TcAccountStore.Itaid(rec).ToString(CultureInfo.InvariantCulture),
-                rec.AdapterType, TCLogOrigin.Host, level, "MarketHistory", function, message));
+                rec.AdapterType, TCLogOrigin.MD, level, "MarketHistory", function, message));
         }
         catch { }
     }
@@ -490,7 +490,7 @@ public sealed class MarketHistoryService : IDisposable
 
         var rec = _tc.Account(job.AccountId);
         if (rec != null)
-            TcLog(rec, state == HistoryJobState.Failed ? TCLogLevel.Warning : TCLogLevel.Info, "Store",
+            TcLog(rec, state == HistoryJobState.Failed ? TCLogLevel.WARN : TCLogLevel.INFO, "Store",
                 $"history download {state.ToString().ToLowerInvariant()}: {job.Who} {job.What} · "
                 + (state == HistoryJobState.Done
                     ? $"{job.Bars} {unit} stored in {(job.Kind == HistoryKind.Ticks ? "venue_ticks" : "ohlcv_bars")}"

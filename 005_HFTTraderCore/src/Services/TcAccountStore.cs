@@ -5,14 +5,6 @@ using MELRORO;
 namespace HFTTrader.Core.Services;
 
 /// <summary>
-/// What the trading screen needs to know about one attached account.
-/// </summary>
-public readonly record struct TcAccountState(
-    TCConnectionStatus Connection,
-    TCConnectionProgressStatus Progress,
-    bool Running);
-
-/// <summary>
 /// The trading library's accounts: folders, CRUD, live state.
 /// </summary>
 public sealed partial class TcAccountStore : IDisposable
@@ -292,7 +284,7 @@ public sealed partial class TcAccountStore : IDisposable
     public TcAccountState State(string accountId) =>
         _adapters.TryGetValue(accountId, out var a)
             ? new TcAccountState(a.ConnectionStatus, a.ProgressStatus, true)
-            : new TcAccountState(TCConnectionStatus.Disconnected, TCConnectionProgressStatus.Disconnected, false);
+            : new TcAccountState(TCConnectionStatus.DISCONNECTED, TCConnectionProgressStatus.NOT_STARTED, false);
 
     public ITCAdapter? Adapter(string accountId) => _adapters.TryGetValue(accountId, out var a) ? a : null;
 
@@ -911,7 +903,7 @@ public sealed partial class TcAccountStore : IDisposable
     private SymbolInfo SymbolOf(long itaid, TCSymbolInfo s) => _symCache.GetOrAdd((itaid, s.SymbolKey), _ => new SymbolInfo(s.SymbolKey,
         string.IsNullOrEmpty(s.Name) ? s.SymbolKey : s.Name, s.Digits,
         s.ContractSize > 0 ? s.ContractSize : null,
-        s.ContractSize > 0 ? ContractSizeSource.Spec : ContractSizeSource.Assumed));
+        s.ContractSize > 0 ? ContractSizeSource.Venue : ContractSizeSource.Assumed));
 
     /// <summary>The connector's subscribe list, read from the saved symbol book.</summary>
     private static List<string> SubscribeList(TCAccountRecord rec) => TCSymbolConfigs.ParseSymbolsToSubscribe(rec.SymbolsJson);

@@ -26,7 +26,7 @@ public sealed class TcValidationService
         // Resolve + deserialize up front: a malformed token is a settings error,
         // not a connection attempt, and must not cost a socket or 30 seconds.
         if (TCAdapterRegistry.GetAdapterType(adapterType) is null)
-            return TCValidationResult.Failed($"Unknown adapter type: {adapterType}");
+            return TCValidationResult.Failed($"Unknown adapter type: {adapterType}", [], TimeSpan.Zero);
         TCAdapterBaseSettings settingsObj;
         try
         {
@@ -37,7 +37,7 @@ public sealed class TcValidationService
         }
         catch (Exception ex)
         {
-            return TCValidationResult.Failed($"Invalid settings: {ex.Message}");
+            return TCValidationResult.Failed($"Invalid settings: {ex.Message}", [], TimeSpan.Zero);
         }
 
         ITCAdapter? adapter = null;
@@ -72,21 +72,21 @@ public sealed class TcValidationService
             if (adapter is not null) onProgress?.Invoke(Stages(adapter));
             return TCValidationResult.Failed(
                 $"Validation timed out after {effective.TotalSeconds:0}s",
-                adapter?.GetCachedLogs(includeNonError: true) ?? Array.Empty<TCLogRecord>(),
+                adapter?.GetCachedLogs(true) ?? Array.Empty<TCLogRecord>(),
                 DateTime.UtcNow - started,
                 timedOut: true,
-                progressStatus: adapter?.ProgressStatus.ToString(),
-                connectionStatus: adapter?.ConnectionStatus.ToString());
+                finalProgressStatus: adapter?.ProgressStatus.ToString(),
+                finalConnectionStatus: adapter?.ConnectionStatus.ToString());
         }
         catch (Exception ex)
         {
             return TCValidationResult.Failed(
                 ex.Message,
-                adapter?.GetCachedLogs(includeNonError: true) ?? Array.Empty<TCLogRecord>(),
+                adapter?.GetCachedLogs(true) ?? Array.Empty<TCLogRecord>(),
                 DateTime.UtcNow - started,
                 timedOut: false,
-                progressStatus: adapter?.ProgressStatus.ToString(),
-                connectionStatus: adapter?.ConnectionStatus.ToString());
+                finalProgressStatus: adapter?.ProgressStatus.ToString(),
+                finalConnectionStatus: adapter?.ConnectionStatus.ToString());
         }
         finally
         {
@@ -103,16 +103,16 @@ public sealed class TcValidationService
     public static IReadOnlyList<TcProgressStage> Stages(ITCAdapter a) =>
     [
         // The starting stage has no duration of its own: it is gated on its timestamp.
-        new(TCConnectionProgressStatus.ConnectionProcessInited, a.TsProgressStatus_STARTING,
+        new(TCConnectionProgressStatus.STARTING, a.TsProgressStatus_STARTING,
             TimeSpan.Zero,
-            a.TsProgressStatus_STARTING == DateTime.MinValue ? TCConnectionProgressResult.Darkgray : TCConnectionProgressResult.Green),
-        new(TCConnectionProgressStatus.Connected, a.TsProgressStatus_CONNECTED, a.DurationProgressStatus_CONNECTED, a.ResultProgressStatus_CONNECTED),
-        new(TCConnectionProgressStatus.AccountInfoLoaded, a.TsProgressStatus_ACCOUNT_LOADED, a.DurationProgressStatus_ACCOUNT_LOADED, a.ResultProgressStatus_ACCOUNT_LOADED),
-        new(TCConnectionProgressStatus.SymbolNamesLoaded, a.TsProgressStatus_SYMBOLS_LOADED, a.DurationProgressStatus_SYMBOLS_LOADED, a.ResultProgressStatus_SYMBOLS_LOADED),
-        new(TCConnectionProgressStatus.TradesInfoLoaded, a.TsProgressStatus_TRADES_LOADED, a.DurationProgressStatus_TRADES_LOADED, a.ResultProgressStatus_TRADES_LOADED),
-        new(TCConnectionProgressStatus.TradesHistoryInfoLoaded, a.TsProgressStatus_TRADES_HISTORY_LOADED, a.DurationProgressStatus_TRADES_HISTORY_LOADED, a.ResultProgressStatus_TRADES_HISTORY_LOADED),
-        new(TCConnectionProgressStatus.QuoteInfoSubscribed, a.TsProgressStatus_SUBSCRIBED_QUOTES, a.DurationProgressStatus_SUBSCRIBED_QUOTES, a.ResultProgressStatus_SUBSCRIBED_QUOTES),
-        new(TCConnectionProgressStatus.WorkDone, a.TsProgressStatus_READY, a.DurationProgressStatus_READY, a.ResultProgressStatus_READY),
+            a.TsProgressStatus_STARTING == DateTime.MinValue ? TCConnectionProgressResult.NOT_STARTED : TCConnectionProgressResult.SUCCESS),
+        new(TCConnectionProgressStatus.CONNECTED, a.TsProgressStatus_CONNECTED, a.DurationProgressStatus_CONNECTED, a.ResultProgressStatus_CONNECTED),
+        new(TCConnectionProgressStatus.ACCOUNT_LOADED, a.TsProgressStatus_ACCOUNT_LOADED, a.DurationProgressStatus_ACCOUNT_LOADED, a.ResultProgressStatus_ACCOUNT_LOADED),
+        new(TCConnectionProgressStatus.SYMBOLS_LOADED, a.TsProgressStatus_SYMBOLS_LOADED, a.DurationProgressStatus_SYMBOLS_LOADED, a.ResultProgressStatus_SYMBOLS_LOADED),
+        new(TCConnectionProgressStatus.TRADES_LOADED, a.TsProgressStatus_TRADES_LOADED, a.DurationProgressStatus_TRADES_LOADED, a.ResultProgressStatus_TRADES_LOADED),
+        new(TCConnectionProgressStatus.TRADES_HISTORY_LOADED, a.TsProgressStatus_TRADES_HISTORY_LOADED, a.DurationProgressStatus_TRADES_HISTORY_LOADED, a.ResultProgressStatus_TRADES_HISTORY_LOADED),
+        new(TCConnectionProgressStatus.SUBSCRIBED_QUOTES, a.TsProgressStatus_SUBSCRIBED_QUOTES, a.DurationProgressStatus_SUBSCRIBED_QUOTES, a.ResultProgressStatus_SUBSCRIBED_QUOTES),
+        new(TCConnectionProgressStatus.READY, a.TsProgressStatus_READY, a.DurationProgressStatus_READY, a.ResultProgressStatus_READY),
     ];
 }
 

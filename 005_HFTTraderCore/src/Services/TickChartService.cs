@@ -345,7 +345,7 @@ public sealed class TickChartService : IDisposable
         var q = _md.GetByName(accountId, symbol);
         if (q == null || q.Bid <= 0 || q.Ask <= 0) return null;
         // A quote with no time of its own is stamped with the current clock.
-        return new ChartTickRow(q.LastUtc == default ? DateTime.UtcNow : q.LastUtc, q.Bid, q.Ask, q.Mid, LiveTail: true);
+        return new ChartTickRow(q.LastUtc == default ? DateTime.UtcNow : q.LastUtc, q.Bid, q.Ask, q.Mid, Up: true);
     }
 
     /// <summary>

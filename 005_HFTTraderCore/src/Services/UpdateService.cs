@@ -222,7 +222,7 @@ public sealed partial class UpdateService : IDisposable
             CrashLogger.Current?.Warn($"update: check failed: {ex.Message}");
             // A failed check after staging keeps the Ready phase so "Restart to update" stays
             // offered; the message still lands in Error.
-            Set(s => { s.Phase = _pending != null ? UpdatePhase.Ready : UpdatePhase.Error; s.Error = ex.Message; });
+            Set(s => { s.Phase = _pending != null ? UpdatePhase.Ready : UpdatePhase.Failed; s.Error = ex.Message; });
         }
     }
 

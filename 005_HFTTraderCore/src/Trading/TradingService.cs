@@ -139,7 +139,7 @@ public sealed class TradingService : IDisposable
                 // leave the wait open. The sub-source id carries the ticket id sent with the
                 // order.
                 if (sub is { Length: > 0 } && _tickets.TryGetValue(sub, out var t)
-                    && o.Status is TCOrderStatus.tosFilled or TCOrderStatus.tosPartiallyFilled or TCOrderStatus.tosRejected or TCOrderStatus.tosError)
+                    && o.Status is TCOrderStatus.FILLED or TCOrderStatus.REJECTED or TCOrderStatus.ERROR)
                     t.Resolution.TrySetResult(Copy(o));
                 MarkDirty();
             }
@@ -311,7 +311,7 @@ public sealed class TradingService : IDisposable
         if (!Caps(accountId).OpenClose) return "this connector cannot close positions";
         // Only plain buy or sell positions can be closed, because the closing price is chosen by
         // side below.
-        if (p.Direction is not (TCTradeDirection.tdBuy or TCTradeDirection.tdSell)) return "unsupported position direction";
+        if (p.Direction is not (TCTradeDirection.BUY or TCTradeDirection.SELL)) return "unsupported position direction";
         return OpenBlockedReasonExceptCaps(accountId);
     }
 
@@ -332,13 +332,13 @@ public sealed class TradingService : IDisposable
     private string? NotConnected(string accountId)
     {
         var st = _tc.State(accountId).Connection;
-        return st != TCConnectionStatus.tcsConnected ? $"the account is not connected ({st})" : null;
+        return st != TCConnectionStatus.CONNECTED ? $"the account is not connected ({st})" : null;
     }
 
     /// <summary>Best-effort validation (the account may stop a moment later); null when valid.</summary>
     public string? ValidateOpen(string accountId, string symbol, TCTradeDirection side, double lots)
     {
-        if (side is not (TCTradeDirection.tdBuy or TCTradeDirection.tdSell)) return "side must be BUY or SELL";
+        if (side is not (TCTradeDirection.BUY or TCTradeDirection.SELL)) return "side must be BUY or SELL";
         if (string.IsNullOrWhiteSpace(symbol)) return "pick a symbol";
         if (double.IsNaN(lots) || !(lots > 0)) return "lots must be greater than 0";
         var max = Settings(accountId).MaxLots;
@@ -358,7 +358,7 @@ public sealed class TradingService : IDisposable
         => _tickets.Values.Where(t => t.AccountId == accountId).OrderByDescending(t => t.CreatedUtc).ToList();
 
     public Ticket? InFlight(string accountId) => _inFlight.TryGetValue(accountId, out var t) ? t : null;
-    /// <summary>Submit a market BUY/SELL. Every order goes out as <see cref="OrderOriginSourceEnum.ooseExternalSource"/>
+    /// <summary>Submit a market BUY/SELL. Every order goes out as <see cref="OrderOriginSourceEnum.Client"/>
     /// with <paramref name="originSubSource"/> and the ticket id.</summary>
     public Ticket SubmitOpen(string accountId, string symbol, TCTradeDirection side, double lots, string comment = "", string originSubSource = "HFTTrader")
     {
@@ -370,11 +370,11 @@ public sealed class TradingService : IDisposable
         var (bid, ask, _, _) = Quote(accountId, symbol);
         var t = new Ticket
         {
-            AccountId = accountId, Kind = TCOrderType.tpoMarket, Symbol = symbol, Direction = side, Lots = lots,
-            RequestPrice = side == TCTradeDirection.tdBuy ? ask : bid,
+            AccountId = accountId, Kind = TCOrderType.OPEN, Symbol = symbol, Direction = side, Lots = lots,
+            RequestPrice = side == TCTradeDirection.BUY ? ask : bid,
             Comment = comment ?? "",
         };
-        return Launch(t, a => a.OpenTrade(symbol, lots, t.RequestPrice, side, t.Comment, OrderOriginSourceEnum.ooseExternalSource, originSubSource, t.Id, TCTimeInForce.tifUnspecified, null, false, 50));
+        return Launch(t, a => a.OpenTrade(symbol, lots, t.RequestPrice, side, t.Comment, OrderOriginSourceEnum.Client, originSubSource, t.Id, TCTimeInForce.Day, null, false, 50));
     }
 
     public Ticket SubmitClose(string accountId, PositionRow p, string comment = "", string originSubSource = "HFTTrader")
@@ -383,13 +383,13 @@ public sealed class TradingService : IDisposable
         if (block is not null) throw new InvalidOperationException(block);
         var (bid, ask, _, _) = Quote(accountId, p.SymbolKey);
         // Closing a buy sells at the bid, and closing a sell buys at the ask.
-        var px = p.Direction == TCTradeDirection.tdBuy ? bid : ask;
+        var px = p.Direction == TCTradeDirection.BUY ? bid : ask;
         var t = new Ticket
         {
-            AccountId = accountId, Kind = TCOrderType.tpoClose, Symbol = p.SymbolKey, Direction = p.Direction, Lots = p.Lots,
+            AccountId = accountId, Kind = TCOrderType.CLOSE, Symbol = p.SymbolKey, Direction = p.Direction, Lots = p.Lots,
             RequestPrice = px, TradeId = p.TradeId, Comment = comment ?? "",
         };
-        return Launch(t, a => a.CloseTrade(p.TradeId, px, t.Comment, OrderOriginSourceEnum.ooseExternalSource, originSubSource, t.Id, false, 50));
+        return Launch(t, a => a.CloseTrade(p.TradeId, px, t.Comment, OrderOriginSourceEnum.Client, originSubSource, t.Id, false, 50));
     }
 
     private Ticket Launch(Ticket t, Func<ITCAdapter, TCOrder> call)
@@ -474,11 +474,11 @@ public sealed class TradingService : IDisposable
         t.BrokerTradeId = o.BrokerTradeId;
         // the connector's error text when it gave one, else the status name
         var err = string.IsNullOrEmpty(o.ErrorMessage) ? o.Status.ToString() : o.ErrorMessage;
-        // tosError is treated as an unknown outcome, because the order may still have executed at
+        // ERROR is treated as an unknown outcome, because the order may still have executed at
         // the venue. Other statuses are recorded as rejections.
-        if (o.Status == TCOrderStatus.tosFilled)
+        if (o.Status == TCOrderStatus.FILLED)
             Resolve(t, TicketPhase.Filled, "filled", null);
-        else if (o.Status == TCOrderStatus.tosError)
+        else if (o.Status == TCOrderStatus.ERROR)
             Resolve(t, TicketPhase.Unknown, "MELRORO reported an error — the outcome at the venue is unknown; check positions", err);
         else
             Resolve(t, TicketPhase.Rejected, null, err);
@@ -519,7 +519,7 @@ public sealed class TradingService : IDisposable
         AccountId = rec.InternalTradingAccountId, Account = rec.Name, AdapterId = rec.Id, AdapterType = rec.AdapterType,
         Event = ev, UiTicketId = t.Id, BrokerTradeId = t.TradeId, OrderType = t.Kind.ToString(), Status = status,
         Symbol = t.Symbol, Direction = t.Direction.ToString(), Lots = t.Lots, Price = t.RequestPrice,
-        IsSimulation = false, Origin = OrderOriginSourceEnum.ooseExternalSource.ToString(), Comment = t.Comment,
+        IsSimulation = false, Origin = OrderOriginSourceEnum.Client.ToString(), Comment = t.Comment,
     };
 
     internal static TcOrderRow FromOrder(TCOrder o, string ev, long itaid, string name, string id, string type) => new()
