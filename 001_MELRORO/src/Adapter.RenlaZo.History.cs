@@ -141,7 +141,8 @@ internal sealed class TCRenlaZoHistoryApi : IDisposable
                     "RenlaZo history needs the account's email and password");
             var sw = Stopwatch.StartNew();
             using var res = this._http.PostAsJsonAsync(
-                $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={Uri.EscapeDataString(this._webKey)}",
+                (Environment.GetEnvironmentVariable("FIREBASE_AUTH_EMULATOR_HOST") is { Length: > 0 } emulator ? $"http://{emulator}/" : "https://") +
+                $"identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={Uri.EscapeDataString(this._webKey)}",
                 new { email = this._email, password = this._password, returnSecureToken = true }
             ).GetAwaiter().GetResult();
             var body = res.Content.ReadAsStringAsync().GetAwaiter().GetResult();

@@ -40,7 +40,7 @@ public class TCAdapterRenlaZo : TCAdapterBase
     private static readonly Regex MsgType = new(@"(?:^|[\x01|])35=([^\x01|]*)", RegexOptions.Compiled);
 
     private TCRenlaZoHistoryApi _historyApi;
-    public TCAdapterRenlaZoSettings Settings { get; }
+    public new TCAdapterRenlaZoSettings Settings { get; }
     /// <summary>
     /// Strips the "+build" suffix from the informational version. If there is no such attribute, it
     /// falls back to the assembly version, then to "unknown".
