@@ -1,0 +1,106 @@
+using MELRORO;
+using Venues;
+using Xunit;
+
+namespace HFTTrader.Tests.Ctrader;
+
+/// <summary>TCAdapterCtraderRaw through TCAPI against the cTrader FIX stand-in on loopback.</summary>
+public sealed class CtraderRawTests : IDisposable
+{
+    private readonly CtraderFixVenue _venue = new(0, 0);
+
+    public CtraderRawTests() => _venue.Start();
+
+    public void Dispose() => _venue.Dispose();
+
+    private ITCAdapter Create(string password) => TCAPI.Create(new TCAdapterCtraderRawSettings
+    {
+        ID = "ctrader-" + Guid.NewGuid().ToString("N"),
+        MdHost = "127.0.0.1", MdPort = _venue.Port, MdUseSSL = false,
+        MdUsername = CtraderFixVenue.Username, MdPassword = password, MdSenderID = "demo.1001", MdTargetID = "cServer",
+        TdHost = "127.0.0.1", TdPort = _venue.TdPort, TdUseSSL = false,
+        TdUsername = CtraderFixVenue.Username, TdPassword = password, TdSenderID = "demo.1001", TdTargetID = "cServer",
+    });
+
+    private static async Task Until(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
+            await Task.Delay(50);
+        }
+    }
+
+    [Fact]
+    public async Task BothSessionsLogOnSymbolListLoadsAndSubscribedQuotesTick()
+    {
+        var adapter = Create(CtraderFixVenue.Password);
+        adapter.Start(["1"]);
+        try
+        {
+            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+            Assert.Equal(TCConnectionStatus.CONNECTED, adapter.ConnectionStatus);
+            Assert.Equal(3, adapter.Symbols.Count);
+            Assert.Equal(("EURUSD", 5), (adapter.Symbols["1"].Name, adapter.Symbols["1"].Digits));
+            Assert.Equal(3, adapter.Symbols["4"].Digits);
+
+            await Until(() => adapter.Quotes["1"].Bid > 0);
+            var first = adapter.Quotes["1"].Bid;
+            await Until(() => adapter.Quotes["1"].Bid != first);
+            Assert.True(adapter.Quotes["1"].Ask > adapter.Quotes["1"].Bid);
+            Assert.False(adapter.Quotes.ContainsKey("2"));
+            await Until(() => adapter.GetCachedLogs().Any(l => l.Message.StartsWith("CTRADER RAW TD: Logon accepted")));
+        }
+        finally
+        {
+            adapter.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task MarketBuyOpensAndClosesWithTheFillOfTheExecutionReport()
+    {
+        var adapter = Create(CtraderFixVenue.Password);
+        adapter.Start(["1"]);
+        try
+        {
+            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+
+            var open = adapter.OpenTrade("1", 0.1, 0, TCTradeDirection.BUY);
+            Assert.True(open.IsSuccess, open.ErrorMessage);
+            Assert.Equal(0.1, open.ResponseLotSize);
+            Assert.InRange(open.ResponsePrice, 1.0, 1.2);
+            var trade = Assert.Single(adapter.Trades.Values);
+            Assert.Equal((open.OrderID, open.ResponsePrice), (trade.TradeID, trade.OpenPrice));
+
+            var close = adapter.CloseTrade(trade.TradeID, 0);
+            Assert.True(close.IsSuccess, close.ErrorMessage);
+            Assert.NotEqual(open.OrderID, close.OrderID);
+            Assert.InRange(close.ResponsePrice, 1.0, 1.2);
+            Assert.Empty(adapter.Trades);
+
+            var unknown = adapter.OpenTrade("999", 0.1, 0, TCTradeDirection.BUY);
+            Assert.False(unknown.IsSuccess);
+            Assert.Contains("Unknown symbol", unknown.ErrorMessage);
+        }
+        finally
+        {
+            adapter.Stop();
+        }
+    }
+
+    /// <summary>Connect only sends the logon, so the venue's refusal shows as an empty symbol list (after the
+    /// adapter's 8 s SecurityList wait) and the Logout reason in the validation logs.</summary>
+    [Fact]
+    public async Task ValidationWithAWrongPasswordFindsNoSymbolsAndLogsTheVenuesReason()
+    {
+        var adapter = Create("wrong-password");
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+        var result = await adapter.ValidateConnectionAsync(cts.Token);
+
+        Assert.Empty(result.Symbols);
+        Assert.Contains(result.Logs, l => l.Message.Contains("Logout received: Logon rejected: invalid username or password"));
+    }
+}
