@@ -106,7 +106,7 @@ public sealed class DuckDbSink : IDisposable
         Interlocked.Exchange(ref _tcLogDropWarned, 0);
         Interlocked.Increment(ref _pendingTcLogs);
         _tcLogs.Enqueue(ToRow(rec));
-        // Error and higher connector records are also echoed to the app log: Critical and above as
+        // Error and higher connector records are also echoed to the app log: FATAL and above as
         // errors, the rest as warnings. This happens even when the row is queued.
         if (rec.Level >= TCLogLevel.ERROR)
         {

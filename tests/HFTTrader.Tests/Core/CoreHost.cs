@@ -1,0 +1,81 @@
+using HFTTrader.Core.Services;
+using HFTTrader.Core.Trading;
+using MELRORO;
+using Xunit;
+
+namespace HFTTrader.Tests.Core;
+
+/// <summary>The Core tests share the process-wide TCAPI manager, so they run alone, one after another.</summary>
+[CollectionDefinition("Core", DisableParallelization = true)]
+public sealed class CoreCollection { }
+
+/// <summary>
+/// The Core services wired as the program wires them (note 005 §0), over a fresh data folder.
+/// AppPaths caches the data folder on first read, so the services get their paths from that folder explicitly;
+/// HFTTRADER_DATADIR / HFTTRADER_EXPORTDIR point at it as well.
+/// </summary>
+public sealed class CoreHost : IDisposable
+{
+    public readonly string Dir;
+    public readonly ConfigDb Db;
+    public readonly MarketDataStore Md = new();
+    public readonly DuckDbSink Sink;
+    public readonly TcAccountStore Tc;
+    public readonly TradingService Trading;
+    public readonly MarketHistoryService History;
+    /// <summary>Leaves the data folder in place on Dispose, for a second host on the same folder.</summary>
+    public bool KeepDir;
+
+    public CoreHost(string? dir = null)
+    {
+        Dir = dir ?? Path.Combine(Path.GetTempPath(), "hft-core-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("HFTTRADER_DATADIR", Dir);
+        Environment.SetEnvironmentVariable("HFTTRADER_EXPORTDIR", Path.Combine(Dir, "exports"));
+        Db = new ConfigDb(Path.Combine(Dir, AppPaths.ConfigDbFileName));
+        Db.SetSetting("telemetry.enabled", "0");
+        Sink = new DuckDbSink(Md, Path.Combine(Dir, AppPaths.DuckDbFileName));
+        Tc = new TcAccountStore(Db, Md);
+        Sink.AttachMelroro(TCAPI.GetManager(), Tc.NameOf);
+        Tc.LogCapture = Sink.DrainCachedLogs;
+        Trading = new TradingService(Tc, Sink);
+        History = new MarketHistoryService(Tc, Sink);
+    }
+
+    /// <summary>A Simulation account, started and waited for until READY.</summary>
+    public TCAccountRecord StartSimulation(string name = "sim")
+    {
+        var rec = Tc.CreateAccount("TCAdapterSimulation", name, "{}");
+        Tc.Start(rec.Id);
+        Until(() => Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
+        return rec;
+    }
+
+    /// <summary>Rows of a capture table (with an optional WHERE), after draining the writer queues.</summary>
+    public long Count(string tableAndWhere)
+    {
+        Sink.Flush();
+        var r = Sink.Query("SELECT count(*) FROM " + tableAndWhere);
+        return r.Ok ? long.Parse(r.Rows[0][0]) : throw new InvalidOperationException(r.Error);
+    }
+
+    public static void Until(Func<bool> done, string what, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
+            Thread.Sleep(50);
+        }
+    }
+
+    public void Dispose()
+    {
+        Trading.Dispose();
+        History.Dispose();
+        Tc.Dispose();
+        Sink.Dispose();
+        Md.Dispose();
+        Db.Dispose();
+        if (!KeepDir) try { Directory.Delete(Dir, true); } catch { }
+    }
+}
