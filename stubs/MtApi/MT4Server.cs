@@ -5,6 +5,10 @@ using MtApi;
 
 namespace TradingAPI.MT4Server;
 
+public delegate void QuoteEventHandler(object sender, QuoteEventArgs args);
+public delegate void DisconnectEventHandler(object sender, DisconnectEventArgs args);
+public delegate void OrderProgressEventHandler(object sender, OrderProgressEventArgs args);
+
 public enum Op { Buy, Sell }
 
 public enum Timeframe { M1 = 1 }
@@ -93,8 +97,8 @@ public class QuoteClient
     Timer _feed;
     readonly Dictionary<string, (double Bid, double Ask)> _subscribed = new(StringComparer.Ordinal);
 
-    public event EventHandler<QuoteEventArgs> OnQuote;
-    public event EventHandler<DisconnectEventArgs> OnDisconnect;
+    public event QuoteEventHandler OnQuote;
+    public event DisconnectEventHandler OnDisconnect;
 
     public void Init(int user, string password, string host, int port) =>
         (_user, _password, _host, _port) = (user, password, host, port);
@@ -194,7 +198,7 @@ public class QuoteClient
 /// <summary>Sends market orders of a connected <see cref="QuoteClient"/>'s login; results come as OnOrderProgress.</summary>
 public class OrderClient(QuoteClient client)
 {
-    public event EventHandler<OrderProgressEventArgs> OnOrderProgress;
+    public event OrderProgressEventHandler OnOrderProgress;
 
     public void OrderSendAsync(string symbol, Op type, double volume, double price, int slippage,
         double stoploss, double takeprofit, string comment, int magic) =>
