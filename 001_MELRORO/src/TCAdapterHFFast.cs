@@ -193,6 +193,20 @@ namespace MELRORO
                 _disconnectedEvent.Set();
             else
                 LogError("HFFast disconnection failed", TCLogOrigin.SYS);
+
+            // Still CONNECTED means the server closed the connection (an own Disconnect runs under DISCONNECTING).
+            if (ConnectionStatus != TCConnectionStatus.CONNECTED)
+                return;
+            LogWarn("HFFast server closed the connection", TCLogOrigin.SYS);
+            SetStatus(TCConnectionStatus.ERROR);
+            _ = Task.Run(async () =>
+            {
+                while (CanAttemptNativeTransportReconnect && ConnectionStatus != TCConnectionStatus.CONNECTED)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, Settings.AutoReconnectSecInterval)));
+                    try { await ConnectAsync(); } catch { }
+                }
+            });
         }
     }
 }
