@@ -30,7 +30,7 @@ public static class ConnHealth
     public static TimeSpan? Age(DateTime lastUtc, DateTime nowUtc) =>
         lastUtc == DateTime.MinValue || lastUtc == default ? null : nowUtc - lastUtc < TimeSpan.Zero ? TimeSpan.Zero : nowUtc - lastUtc;
 
-    public static bool IsStale(TimeSpan? age, bool subscribed) => subscribed && age is { } a && a > StaleAfter;
+    public static bool IsStale(TimeSpan? age, bool subscribed = true) => subscribed && age is { } a && a > StaleAfter;
 
     public static string AgeText(TimeSpan? age)
     {
@@ -69,8 +69,8 @@ public static class ConnHealth
 
     public static string StageClass(TCConnectionProgressResult r) => r switch
     {
-        TCConnectionProgressResult.Success => "cx-ok",
-        TCConnectionProgressResult.Error => "cx-bad",
+        TCConnectionProgressResult.SUCCESS => "cx-ok",
+        TCConnectionProgressResult.FAILED => "cx-bad",
         _ => "cx-idle",
     };
 }

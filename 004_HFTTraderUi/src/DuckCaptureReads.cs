@@ -23,9 +23,9 @@ public sealed class DuckCaptureReads : ICaptureReads
     /// </summary>
     public TcLogPage ReadTcLogs(long afterRowid, IReadOnlyCollection<int> types, IReadOnlyCollection<string> symbols, string? query, long? account, int limit)
         => duck.ReadTcLogs(afterRowid, types, symbols, query, account, limit);
-    public List<(DateTime MinuteUtc, long Count)> ReadMelroroRates(string itable, long account, string symbol, DateTime fromUtc)
+    public List<(DateTime Ts, long Ticks)> ReadMelroroRates(string itable, long account, string symbol, DateTime fromUtc)
         => duck.ReadMelroroRates(itable, account, symbol, fromUtc);
-    public List<(string Symbol, DateTime MinuteUtc, long Count)> ReadMelroroSymbolRates(string itable, long account, DateTime fromUtc)
+    public List<(string Symbol, DateTime Ts, long Ticks)> ReadMelroroSymbolRates(string itable, long account, DateTime fromUtc)
         => duck.ReadMelroroSymbolRates(itable, account, fromUtc);
     public List<long> MelroroRateAccounts() => duck.MelroroRateAccounts();
     public TcOrderPage ReadTcOrders(long account, string? symbol, IReadOnlyCollection<string> states, int limit)

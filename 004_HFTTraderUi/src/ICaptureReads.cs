@@ -53,7 +53,7 @@ public interface ICaptureReads
     /// (<c>time_utc</c>, <c>close_bits</c>) pairs as stored; the
     /// caller decodes the bits to a <c>double</c>.
     /// </summary>
-    List<(DateTime Time, long CloseBits)> ReadMelroroRates(
+    List<(DateTime Ts, long Ticks)> ReadMelroroRates(
         string table, long accountId, string symbol, DateTime fromUtc);
 
     /// <summary>
@@ -66,7 +66,7 @@ public interface ICaptureReads
     /// spot bar tables per its source filter, then groups
     /// mid-bar tables into a per-base rollup row.
     /// </summary>
-    List<(string Symbol, DateTime LastTime, long CloseBits)> ReadMelroroSymbolRates(
+    List<(string Symbol, DateTime Ts, long Ticks)> ReadMelroroSymbolRates(
         string table, long accountId, DateTime fromUtc);
 
     /// <summary>

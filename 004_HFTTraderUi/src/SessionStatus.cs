@@ -36,9 +36,9 @@ public static class SessionStatus
         TCConnectionProgressStatus p = st.Progress;
         // Connection-level failures are checked before progress, so an auth failure is never shown
         // as Up.
-        if (c is TCConnectionStatus.Inaccessible or TCConnectionStatus.AuthFailed) return SessionHealth.Failed;
-        if (p is TCConnectionProgressStatus.Failure) return SessionHealth.Failed;
-        if (p is TCConnectionProgressStatus.Ready) return SessionHealth.Up;
+        if (c is TCConnectionStatus.ERROR or TCConnectionStatus.FATAL) return SessionHealth.Failed;
+        if (p is TCConnectionProgressStatus.FAILED_TO_START) return SessionHealth.Failed;
+        if (p is TCConnectionProgressStatus.READY) return SessionHealth.Up;
         return SessionHealth.Connecting;
     }
 
@@ -80,16 +80,16 @@ public static class SessionStatus
         if (!st.Running) return "Not started";
         switch (st.Progress)
         {
-            case TCConnectionProgressStatus.Ready: return "Ready";
-            case TCConnectionProgressStatus.New: return "Starting…";
-            case TCConnectionProgressStatus.Failure: return "Failed to start";
-            case TCConnectionProgressStatus.ConnectionStarting: return "Starting…";
-            case TCConnectionProgressStatus.TWSServerConnected: return "Connected…";
-            case TCConnectionProgressStatus.AccountsDiscovered: return "Account loaded…";
-            case TCConnectionProgressStatus.SymbolsDownloaded: return "Symbols loaded…";
-            case TCConnectionProgressStatus.TradesDownloaded: return "Trades loaded…";
-            case TCConnectionProgressStatus.HistoryDownloaded: return "History loaded…";
-            case TCConnectionProgressStatus.SubscribingQuotes: return "Subscribing quotes…";
+            case TCConnectionProgressStatus.READY: return "Ready";
+            case TCConnectionProgressStatus.NOT_STARTED: return "Starting…";
+            case TCConnectionProgressStatus.FAILED_TO_START: return "Failed to start";
+            case TCConnectionProgressStatus.STARTING: return "Starting…";
+            case TCConnectionProgressStatus.CONNECTED: return "Connected…";
+            case TCConnectionProgressStatus.ACCOUNT_LOADED: return "Account loaded…";
+            case TCConnectionProgressStatus.SYMBOLS_LOADED: return "Symbols loaded…";
+            case TCConnectionProgressStatus.TRADES_LOADED: return "Trades loaded…";
+            case TCConnectionProgressStatus.TRADES_HISTORY_LOADED: return "History loaded…";
+            case TCConnectionProgressStatus.SUBSCRIBED_QUOTES: return "Subscribing quotes…";
             // Progress values without their own wording fall back to the connection status name.
             default: return st.Connection.ToString();
         }

@@ -856,16 +856,16 @@ public class Shell : ComponentBase, IDisposable
     /// </summary>
     private string McpDot => _mcp?.State switch
     {
-        McpServerState.Running => "up",
+        McpServerState.Listening => "up",
         McpServerState.Starting => "busy",
-        McpServerState.Failed => "bad",
+        McpServerState.Error => "bad",
         _ => "",
     };
 
     private string McpDotTitle => _mcp == null ? "MCP" : _mcp.State switch
     {
-        McpServerState.Running => $"MCP server listening on {_mcp.Url}",
-        McpServerState.Failed => $"MCP server error: {_mcp.StateDetail}",
+        McpServerState.Listening => $"MCP server listening on {_mcp.Url}",
+        McpServerState.Error => $"MCP server error: {_mcp.StateDetail}",
         McpServerState.Starting => "MCP server starting",
         _ => "MCP server off",
     };

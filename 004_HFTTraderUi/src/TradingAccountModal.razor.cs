@@ -348,9 +348,9 @@ public class TradingAccountModal : ComponentBase, IDisposable
 
     private static string LogClass(TCLogLevel l) => l switch
     {
-        TCLogLevel.Error or TCLogLevel.Critical => "ll-err",
-        TCLogLevel.Warning => "ll-warn",
-        TCLogLevel.Debug => "ll-dbg",
+        TCLogLevel.ERROR or TCLogLevel.FATAL => "ll-err",
+        TCLogLevel.WARN => "ll-warn",
+        TCLogLevel.DEBUG => "ll-dbg",
         _ => "ll-info",
     };
 
@@ -510,7 +510,7 @@ public class TradingAccountModal : ComponentBase, IDisposable
             if (Account is { } existing)
             {
                 Store.UpdateAccount(existing.Id, _name, _form.ToSettingsJson(), _folderId,
-                    autoStart: _autoStart, symbolsJson: symbolsJson ?? "", clearFolder: _folderId == null);
+                    autoStartOnBoot: _autoStart, symbolsJson: symbolsJson ?? "", clearFolder: _folderId == null);
                 Store.SetColor(existing.Id, _color);
                 // _result is null when validation was never run, so the probe that gets recorded
                 // may be empty.
@@ -520,7 +520,7 @@ public class TradingAccountModal : ComponentBase, IDisposable
             else
             {
                 var created = Store.CreateAccount(_type.TypeName, _name, _form.ToSettingsJson(), _folderId,
-                    autoStart: _autoStart, symbolsJson: symbolsJson);
+                    autoStartOnBoot: _autoStart, symbolsJson: symbolsJson);
                 Store.SetColor(created.Id, _color);
                 Store.RecordValidationProbe(created.Id, _result);
                 SaveTrading(created.Id);

@@ -313,7 +313,7 @@ public class OrderBooksView : ComponentBase, IDisposable
             __builder.OpenElement(133, "span");
             // Age is computed even when Last is null; how that shows is left to OrderBookFmt.Age
             // and ConnHealth.
-            __builder.AddAttribute(134, "class", "o-num o-age " + ((ConnHealth.IsStale(age, stalled: true)) ? "stale" : null));
+            __builder.AddAttribute(134, "class", "o-num o-age " + ((ConnHealth.IsStale(age, subscribed: true)) ? "stale" : null));
             __builder.AddContent(135, ConnHealth.AgeText(age));
             __builder.CloseElement();
             __builder.AddMarkupContent(136, "\n                    ");

@@ -26,7 +26,7 @@ public partial class QuotesView : ComponentBase, IDisposable
     /// cells, so those three always line up.
     /// </summary>
     private static readonly MelroroWindow[] Windows =
-        { MelroroWindow.Seconds1, MelroroWindow.Seconds5, MelroroWindow.Minutes1 };
+        { MelroroWindow.Second, MelroroWindow.FiveSeconds, MelroroWindow.Minute };
     private string _filter = "";
     private DateTime _now = DateTime.UtcNow;
 
@@ -55,6 +55,8 @@ public partial class QuotesView : ComponentBase, IDisposable
     /// </summary>
     private bool Books => Rec is { } r && Tc.SupportsOrderBook(r.Id);
     private void SetRail(bool shown) => St.DepthRailHidden = !shown;
+    /// <summary>Whether the selected symbol's order book is streaming.</summary>
+    private bool BookLive => Rec is { } r && Tc.SymbolBook(r.Id).Any(s => s.SymbolKey == _selKey && s.BookLive);
 
     [Inject] private AppState St { get; set; } = null!;
     [Inject] private ConfigDb Db { get; set; } = null!;
@@ -135,8 +137,8 @@ public partial class QuotesView : ComponentBase, IDisposable
     /// <summary>CSS column class per window. Shared by header and rows.</summary>
     private static string Col(MelroroWindow w) => w switch
     {
-        MelroroWindow.Seconds1 => "c-tps",
-        MelroroWindow.Seconds5 => "c-tp5s",
+        MelroroWindow.Second => "c-tps",
+        MelroroWindow.FiveSeconds => "c-tp5s",
         _                    => "c-tpm",
     };
 

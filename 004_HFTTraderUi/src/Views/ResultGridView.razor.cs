@@ -76,7 +76,7 @@ public partial class ResultGridView
         int px = Math.Max(column.Name.Length * 9, chars * 7) + 34;   // glyph + padding + sort chevron
         return column.Kind switch
         {
-            GridKind.Date => Math.Min(Math.Max(px, 92), 220),
+            GridKind.Temporal => Math.Min(Math.Max(px, 92), 220),
             GridKind.Bool => 186,
             _ => Math.Clamp(px, 110, 260),
         };
@@ -159,7 +159,7 @@ public partial class ResultGridView
         if (!Grid.HasSelection)
             return;
         // A single cell copies as its bare value. A larger selection gets a header line as well.
-        string tsv = Grid.SelectionTsv(withHeader: Grid.SelectedCells > 1);
+        string tsv = Grid.SelectionTsv(includeHeader: Grid.SelectedCells > 1);
         try { await Js.InvokeVoidAsync("hfttrader.gridCopy", tsv); } catch { /* clipboard blocked */ }
     }
 

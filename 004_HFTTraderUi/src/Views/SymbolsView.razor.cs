@@ -101,7 +101,7 @@ public class SymbolsView : ComponentBase, IDisposable
     /// reports none.
     /// </summary>
     private static bool HasBook(TcAccountStore.TcSymbolRow s) =>
-        s.BookAvailable == TcAccountStore.BookAvailability.Available || s.AutoSubscribeOrderBook || s.BookLive;
+        s.BookAvailable == TcAccountStore.BookAvailability.Yes || s.AutoSubscribeOrderBook || s.BookLive;
 
     /// <summary>Why the last book toggle did not take, displayed verbatim.</summary>
     private string? _bookNotice;
@@ -792,7 +792,7 @@ public class SymbolsView : ComponentBase, IDisposable
     {
         // The dash only replaces the toggle when the venue has no book and BOOK is off. A row that
         // is switched on keeps its toggle so it can still be switched off.
-        if (s.BookAvailable == TcAccountStore.BookAvailability.Unavailable && !s.AutoSubscribeOrderBook)
+        if (s.BookAvailable == TcAccountStore.BookAvailability.None && !s.AutoSubscribeOrderBook)
         {
             __builder.AddMarkupContent(0, "<span class=\"sub-pill dis\" "
                 + "title=\"the broker publishes no order book for this symbol\">—</span>");

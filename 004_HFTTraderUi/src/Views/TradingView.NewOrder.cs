@@ -288,7 +288,7 @@ namespace HFTTrader.Ui.Views
 
                     __b.OpenElement(18, "span");
                     __b.AddAttribute(19, "style", "flex:0 0 220px;color:var(--fg2)");
-                    __b.AddContent(20, e.Kind == TCOrderType.OT_CLOSE ? "CLOSE " : "");
+                    __b.AddContent(20, e.Kind == TCOrderType.CLOSE ? "CLOSE " : "");
                     __b.AddContent(21, e.Direction);
                     __b.AddContent(22, " ");
                     __b.AddContent(23, Fmt.F(e.Lots, "0.00###"));

@@ -113,7 +113,7 @@ namespace HFTTrader.Ui.Views
             __b.OpenElement(14, "div");
             __b.AddAttribute(15, "class", "modal-head");
             __b.OpenElement(16, "h3");
-            __b.AddContent(17, c.Kind == TCOrderType.OT_MARKET ? "Confirm market order" : "Confirm close");
+            __b.AddContent(17, c.Kind == TCOrderType.OPEN ? "Confirm market order" : "Confirm close");
             __b.CloseElement();
             __b.OpenElement(18, "button");
             __b.AddAttribute(19, "class", "x");
@@ -168,7 +168,7 @@ namespace HFTTrader.Ui.Views
             __b.AddAttribute(53, "style", "color:" + (c.Side == TCTradeDirection.BUY ? "var(--bid)" : "var(--ask)"));
             // For a close, Side is the direction of the position being closed, so "close BUY"
             // means selling a buy position.
-            __b.AddContent(54, c.Kind == TCOrderType.OT_CLOSE ? $"close {c.Side}" : c.Side.ToString());
+            __b.AddContent(54, c.Kind == TCOrderType.CLOSE ? $"close {c.Side}" : c.Side.ToString());
             __b.CloseElement();
             __b.CloseElement();
 
@@ -207,7 +207,7 @@ namespace HFTTrader.Ui.Views
             __b.CloseElement();
 
             // A buy opens at the ask and a close of a buy sells at the bid (and the other way round).
-            var notional = Notional(c.Symbol, c.Lots, (c.Side == TCTradeDirection.BUY) ^ (c.Kind == TCOrderType.OT_CLOSE) ? q.ask : q.bid);
+            var notional = Notional(c.Symbol, c.Lots, (c.Side == TCTradeDirection.BUY) ^ (c.Kind == TCOrderType.CLOSE) ? q.ask : q.bid);
             if (notional != null)
             {
                 __b.OpenElement(77, "div");
@@ -308,7 +308,7 @@ namespace HFTTrader.Ui.Views
             _confirmError = null;
             // The ticket values are copied into the Pending now, so edits to the form while the
             // dialog is open do not change what is confirmed.
-            _confirm = new Pending(TCOrderType.OT_MARKET, _sym, _side, _lots, null, null, _comment);
+            _confirm = new Pending(TCOrderType.OPEN, _sym, _side, _lots, null, null, _comment);
         }
 
         void AskClose(PositionRow p)
@@ -318,7 +318,7 @@ namespace HFTTrader.Ui.Views
             // button's title.
             if (Svc.CloseBlockedReason(rec.Id, p) != null) return;
             _confirmError = null;
-            _confirm = new Pending(TCOrderType.OT_CLOSE, p.SymbolKey, p.Direction, p.Lots, p.TradeId, p, "");
+            _confirm = new Pending(TCOrderType.CLOSE, p.SymbolKey, p.Direction, p.Lots, p.TradeId, p, "");
         }
 
         void CancelConfirm() { _confirm = null; _confirmError = null; }
@@ -334,7 +334,7 @@ namespace HFTTrader.Ui.Views
             _confirmBusy = true;
             try
             {
-                if (c.Kind == TCOrderType.OT_MARKET) Svc.SubmitOpen(rec.Id, c.Symbol, c.Side, c.Lots, c.Comment, "HFTTrader");
+                if (c.Kind == TCOrderType.OPEN) Svc.SubmitOpen(rec.Id, c.Symbol, c.Side, c.Lots, c.Comment, "HFTTrader");
                 else { Svc.SubmitClose(rec.Id, c.Pos, "", "HFTTrader"); _closing.Add(c.TradeId); }
                 _confirm = null;
             }
@@ -482,7 +482,7 @@ namespace HFTTrader.Ui.Views
         static string PhaseText(Ticket t) => t.Phase switch
         {
             TicketPhase.Submitted => "SUBMITTED",
-            TicketPhase.Filled => t.Kind == TCOrderType.OT_CLOSE ? "CLOSED" : "FILLED",
+            TicketPhase.Filled => t.Kind == TCOrderType.CLOSE ? "CLOSED" : "FILLED",
             TicketPhase.Rejected => "REJECTED",
             TicketPhase.Unknown => "UNKNOWN — CHECK POSITIONS",
             _ => "NO CONFIRMATION",

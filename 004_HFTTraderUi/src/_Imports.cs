@@ -1,8 +1,0 @@
-namespace HFTTrader.Ui;
-
-public class _Imports
-{
-    protected void Execute()
-    {
-    }
-}
