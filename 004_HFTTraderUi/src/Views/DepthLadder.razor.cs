@@ -1,5 +1,7 @@
 using HFTTrader.Core.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using MELRORO;
 
 namespace HFTTrader.Ui.Views;
@@ -90,6 +92,145 @@ public class DepthLadder : ComponentBase, IDisposable
             if (!on) Unfreeze();   // unsubscribed: nothing stays frozen
         }
         finally { _busy = false; }
+    }
+
+    // ── the render ─────────────────────────────────────────────────────────────────────────────────
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+#pragma warning disable 219, 414
+        var rec = Rec;
+        if (rec is null || string.IsNullOrEmpty(SymbolKey))
+        {
+            __builder.AddMarkupContent(0, "<div class=\"uempty\">Select a symbol to see its order book.</div>");
+            return;
+        }
+        var live = Live;
+        var row = Shown;
+        var b = row?.Last;
+        bool streaming = live is not null;
+        __builder.OpenElement(1, "div");
+        __builder.AddAttribute(2, "class", "l2");
+        __builder.OpenElement(3, "div");
+        __builder.AddAttribute(4, "class", "l2-tools");
+        foreach (var n in OrderBookFmt.LevelChoices)
+        {
+            __builder.OpenElement(5, "button");
+            __builder.AddAttribute(6, "class", "mpill " + ((_levels == n) ? "active" : null));
+            __builder.AddAttribute(7, "title", n + " levels a side");
+            __builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _levels = n));
+            __builder.AddContent(9, n);
+            __builder.CloseElement();
+        }
+        __builder.AddMarkupContent(10, "<span class=\"sp\"></span>");
+        // Freezing needs a book to hold; once frozen the button always leads back to the live book.
+        if (_frozen || b is not null)
+        {
+            __builder.OpenElement(11, "button");
+            __builder.AddAttribute(12, "class", "uact " + ((_frozen) ? "on" : null));
+            __builder.AddAttribute(13, "title", _frozen ? "Back to the live book" : "Hold the ladder as it is now");
+            __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+            {
+                if (_frozen) { Unfreeze(); return; }
+                _frozenRow = Live;
+                _frozenAt = DateTime.UtcNow;
+                _frozen = _frozenRow is not null;
+            }));
+            __builder.AddContent(15, _frozen ? "▶ LIVE" : "❚❚ FREEZE");
+            __builder.CloseElement();
+        }
+        __builder.OpenElement(16, "button");
+        __builder.AddAttribute(17, "class", "sub-pill " + (streaming ? "on" : "off"));
+        __builder.AddAttribute(18, "disabled", _busy);
+        __builder.AddAttribute(19, "title", streaming ? "Stop streaming this book" : "Stream this book");
+        __builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Stream(!streaming)));
+        __builder.AddContent(21, _busy ? "…" : streaming ? "STREAM ON" : "STREAM OFF");
+        __builder.CloseElement();
+        __builder.CloseElement();
+        if (_err is not null)
+        {
+            __builder.OpenElement(22, "div");
+            __builder.AddAttribute(23, "class", "err");
+            __builder.AddContent(24, _err);
+            __builder.CloseElement();
+        }
+        if (BrokerHasNoBook(rec))
+        {
+            __builder.OpenElement(25, "div");
+            __builder.AddAttribute(26, "class", "uempty");
+            __builder.AddContent(27, "The broker publishes no order book for " + SymbolKey + ".");
+            __builder.CloseElement();
+        }
+        else if (row is null)
+            __builder.AddMarkupContent(28, "<div class=\"uempty\">This book is not streaming.</div>");
+        else if (b is null)
+            __builder.AddMarkupContent(29, "<div class=\"uempty pending\">waiting for the first book…</div>");
+        else
+        {
+            var age = OrderBookFmt.Age(b, DateTime.UtcNow);
+            __builder.OpenElement(30, "div");
+            __builder.AddAttribute(31, "class", "l2-sum");
+            __builder.AddContent(32, "SPREAD ");
+            __builder.OpenElement(33, "b");
+            __builder.AddContent(34, OrderBookFmt.Spread(b));
+            __builder.CloseElement();
+            __builder.AddContent(35, " · LEVELS ");
+            __builder.OpenElement(36, "b");
+            __builder.AddContent(37, OrderBookFmt.Levels(b));
+            __builder.CloseElement();
+            __builder.AddContent(38, " · BID ");
+            __builder.OpenElement(39, "b");
+            __builder.AddContent(40, OrderBookFmt.SharePct(b) + "%");
+            __builder.CloseElement();
+            __builder.OpenElement(41, "span");
+            if (_frozen)
+            {
+                __builder.AddAttribute(42, "class", "warn");
+                __builder.AddContent(43, "FROZEN " + _frozenAt.ToLocalTime().Clock());
+            }
+            else
+            {
+                __builder.AddAttribute(44, "class", "o-age " + ((ConnHealth.IsStale(age)) ? "stale" : null));
+                __builder.AddContent(45, ConnHealth.AgeText(age));
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+            var max = OrderBookFmt.MaxVolume(b, _levels);
+            int asks = Math.Min(_levels, b.Asks.Length), bids = Math.Min(_levels, b.Bids.Length);
+            __builder.OpenElement(46, "div");
+            __builder.AddAttribute(47, "class", "l2-ladder");
+            // Asks run from the deepest shown level down to the best, so both best prices meet at the spread.
+            for (int i = asks - 1; i >= 0; i--)
+                Level(__builder, "ask", b.Asks[i], b.Digits, max);
+            __builder.OpenElement(48, "div");
+            __builder.AddAttribute(49, "class", "l2-spread");
+            __builder.AddContent(50, "spread " + OrderBookFmt.Spread(b));
+            __builder.CloseElement();
+            for (int i = 0; i < bids; i++)
+                Level(__builder, "bid", b.Bids[i], b.Digits, max);
+            __builder.CloseElement();
+        }
+        __builder.CloseElement();
+#pragma warning restore 219, 414
+    }
+
+    /// <summary>One ladder row: price, lots and the depth bar scaled to the deepest shown level.</summary>
+    private static void Level(RenderTreeBuilder __builder, string side, TCBookLevel l, int digits, double max)
+    {
+        __builder.OpenElement(0, "div");
+        __builder.AddAttribute(1, "class", "l2-row " + side);
+        __builder.OpenElement(2, "span");
+        __builder.AddAttribute(3, "class", "l2-depth");
+        __builder.AddAttribute(4, "style", "width:" + OrderBookFmt.BarPct(l.Volume, max) + "%");
+        __builder.CloseElement();
+        __builder.OpenElement(5, "span");
+        __builder.AddAttribute(6, "class", "l2-px c-" + side);
+        __builder.AddContent(7, OrderBookFmt.Price(l.Price, digits));
+        __builder.CloseElement();
+        __builder.OpenElement(8, "span");
+        __builder.AddAttribute(9, "class", "l2-lots");
+        __builder.AddContent(10, OrderBookFmt.Lots(l.Volume));
+        __builder.CloseElement();
+        __builder.CloseElement();
     }
 
     // ── life ───────────────────────────────────────────────────────────────────────────────────────
