@@ -36,7 +36,7 @@ public sealed record AccountHealth(
     /// Each adapter read sits in its own try, so one failed counter leaves that field at its
     /// default and the rest of the report intact.
     /// </summary>
-    public static AccountHealth Of(TCAccountRecord rec, TcAccountStore store, MarketDataStore md, DuckDbSink? sink)
+    public static AccountHealth Of(TCAccountRecord rec, TcAccountStore store, MarketDataStore md, DuckDbSink? sink = null)
     {
         var state = store.State(rec.Id);
         var adapter = store.Adapter(rec.Id);
@@ -125,15 +125,15 @@ public sealed record AccountHealth(
         {
             verdict = "stopped";
         }
-        else if (state.Progress == TCConnectionProgressStatus.Failed
-                 || state.Connection is TCConnectionStatus.Disconnecting or TCConnectionStatus.Disconnected or TCConnectionStatus.Error)
+        else if (state.Progress == TCConnectionProgressStatus.FAILED_TO_START
+                 || state.Connection is TCConnectionStatus.DISCONNECTING or TCConnectionStatus.DISCONNECTED or TCConnectionStatus.ERROR)
         {
             verdict = "down";
-            issues.Add(state.Progress == TCConnectionProgressStatus.Failed
+            issues.Add(state.Progress == TCConnectionProgressStatus.FAILED_TO_START
                 ? "the connector failed to start — read account_logs (min_level ERROR) for the reason"
                 : $"connection is {state.Connection}");
         }
-        else if (state.Progress != TCConnectionProgressStatus.Running)
+        else if (state.Progress != TCConnectionProgressStatus.READY)
         {
             // With a grace of 90 s, an uptime of 120 s gives degraded and 45 s gives starting; an
             // unknown uptime also stays starting.

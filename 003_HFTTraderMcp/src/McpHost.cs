@@ -8,6 +8,7 @@ using HFTTrader.Core.Mcp;
 using HFTTrader.Core.Services;
 using HFTTrader.Mcp.Tools;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
@@ -124,7 +125,7 @@ public sealed class McpHost : IAsyncDisposable
                 // Assigned only after a successful start; a failed start leaves _app null, so the
                 // next stop has nothing to tear down.
                 _app = app;
-                _control.SetState(McpServerState.Running, null);
+                _control.SetState(McpServerState.Listening, null);
                 AppLog.Info("mcp", $"MCP server listening on {_control.Url}");
             }
             catch (Exception ex)
@@ -146,7 +147,7 @@ public sealed class McpHost : IAsyncDisposable
                 // Any other failure passes its own message through unchanged, for example a bind
                 // refused by permissions.
                 string reason = portInUse ? $"port {port} is already in use — pick another port" : ex.Message;
-                _control.SetState(McpServerState.Failed, reason);
+                _control.SetState(McpServerState.Error, reason);
                 AppLog.Warn("mcp", $"MCP server did not start: {reason}");
             }
         }
@@ -326,7 +327,7 @@ public sealed class McpHost : IAsyncDisposable
                 // Refusals are journaled under the "(http)" pseudo-tool with zero duration,
                 // because no tool ran.
                 control.Record(ClientName(http), "(http)",
-                    $"{http.Request.Method} {http.Request.Path}", ok: false, outcome: d.Reason, ms: 0);
+                    $"{http.Request.Method} {http.Request.Path}", ok: false, error: d.Reason, ms: 0);
                 await http.Response.WriteAsync(d.Reason);
                 return;
             }
@@ -394,7 +395,7 @@ public sealed class McpHost : IAsyncDisposable
             string denied =
                 $"The \"{scope.ToString().ToLowerInvariant()}\" scope is turned off in " +
                 $"HFT Trader › MCP, so {name} is not available. Ask the user to enable it there.";
-            control.Record(client, name, argText, ok: false, outcome: denied, ms: sw.Elapsed.TotalMilliseconds);
+            control.Record(client, name, argText, ok: false, error: denied, ms: sw.Elapsed.TotalMilliseconds);
             return Error(denied);
         }
 

@@ -26,13 +26,13 @@ public static class McpToolCatalog
         // inferred from the method name (the URL is a public contract).
         .ToDictionary(
             x => x.Tool!.Name ?? throw new InvalidOperationException($"{x.Method.Name}: every MCP tool names itself explicitly"),
-            x => x.Method.GetCustomAttribute<McpScopeAttribute>()?.Scope ?? McpScope.Observe,
+            x => x.Method.GetCustomAttribute<McpScopeAttribute>()?.Scope ?? McpScope.Read,
             StringComparer.Ordinal);
 
     /// <summary>
-    /// Unknown tool ids fall back to Observe, the same default as a tool with no scope attribute,
+    /// Unknown tool ids fall back to Read, the same default as a tool with no scope attribute,
     /// so a lookup never throws; ids are matched case-sensitively.
     /// </summary>
     public static McpScope ScopeOf(string tool) =>
-        Scopes.TryGetValue(tool, out var scope) ? scope : McpScope.Observe;
+        Scopes.TryGetValue(tool, out var scope) ? scope : McpScope.Read;
 }

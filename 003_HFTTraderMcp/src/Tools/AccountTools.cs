@@ -101,7 +101,7 @@ public sealed class AccountTools(
     public string AccountHealthTool([Description("Account name or id.")] string account)
         => Json.Of(AccountHealth.Of(Resolve.Account(store, account), store, md, sink));
 
-    [McpServerTool(Name = "account_start", Title = "Start account", Idempotent = true, OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_start", Title = "Start account", Idempotent = true, OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Start (connect) an account. Returns immediately unless wait_seconds > 0, in which case " +
                  "it waits until the connector is READY (or fails) and returns its health. Starting an " +
                  "already-running account does nothing.")]
@@ -134,7 +134,7 @@ public sealed class AccountTools(
         });
     }
 
-    [McpServerTool(Name = "account_stop", Title = "Stop account", Idempotent = true, OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_stop", Title = "Stop account", Idempotent = true, OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Stop (disconnect) a running account. Its quotes stop; its configuration is kept. " +
                  "Stopping a stopped account does nothing.")]
     public async Task<string> AccountStop([Description("Account name or id.")] string account, CancellationToken ct = default)
@@ -145,7 +145,7 @@ public sealed class AccountTools(
         return Json.Of(new { stopped = wasRunning, already_stopped = !wasRunning, health = AccountHealth.Of(rec, store, md) });
     }
 
-    [McpServerTool(Name = "account_restart", Title = "Restart account", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_restart", Title = "Restart account", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Stop then start an account (picks up changed settings). Optionally waits for READY " +
                  "like account_start.")]
     public async Task<string> AccountRestart(
@@ -262,7 +262,7 @@ public sealed class AccountTools(
             AccountHealth.Of(rec, store, md, sink));
     }
 
-    [McpServerTool(Name = "account_validate", Title = "Validate connection", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_validate", Title = "Validate connection", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Test a connection exactly like the add-account wizard: connect with the settings, walk " +
                  "MELRORO's stages, then disconnect. Either validate an existing account (optionally with " +
                  "setting overrides, which are NOT saved), or validate a draft (connector + settings) " +
@@ -340,7 +340,7 @@ public sealed class AccountTools(
             logs = result.Logs.TakeLast(60).Select(l => $"{l.Ts:HH:mm:ss.fff} {l.Level} {l.Origin} {l.Function}: {l.Message}").ToList(),
         };
 
-    [McpServerTool(Name = "account_create", Title = "Create account", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_create", Title = "Create account", OpenWorld = true), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Create a trading account on a connector — the same path as the add-account wizard. " +
                  "Settings are checked against the connector's schema (connector_describe); omitted " +
                  "fields take defaults; secrets are stored encrypted and never returned. By default " +
@@ -415,7 +415,7 @@ public sealed class AccountTools(
         });
     }
 
-    [McpServerTool(Name = "account_update", Title = "Update account", OpenWorld = false), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_update", Title = "Update account", OpenWorld = false), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Change an account: rename it, change some settings (only the fields given; a secret " +
                  "given blank stays unchanged), move it to a folder, or toggle auto-start. A running " +
                  "account keeps its old settings until restarted — pass restart=true to apply now.")]
@@ -485,7 +485,7 @@ public sealed class AccountTools(
         });
     }
 
-    [McpServerTool(Name = "account_delete", Title = "Delete account", Destructive = true, OpenWorld = false), McpScope(HFTTrader.Core.Mcp.McpScope.Write),
+    [McpServerTool(Name = "account_delete", Title = "Delete account", Destructive = true, OpenWorld = false), McpScope(HFTTrader.Core.Mcp.McpScope.Manage),
      Description("Permanently delete an account: stops it and removes its configuration and stored " +
                  "credentials. Captured ticks/logs in the capture database are kept. Requires " +
                  "confirm_name to repeat the account's exact name.")]

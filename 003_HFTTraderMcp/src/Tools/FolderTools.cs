@@ -75,7 +75,7 @@ public sealed class FolderTools
         var stopped = await Task.Run(() => _store.StopAll(f?.Id), ct);
         // stillRunning is read after the stop, so accounts that refused or were started again
         // meanwhile show up here.
-        return Json.Of(new { folder = f?.Name ?? "root", stopped = stopped.Select(Name).ToList(), stillRunning = _store.RunCounts(f?.Id).running });
+        return Json.Of(new { folder = f?.Name ?? "root", stopped = stopped.Select(Name).ToList(), stillRunning = _store.RunCounts(f?.Id).Running });
     }
 
     /// <summary>

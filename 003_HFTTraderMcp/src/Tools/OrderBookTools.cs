@@ -45,7 +45,7 @@ public sealed class OrderBookTools
       + "starts at once. Refused for connectors without depth (see connectors_list features.order_book) "
       + "and for symbols the venue publishes no book for. Depth costs far more than top of book — "
       + "subscribe only what you need. Then check it with account_orderbooks / orderbook_get / orderbook_watch."),
-     McpScope(McpScope.Write)]
+     McpScope(McpScope.Manage)]
     public async Task<string> AccountOrderBookSubscribe(
         [Description("Account name or id.")] string account,
         [Description("Symbols to change — names or keys from account_symbols (at most 50 per call).")] string[] symbols,

@@ -96,7 +96,7 @@ public sealed class TradingTools
         return Json.Of(new { account = rec.Name, count = rows.Count, trades = rows });
     }
 
-    [McpServerTool(Name = "order_open", Title = "Open market order", Destructive = true, OpenWorld = true), McpScope(McpScope.Trade), Description("Place a MARKET BUY or SELL on an account and wait for the venue's answer (up to ~35 s). Real orders: the account's own trading switch and max lots apply, one order in flight at a time. The symbol must be subscribed with a live quote (trading_status lists the tradable ones).")]
+    [McpServerTool(Name = "order_open", Title = "Open market order", Destructive = true, OpenWorld = true), McpScope(McpScope.Trading), Description("Place a MARKET BUY or SELL on an account and wait for the venue's answer (up to ~35 s). Real orders: the account's own trading switch and max lots apply, one order in flight at a time. The symbol must be subscribed with a live quote (trading_status lists the tradable ones).")]
     public async Task<string> OrderOpen(
         [Description("Account name or id.")] string account,
         [Description("Symbol key (from trading_status.tradable_symbols).")] string symbol,
@@ -124,7 +124,7 @@ public sealed class TradingTools
         return Json.Of(new { account = rec.Name, ticket = TicketView(ticket) });
     }
 
-    [McpServerTool(Name = "position_close", Title = "Close position", Destructive = true, OpenWorld = true), McpScope(McpScope.Trade), Description("Close one open position in full at market and wait for the venue's answer. Same gates as order_open.")]
+    [McpServerTool(Name = "position_close", Title = "Close position", Destructive = true, OpenWorld = true), McpScope(McpScope.Trading), Description("Close one open position in full at market and wait for the venue's answer. Same gates as order_open.")]
     public async Task<string> PositionClose(
         [Description("Account name or id.")] string account,
         [Description("trade_id from trading_positions.")] string tradeId,
