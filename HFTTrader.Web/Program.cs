@@ -11,6 +11,7 @@ VelopackApp.Build().Run();
 CrashLogger.Install(AppPaths.LogDir);
 
 var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets();
 builder.Logging.AddProvider(new AppLogLoggerProvider(AppLogBuffer.Instance));
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
