@@ -277,17 +277,17 @@ public class TCAdapterLighter : TCAdapterBase
             // Here the requested price is reported, because no fill price is known when the client
             // throws.
             ProcessOrderResponse(new TCOrderResponse(
-                isSuccess: false,
-                orderID: "",
-                symbol: symbol,
-                price: price,
-                lotSize: lotSize,
-                message: errorMessage,
-                comment: comment,
-                orderType: TCOrderType.OPEN,
-                direction: direction,
-                adapterID: Settings.ID,
-                adapterType: GetType().Name));
+                IsSuccess: false,
+                OrderID: "",
+                SymbolKey: symbol,
+                Price: price,
+                LotSize: lotSize,
+                ErrorMessage: errorMessage,
+                Comment: comment,
+                OrderType: TCOrderType.OPEN,
+                Direction: direction,
+                AdapterID: Settings.ID,
+                AdapterType: GetType().Name));
 
             return new TCOrder
             {

@@ -11,3 +11,9 @@ namespace MELRORO.Modules.Lighter.Models
         public List<AccountOrder> Orders { get; set; } = [];
     }
 }
+
+namespace MELRORO.Modules.Lighter.Models
+{
+    /// <summary>One row of AccountOrdersResponse; nothing reads its fields yet.</summary>
+    public sealed record AccountOrder;
+}

@@ -1,12 +1,4 @@
-using MELRORO.Interfaces;
-using MELRORO.Brokers;
-using MELRORO.Managers;
-using MELRORO.Services;
-using MELRORO.WebService;
-using MELRORO.dtMove;
 using MELRORO.Modules.Lighter.Models;
-using MELRORO.Models;
-using Result = MELRORO.Models.TCResult;
 using static MELRORO.Modules.Lighter.Models.LighterModels;
 
 

@@ -84,3 +84,34 @@ public sealed record LighterTrade
     /// <summary>거래 시점의 서버 타임스탬프(밀리초).</summary>
     [JsonPropertyName("transaction_time")] public long TransactionTime { get; set; }
 }
+
+/// <summary>Reply of /api/v1/sendTx. code=200 is success.</summary>
+public sealed record LighterTradeResponse
+{
+    [JsonPropertyName("code")]                        public int    Code          { get; set; }
+    [JsonPropertyName("message")]                     public string Message       { get; set; } = string.Empty;
+    [JsonPropertyName("tx_hash")]                     public string Hash          { get; set; } = string.Empty;
+    [JsonPropertyName("predicted_execution_time_ms")] public long   ExecutionTime { get; set; }
+}
+
+/// <summary>One open position of an account (/api/v1/account); sign 1 = long, -1 = short.</summary>
+public sealed record LighterPosition
+{
+    [JsonPropertyName("market_id")]       public int    MarketId      { get; set; }
+    [JsonPropertyName("symbol")]          public string Symbol        { get; set; } = string.Empty;
+    [JsonPropertyName("sign")]            public int    Sign          { get; set; }
+    [JsonPropertyName("position")]        public string Position      { get; set; } = string.Empty;
+    [JsonPropertyName("avg_entry_price")] public string AvgEntryPrice { get; set; } = string.Empty;
+}
+
+/// <summary>Reply of /api/v1/account?by=index&amp;value=N.</summary>
+public sealed record LighterAccountResponse
+{
+    [JsonPropertyName("accounts")] public List<LighterAccount> Accounts { get; set; } = [];
+}
+
+public sealed record LighterAccount
+{
+    [JsonPropertyName("account_index")] public long                  AccountIndex { get; set; }
+    [JsonPropertyName("positions")]     public List<LighterPosition> Positions    { get; set; } = [];
+}

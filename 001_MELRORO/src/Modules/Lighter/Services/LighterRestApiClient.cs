@@ -1,6 +1,6 @@
 using System.Text.Json;
 using MELRORO.Modules.Lighter.Models;
-using MELRORO.Modules.Lighter.Models.LighterModels;
+using static MELRORO.Modules.Lighter.Models.LighterModels;
 
 namespace MELRORO.Modules.Lighter.Services;
 

@@ -2,7 +2,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using MELRORO.Modules.Lighter.Models;
-using MELRORO.Modules.Lighter.Models.LighterModels;
+using static MELRORO.Modules.Lighter.Models.LighterModels;
 
 namespace MELRORO.Modules.Lighter.Services;
 
