@@ -99,8 +99,8 @@ public sealed class SymbolTools(TcAccountStore store, MarketDataStore md)
             .Take(Math.Clamp(limit, 1, 500))
             .Select(q => new
             {
-                symbol_key = q.Name,
-                name = q.WireId,
+                symbol_key = q.WireId,
+                name = q.Name,
                 bid = q.Bid,
                 ask = q.Ask,
                 digits = q.Digits,
