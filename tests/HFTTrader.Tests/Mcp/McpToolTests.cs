@@ -155,10 +155,10 @@ public class McpToolTests(McpServer mcp)
     [Fact]
     public async Task AccountLogsReadTheConnectorLog()
     {
-        Assert.True(Wait.Until(() => mcp.Ok("account_logs", new { account = "sim", contains = "READY" }).Result
-            .GetProperty("returned").GetInt32() > 0));
-        var row = (await mcp.Ok("account_logs", new { account = "sim", contains = "READY", limit = 1 })).GetProperty("rows")[0];
-        Assert.Contains("READY", row.GetProperty("message").GetString());
+        var args = new { account = "sim", contains = "Adapter is READY", origins = new[] { "SYS" }, limit = 1 };
+        Assert.True(Wait.Until(() => mcp.Ok("account_logs", args).Result.GetProperty("returned").GetInt32() > 0));
+        var row = (await mcp.Ok("account_logs", args)).GetProperty("rows")[0];
+        Assert.Equal(("INFO", "SYS", "Adapter is READY."), (row.GetProperty("level").GetString(), row.GetProperty("origin").GetString(), row.GetProperty("message").GetString()));
     }
 
     [Fact]
