@@ -278,7 +278,7 @@ internal class ArkTradeData
         if (book == null)
             return null;
 
-        var kind = p.Kind == ArkFillKind.Open ? ArkOrderKind.Open : ArkOrderKind.Close;
+        var kind = p.Kind == ArkFillKind.Open ? ArkOrderKind.PendingOpen : ArkOrderKind.PendingClose;
         // The only candidates are orders that were not already pending when the request was
         // registered. An open matches by instrument and by amount rounded to 8 decimals. A close
         // matches by its target ticket. The lowest order id wins.
@@ -749,7 +749,7 @@ internal class ArkTradeData
                 var resp = await _orderProvider.Session.Rest
                     .PostAsync("trading", CloseByHedgePath, json, rest.Token)
                     .ConfigureAwait(false);
-                reply = ArkWorkingOrderReply.Parse(resp, queued: true);
+                reply = ArkWorkingOrderReply.Parse(resp, rowsAreFailures: true);
             }
             catch (Exception ex)
             {

@@ -208,7 +208,7 @@ namespace MELRORO.Ark
             string comment = null, CancellationToken ct = default)
         {
             if (_stopped) return Fail(ArkOrderOperation.Place, "ARK session stopped");
-            if (type is < ArkOrderType.Market or > ArkOrderType.StopLimit)
+            if (type is < ArkOrderType.BuyLimit or > ArkOrderType.SellStop)
                 return Fail(ArkOrderOperation.Place, $"Unsupported entry order type {type}");
             if (!_symbols.TryGetByName(symbol ?? string.Empty, out var c))
                 return Fail(ArkOrderOperation.Place, $"Unknown ARK symbol '{symbol}'");
