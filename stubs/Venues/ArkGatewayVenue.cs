@@ -8,6 +8,8 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using StackExchange.Redis;
 
@@ -62,6 +64,8 @@ public sealed class ArkGatewayVenue : IVenue
         catch (Exception e) { throw new InvalidOperationException($"The ARK gateway stand-in needs Redis at {_redisEndpoint}: {e.Message}", e); }
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
+        // The venues program owns Ctrl+C and SIGTERM, not the web host.
+        builder.Services.AddSingleton<IHostLifetime, ProgramLifetime>();
         builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, _port));
         _app = builder.Build();
         _app.MapGet("/brokers", () => Results.Text(Brokers().ToJsonString(), "application/json"));
@@ -69,6 +73,12 @@ public sealed class ArkGatewayVenue : IVenue
         _app.StartAsync().GetAwaiter().GetResult();
         Port = new Uri(_app.Urls.First()).Port;
         _pump = new Timer(_ => PublishPrices(), null, 0, 250);
+    }
+
+    private sealed class ProgramLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     public void Dispose()
@@ -96,7 +106,10 @@ public sealed class ArkGatewayVenue : IVenue
         => Results.Text(new JsonObject { ["success"] = success, ["message"] = message, ["data"] = data }.ToJsonString(),
             "application/json", statusCode: status);
 
-    /// <summary>The source prices move by a few points and are published as one "messageQueue" array.</summary>
+    /// <summary>
+    /// The source prices move by a few points and are published as one "messageQueue" array. Publishing
+    /// is fire-and-forget: a blocking call on the timer's pool thread would starve the pool.
+    /// </summary>
     private void PublishPrices()
     {
         var quotes = new JsonArray();
@@ -115,13 +128,14 @@ public sealed class ArkGatewayVenue : IVenue
                 });
             }
         }
-        try { _redis!.GetSubscriber().Publish(RedisChannel.Literal("messageQueue"), quotes.ToJsonString()); }
+        try { _redis!.GetSubscriber().Publish(RedisChannel.Literal("messageQueue"), quotes.ToJsonString(), CommandFlags.FireAndForget); }
         catch (Exception e) { Console.Error.WriteLine("ARK gateway price publish failed: " + e.Message); }
     }
 
     private void Reflect(int token, JsonObject data)
         => _redis!.GetSubscriber().Publish(RedisChannel.Literal("clients_reflection_" + UserId),
-            new JsonObject { ["FUNCTION_TOKEN"] = token, ["AFFECTED_ID"] = UserId, ["data"] = data }.ToJsonString());
+            new JsonObject { ["FUNCTION_TOKEN"] = token, ["AFFECTED_ID"] = UserId, ["data"] = data }.ToJsonString(),
+            CommandFlags.FireAndForget);
 
     private async Task<IResult> Handle(HttpContext http, string service, string path)
     {
