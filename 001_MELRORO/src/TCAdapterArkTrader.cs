@@ -185,6 +185,12 @@ public class TCAdapterArkTrader : TCAdapterBase
             return new TCOrder { IsSuccess = false, ErrorMessage = $"Trade {orderID} not found" };
         ArkTradeResult result = _api.TD.CloseOrderSendAsync(orderID, trade.SymbolName, trade.LotSize,
             trade.Direction == TCTradeDirection.BUY).GetAwaiter().GetResult();
+        // The close is finished here, so the history gets it now, as the venue's history lists it.
+        if (result.Success)
+            _tradesHistory[trade.TradeID] = new TCTradeHistory(trade.TradeID, trade.SymbolKey, trade.SymbolName,
+                trade.Direction, result.FilledLots, trade.OpenPrice, trade.OpenTime, result.Price,
+                _api.ServerClock.ToUtc(result.Fill?.ServerTime) ?? DateTime.UtcNow,
+                trade.Comment, Settings.ID, GetType().Name);
         return new TCOrder
         {
             IsSuccess = result.Success,

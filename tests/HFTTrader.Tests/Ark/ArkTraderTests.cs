@@ -84,6 +84,7 @@ public sealed class ArkTraderTests : IDisposable
 
         var close = adapter.CloseTrade(open.OrderID, 0);
         Assert.True(close.IsSuccess, close.ErrorMessage);
+        Assert.True(adapter.TradesHistory.ContainsKey(open.OrderID));
         Wait(() => { adapter.LoadTrades(); return adapter.Trades.Count == 0; });
 
         adapter.LoadTradesHistory();
