@@ -104,8 +104,9 @@ internal sealed class FixRawTcpSession : IDisposable {
         _readThread.Start();
 
         var logonBody = BuildLogonBody(heartbeatIntervalSec, resetSeqNumOnLogon, username, password);
-        SendRaw(FixRawCodec.Build("A", senderCompId, targetCompId, NextOutboundSeq(), logonBody, senderSubId, targetSubId, false));
+        // Set before the logon goes out: a fast Logon reply on the read thread must not be overwritten.
         SetState(FixRawSessionState.AwaitingLogon);
+        SendRaw(FixRawCodec.Build("A", senderCompId, targetCompId, NextOutboundSeq(), logonBody, senderSubId, targetSubId, false));
 
         // Ticks every second; HeartbeatTick itself decides whether a heartbeat is due.
         _heartbeatTimer = new Timer(HeartbeatTick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));

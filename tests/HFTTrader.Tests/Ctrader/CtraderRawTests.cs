@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using MELRORO;
 using Venues;
 using Xunit;
@@ -102,5 +105,49 @@ public sealed class CtraderRawTests : IDisposable
 
         Assert.Empty(result.Symbols);
         Assert.Contains(result.Logs, l => l.Message.Contains("Logout received: Logon rejected: invalid username or password"));
+    }
+
+    /// <summary>A Logon reply read while the logon is still being written (here the acceptor answers first and
+    /// the logon write waits for it) leaves the QUOTE session Established, so the SecurityList after it is kept.</summary>
+    [Fact]
+    public async Task ALogonReplyReadBeforeTheLogonIsWrittenLeavesTheSessionEstablished()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await Task.Delay(200);
+            stream.Write(Fix("35=A|34=1|49=cServer|56=demo|98=0|108=30|"));
+            await stream.ReadAsync(new byte[4096]);
+            stream.Write(Fix("35=y|34=2|49=cServer|56=demo|320=1|146=1|55=1|1007=EURUSD|1008=5|"));
+            await Task.Delay(3000);
+        });
+        using var established = new ManualResetEventSlim();
+        var session = new MDSessionCtraderRaw
+        {
+            OnLogDebug = line => { if (line.Contains("FIX OUT: 8=FIX.4.4|9=") && line.Contains("|35=A|")) established.Wait(2000); },
+            OnStateChanged = state => { if (state == FixRawSessionState.Established) established.Set(); },
+        };
+        session.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, 30, "1001", "pw", "demo", "cServer",
+            isFixLogEnabled: _ => true);
+        try
+        {
+            await Until(() => session.GetSecurityListSnapshot().Count == 1, 5);
+            Assert.True(session.IsConnected);
+        }
+        finally
+        {
+            session.Disconnect();
+            listener.Stop();
+        }
+    }
+
+    private static byte[] Fix(string body)
+    {
+        body = body.Replace('|', '\x01');
+        var head = $"8=FIX.4.4\u00019={body.Length}\u0001";
+        return Encoding.ASCII.GetBytes($"{head}{body}10={(head + body).Sum(c => c) % 256:000}\u0001");
     }
 }
