@@ -516,7 +516,7 @@ public sealed class TradingService : IDisposable
 
     private static TcOrderRow Row(Ticket t, TCAccountRecord rec, string ev, string status) => new()
     {
-        AccountId = rec.InternalTradingAccountId, Account = rec.Name, AdapterId = rec.Id, AdapterType = rec.AdapterType,
+        TsUtc = DateTime.UtcNow, AccountId = rec.InternalTradingAccountId, Account = rec.Name, AdapterId = rec.Id, AdapterType = rec.AdapterType,
         Event = ev, UiTicketId = t.Id, BrokerTradeId = t.TradeId, OrderType = t.Kind.ToString(), Status = status,
         Symbol = t.Symbol, Direction = t.Direction.ToString(), Lots = t.Lots, Price = t.RequestPrice,
         IsSimulation = false, Origin = OrderOriginSourceEnum.Client.ToString(), Comment = t.Comment,

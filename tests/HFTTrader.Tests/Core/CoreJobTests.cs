@@ -83,7 +83,7 @@ public class CoreJobTests
         long itaid = h.Tc.Account(id)!.InternalTradingAccountId;
         CoreHost.Until(() => h.Count($"tc_orders WHERE account_id = {itaid} AND ui_ticket_id = '{close.Id}'") > 0, "the journal");
         var journal = h.Sink.ReadTcOrders(itaid, null, null, 50);
-        Assert.Contains(journal.Rows, r => r.UiTicketId == open.Id && r.Event == "request");
+        Assert.Contains(journal.Rows, r => r.UiTicketId == open.Id && r.Event == "request" && r.TsUtc > DateTime.UtcNow.AddMinutes(-5));
     }
 
     [Fact]
