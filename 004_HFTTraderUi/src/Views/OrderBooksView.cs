@@ -389,7 +389,6 @@ public class OrderBooksView : ComponentBase, IDisposable
             }
             __builder.CloseElement();
         }
-        __builder.CloseElement();
         if (_err is not null)
         {
             __builder.OpenElement(178, "div");
