@@ -179,7 +179,7 @@ public sealed class TradingService : IDisposable
                     AccountId = itaid, Account = name, AdapterId = id, AdapterType = type,
                     Event = "history_load", BrokerTradeId = h.TradeID, Status = ok ? "LOADED" : "FAILED",
                     Symbol = h.SymbolKey, Direction = h.Direction.ToString(), Lots = h.LotSize,
-                    Price = h.OpenPrice, ResponsePrice = h.ClosePrice, IsSuccess = ok,
+                    Price = h.OpenPrice, ResponsePrice = h.ClosePrice, TsUtc = DateTime.UtcNow, IsSuccess = ok,
                     IsSimulation = h.IsSimulation, Comment = h.Comment,
                 })?.ToList() ?? new();
                 if (rows.Count == 0)
@@ -516,7 +516,7 @@ public sealed class TradingService : IDisposable
 
     private static TcOrderRow Row(Ticket t, TCAccountRecord rec, string ev, string status) => new()
     {
-        AccountId = rec.InternalTradingAccountId, Account = rec.Name, AdapterId = rec.Id, AdapterType = rec.AdapterType,
+        TsUtc = DateTime.UtcNow, AccountId = rec.InternalTradingAccountId, Account = rec.Name, AdapterId = rec.Id, AdapterType = rec.AdapterType,
         Event = ev, UiTicketId = t.Id, BrokerTradeId = t.TradeId, OrderType = t.Kind.ToString(), Status = status,
         Symbol = t.Symbol, Direction = t.Direction.ToString(), Lots = t.Lots, Price = t.RequestPrice,
         IsSimulation = false, Origin = OrderOriginSourceEnum.Client.ToString(), Comment = t.Comment,
