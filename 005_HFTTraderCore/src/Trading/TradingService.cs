@@ -179,7 +179,7 @@ public sealed class TradingService : IDisposable
                     AccountId = itaid, Account = name, AdapterId = id, AdapterType = type,
                     Event = "history_load", BrokerTradeId = h.TradeID, Status = ok ? "LOADED" : "FAILED",
                     Symbol = h.SymbolKey, Direction = h.Direction.ToString(), Lots = h.LotSize,
-                    Price = h.OpenPrice, ResponsePrice = h.ClosePrice, IsSuccess = ok,
+                    Price = h.OpenPrice, ResponsePrice = h.ClosePrice, TsUtc = DateTime.UtcNow, IsSuccess = ok,
                     IsSimulation = h.IsSimulation, Comment = h.Comment,
                 })?.ToList() ?? new();
                 if (rows.Count == 0)
