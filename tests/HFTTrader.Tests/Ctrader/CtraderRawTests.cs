@@ -25,16 +25,6 @@ public sealed class CtraderRawTests : IDisposable
         TdUsername = CtraderFixVenue.Username, TdPassword = password, TdSenderID = "demo.1001", TdTargetID = "cServer",
     });
 
-    private static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-            await Task.Delay(50);
-        }
-    }
-
     [Fact]
     public async Task BothSessionsLogOnSymbolListLoadsAndSubscribedQuotesTick()
     {
@@ -42,18 +32,18 @@ public sealed class CtraderRawTests : IDisposable
         adapter.Start(["1"]);
         try
         {
-            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+            await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
             Assert.Equal(TCConnectionStatus.CONNECTED, adapter.ConnectionStatus);
             Assert.Equal(3, adapter.Symbols.Count);
             Assert.Equal(("EURUSD", 5), (adapter.Symbols["1"].Name, adapter.Symbols["1"].Digits));
             Assert.Equal(3, adapter.Symbols["4"].Digits);
 
-            await Until(() => adapter.Quotes["1"].Bid > 0);
+            await Wait.UntilAsync(() => adapter.Quotes["1"].Bid > 0);
             var first = adapter.Quotes["1"].Bid;
-            await Until(() => adapter.Quotes["1"].Bid != first);
+            await Wait.UntilAsync(() => adapter.Quotes["1"].Bid != first);
             Assert.True(adapter.Quotes["1"].Ask > adapter.Quotes["1"].Bid);
             Assert.False(adapter.Quotes.ContainsKey("2"));
-            await Until(() => adapter.GetCachedLogs().Any(l => l.Message.StartsWith("CTRADER RAW TD: Logon accepted")));
+            await Wait.UntilAsync(() => adapter.GetCachedLogs().Any(l => l.Message.StartsWith("CTRADER RAW TD: Logon accepted")));
         }
         finally
         {
@@ -68,7 +58,7 @@ public sealed class CtraderRawTests : IDisposable
         adapter.Start(["1"]);
         try
         {
-            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+            await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
 
             var open = adapter.OpenTrade("1", 0.1, 0, TCTradeDirection.BUY);
             Assert.True(open.IsSuccess, open.ErrorMessage);
@@ -134,7 +124,7 @@ public sealed class CtraderRawTests : IDisposable
             isFixLogEnabled: _ => true);
         try
         {
-            await Until(() => session.GetSecurityListSnapshot().Count == 1, 5);
+            await Wait.UntilAsync(() => session.GetSecurityListSnapshot().Count == 1, 5);
             Assert.True(session.IsConnected);
         }
         finally

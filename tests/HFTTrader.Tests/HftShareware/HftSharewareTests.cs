@@ -20,16 +20,6 @@ public sealed class HftSharewareTests : IDisposable
         SymbolDiscoverySeconds = 1, AutoReconnectSecInterval = 1,
     });
 
-    private static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-            await Task.Delay(50);
-        }
-    }
-
     [Fact]
     public async Task GoodTokenDiscoversSymbolsAndSubscribedQuotesTickWithTheWirePrecision()
     {
@@ -37,13 +27,13 @@ public sealed class HftSharewareTests : IDisposable
         adapter.Start(["EURUSD", "XAUUSD"]);
         try
         {
-            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+            await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
             Assert.InRange((adapter.TsProgressStatus_SYMBOLS_LOADED - adapter.TsProgressStatus_CONNECTED).TotalSeconds, 0.9, 2);
             Assert.Equal(["EURUSD", "USDJPY", "XAUUSD"], adapter.Symbols.Keys.Order());
             Assert.Equal((5, 3, 2), (adapter.Symbols["EURUSD"].Digits, adapter.Symbols["USDJPY"].Digits, adapter.Symbols["XAUUSD"].Digits));
 
             var first = adapter.Quotes["EURUSD"].Processed;
-            await Until(() => adapter.Quotes["EURUSD"].Processed > first + 3 && adapter.PingFrames > 0);
+            await Wait.UntilAsync(() => adapter.Quotes["EURUSD"].Processed > first + 3 && adapter.PingFrames > 0);
             var eurusd = adapter.Quotes["EURUSD"];
             var gold = adapter.Quotes["XAUUSD"];
             // float32 off the wire, rounded to the learned digits
@@ -64,7 +54,7 @@ public sealed class HftSharewareTests : IDisposable
         var adapter = Create("not-a-listed-token");
         adapter.Start();
 
-        await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.FAILED_TO_START);
+        await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.FAILED_TO_START);
         Assert.Equal(TCConnectionStatus.FATAL, adapter.ConnectionStatus);
         await Task.Delay(2500);   // more than AutoReconnectSecInterval
         Assert.Equal(TCConnectionStatus.FATAL, adapter.ConnectionStatus);
@@ -79,13 +69,13 @@ public sealed class HftSharewareTests : IDisposable
         adapter.Start(["EURUSD"]);
         try
         {
-            await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY && adapter.Quotes["EURUSD"].Processed > 0);
+            await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY && adapter.Quotes["EURUSD"].Processed > 0);
 
             _venue.DropConnections();
 
-            await Until(() => adapter.Reconnects == 1);
+            await Wait.UntilAsync(() => adapter.Reconnects == 1);
             var resumedFrom = adapter.Quotes["EURUSD"].Processed;
-            await Until(() => adapter.Quotes["EURUSD"].Processed > resumedFrom);
+            await Wait.UntilAsync(() => adapter.Quotes["EURUSD"].Processed > resumedFrom);
             Assert.Equal(TCConnectionStatus.CONNECTED, adapter.ConnectionStatus);
         }
         finally

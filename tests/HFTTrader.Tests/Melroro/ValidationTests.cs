@@ -15,7 +15,7 @@ public class ValidationTests
         Assert.True(ok.Success, ok.ErrorMessage);
         Assert.NotEmpty(ok.Symbols);
 
-        var closedPort = FreePort();
+        var closedPort = Wait.FreePort();
         var bad = await TCAPI.Create(new TCAdapterHFTSharewareSettings
             { ID = "7102", Host = "127.0.0.1", Port = closedPort, Token = "t", ConnectTimeoutSeconds = 1, AutoReconnectEnabled = false })
             .ValidateConnectionAsync(new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
@@ -36,19 +36,10 @@ public class ValidationTests
         }
         finally { listener.Stop(); }
 
-        var closed = await TCConnectionTargetProbe.ProbeAsync("127.0.0.1", FreePort(), CancellationToken.None);
+        var closed = await TCConnectionTargetProbe.ProbeAsync("127.0.0.1", Wait.FreePort(), CancellationToken.None);
         Assert.Equal("127.0.0.1", closed.ResolvedIp);
         Assert.Null(closed.PingMs);
         var skipped = await TCConnectionTargetProbe.ProbeAsync(null, 80, CancellationToken.None);
         Assert.Null(skipped.ResolvedIp);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

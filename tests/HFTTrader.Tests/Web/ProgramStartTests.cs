@@ -23,7 +23,7 @@ public class ProgramStartTests
             new TcAccountStore(db, md).CreateAccount("TCAdapterSimulation", "sim", "{}", autoStartOnBoot: true);
             mcp.Token = new McpControl(db).Token;
         }
-        int port = FreePort(), mcpPort = FreePort();
+        int port = Wait.FreePort(), mcpPort = Wait.FreePort();
         mcp.Url = $"http://127.0.0.1:{mcpPort}/mcp";
 
         using var web = StartProgram(dir, port, mcpPort);
@@ -84,14 +84,5 @@ public class ProgramStartTests
     {
         try { using var http = new HttpClient(); return http.GetStringAsync(url).GetAwaiter().GetResult(); }
         catch (HttpRequestException) { return null; }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
