@@ -344,10 +344,11 @@ public class TCAdapterLighter : TCAdapterBase
                 };
             }
 
-            // On success, price and lot size are left at their defaults.
             return new TCOrder
             {
                 IsSuccess = true,
+                ResponsePrice = closePrice,
+                ResponseLotSize = trade.LotSize
             };
         }
         catch (LighterTradeException e)

@@ -62,6 +62,7 @@ public class LighterAdapterTests(LighterVenueFixture fixture)
 
             var close = adapter.CloseTrade("0", Math.Round(adapter.GetQuote("0").Bid * 0.99, 2));
             Assert.True(close.IsSuccess, close.ErrorMessage);
+            Assert.Equal(0.5, close.ResponseLotSize);
             adapter.LoadTrades();
             Assert.Empty(adapter.Trades);
 
@@ -69,7 +70,7 @@ public class LighterAdapterTests(LighterVenueFixture fixture)
             var fills = adapter.TradesHistory.Values.OrderBy(t => long.Parse(t.TradeID)).ToList();
             Assert.Equal(new[] { TCTradeDirection.BUY, TCTradeDirection.SELL }, fills.Select(t => t.Direction));
             Assert.All(fills, t => Assert.Equal(("0", "ETH", 0.5), (t.SymbolKey, t.SymbolName, t.LotSize)));
-            Assert.Equal(open.ResponsePrice, fills[0].OpenPrice);
+            Assert.Equal((open.ResponsePrice, close.ResponsePrice), (fills[0].OpenPrice, fills[1].OpenPrice));
         }
         finally
         {
