@@ -32,7 +32,7 @@ public class ConnectorViewsTests
         using var ctx = UiServices.Context(h);
         var cut = ctx.Render<Shell>();
         Click(cut, "button[aria-label='Expand Trading Account Types']");
-        Assert.Equal(8, TcAccountStore.AdapterTypes.Count);
+        Assert.Equal(9, TcAccountStore.AdapterTypes.Count);
         foreach (var type in TcAccountStore.AdapterTypes)
         {
             Click(cut, $"button[aria-label='Expand {type.DisplayName}']");
