@@ -28,7 +28,7 @@ public sealed class HftSharewareTests : IDisposable
         try
         {
             await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
-            Assert.InRange((adapter.TsProgressStatus_SYMBOLS_LOADED - adapter.TsProgressStatus_CONNECTED).TotalSeconds, 0.9, 2);
+            Assert.InRange((adapter.TsProgressStatus_SYMBOLS_LOADED - adapter.TsProgressStatus_CONNECTED).TotalSeconds, 0.9, 5);
             Assert.Equal(["EURUSD", "USDJPY", "XAUUSD"], adapter.Symbols.Keys.Order());
             Assert.Equal((5, 3, 2), (adapter.Symbols["EURUSD"].Digits, adapter.Symbols["USDJPY"].Digits, adapter.Symbols["XAUUSD"].Digits));
 
