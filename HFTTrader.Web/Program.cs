@@ -53,7 +53,8 @@ var mcp = new McpHost(app.Services);
 await mcp.StartAsync();
 tc.StartAutoStartAccounts();
 
-await app.RunAsync();
+await app.StartAsync();
+await app.WaitForShutdownAsync();
 
 await mcp.DisposeAsync();
 trading.Dispose();

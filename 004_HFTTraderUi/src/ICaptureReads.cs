@@ -50,8 +50,7 @@ public interface ICaptureReads
     /// <paramref name="table"/> is one of the "MELRORO*"-prefixed
     /// <see cref="CaptureDb.MelroroBarTables"/> names — validated
     /// internally before reaching SQL composition. Result rows are
-    /// (<c>time_utc</c>, <c>close_bits</c>) pairs as stored; the
-    /// caller decodes the bits to a <c>double</c>.
+    /// (<c>ts</c>, <c>ticks</c>) pairs as stored.
     /// </summary>
     List<(DateTime Ts, long Ticks)> ReadMelroroRates(
         string table, long accountId, string symbol, DateTime fromUtc);
@@ -59,10 +58,8 @@ public interface ICaptureReads
     /// <summary>
     /// "What series do I have for this account?" companion to
     /// <see cref="ReadMelroroRates"/>.
-    /// Returns the (<c>symbol</c>, <c>last_time</c>, <c>close_bits</c>)
-    /// triples for the named account from one table —
-    /// <c>last_time</c> is each stream's newest
-    /// persisted bar in UTC. The Data-tree panel UNIONs across both
+    /// Returns the (<c>symbol</c>, <c>ts</c>, <c>ticks</c>)
+    /// rows for the named account from one table, in UTC. The Data-tree panel UNIONs across both
     /// spot bar tables per its source filter, then groups
     /// mid-bar tables into a per-base rollup row.
     /// </summary>

@@ -32,18 +32,8 @@ public sealed class ArkTraderTests : IDisposable
             { ID = "ark-test", CompanyName = company, Login = ArkGatewayVenue.Login, Password = password });
         _adapters.Add(adapter);
         adapter.Start(new List<string> { "EURUSD" });
-        Wait(() => adapter.ProgressStatus is TCConnectionProgressStatus.READY or TCConnectionProgressStatus.FAILED_TO_START);
+        Wait.For(() => adapter.ProgressStatus is TCConnectionProgressStatus.READY or TCConnectionProgressStatus.FAILED_TO_START, seconds: 30);
         return adapter;
-    }
-
-    private static void Wait(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out");
-            Thread.Sleep(50);
-        }
     }
 
     [Fact]
@@ -64,7 +54,7 @@ public sealed class ArkTraderTests : IDisposable
         var adapter = Start();
 
         TCQuoteItem quote = null;
-        Wait(() => adapter.Quotes.TryGetValue("EURUSD", out quote) && quote.Processed > 1);
+        Wait.For(() => adapter.Quotes.TryGetValue("EURUSD", out quote) && quote.Processed > 1, seconds: 30);
         // The feed's own spread is 4 points; the broker's policy publishes a fixed 20.
         Assert.Equal(ArkGatewayVenue.Spread * 0.00001, quote.Ask - quote.Bid, 8);
     }
@@ -73,19 +63,19 @@ public sealed class ArkTraderTests : IDisposable
     public void MarketBuyOpensAndClosesAndShowsInPositionsAndHistory()
     {
         var adapter = Start();
-        Wait(() => adapter.Quotes["EURUSD"].Processed > 0);
+        Wait.For(() => adapter.Quotes["EURUSD"].Processed > 0, seconds: 30);
 
         var open = adapter.OpenTrade("EURUSD", 0.1, 0, TCTradeDirection.BUY);
         Assert.True(open.IsSuccess, open.ErrorMessage);
         // The position list is the account book, fed by reflection 41.
-        Wait(() => { adapter.LoadTrades(); return adapter.Trades.ContainsKey(open.OrderID); });
+        Wait.For(() => { adapter.LoadTrades(); return adapter.Trades.ContainsKey(open.OrderID); }, seconds: 30);
         var trade = adapter.Trades[open.OrderID];
         Assert.Equal((0.1, TCTradeDirection.BUY, open.ResponsePrice), (trade.LotSize, trade.Direction, trade.OpenPrice));
 
         var close = adapter.CloseTrade(open.OrderID, 0);
         Assert.True(close.IsSuccess, close.ErrorMessage);
         Assert.True(adapter.TradesHistory.ContainsKey(open.OrderID));
-        Wait(() => { adapter.LoadTrades(); return adapter.Trades.Count == 0; });
+        Wait.For(() => { adapter.LoadTrades(); return adapter.Trades.Count == 0; }, seconds: 30);
 
         adapter.LoadTradesHistory();
         var history = Assert.Single(adapter.TradesHistory.Values);

@@ -1,6 +1,9 @@
+using HFTTrader.Core.Mcp;
 using HFTTrader.Core.Services;
 using HFTTrader.Core.Trading;
+using HFTTrader.Ui;
 using MELRORO;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HFTTrader.Tests.Core;
@@ -41,12 +44,23 @@ public sealed class CoreHost : IDisposable
         History = new MarketHistoryService(Tc, Sink);
     }
 
+    /// <summary>The program's singletons (HFTTrader.Web/Program.cs) over these services.</summary>
+    public IServiceCollection Register(IServiceCollection s)
+    {
+        var chart = new TickChartService(Sink, Md);
+        return s.AddSingleton(Db).AddSingleton(Md).AddSingleton(Sink).AddSingleton(Tc)
+            .AddSingleton(new TcValidationService()).AddSingleton(Trading).AddSingleton(History)
+            .AddSingleton(chart).AddSingleton(new SymbolChartService(chart, Tc)).AddSingleton(new SymbolMapCatalog())
+            .AddSingleton(new UpdateService(Db)).AddSingleton(AppLogBuffer.Instance).AddSingleton(new McpControl(Db))
+            .AddSingleton<ICaptureReads>(new DuckCaptureReads(Sink));
+    }
+
     /// <summary>A Simulation account, started and waited for until READY.</summary>
     public TCAccountRecord StartSimulation(string name = "sim")
     {
         var rec = Tc.CreateAccount("TCAdapterSimulation", name, "{}");
         Tc.Start(rec.Id);
-        Until(() => Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
+        Wait.For(() => Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
         return rec;
     }
 
@@ -58,15 +72,6 @@ public sealed class CoreHost : IDisposable
         return r.Ok ? long.Parse(r.Rows[0][0]) : throw new InvalidOperationException(r.Error);
     }
 
-    public static void Until(Func<bool> done, string what, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
-            Thread.Sleep(50);
-        }
-    }
 
     public void Dispose()
     {

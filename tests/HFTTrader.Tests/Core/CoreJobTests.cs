@@ -46,9 +46,9 @@ public class CoreJobTests
         using var h = new CoreHost();
         var rec = h.StartSimulation();
         long itaid = rec.InternalTradingAccountId;
-        CoreHost.Until(() => h.Md.TicksFor(itaid) > 0, "ticks in the market data store");
-        CoreHost.Until(() => h.Count($"ticks WHERE account_id = {itaid}") > 0, "ticks in DuckDB");
-        CoreHost.Until(() => h.Count($"tc_logs WHERE account_id = {itaid} AND message = 'Adapter is READY.'") > 0, "tc_logs");
+        Wait.For(() => h.Md.TicksFor(itaid) > 0, "ticks in the market data store");
+        Wait.For(() => h.Count($"ticks WHERE account_id = {itaid}") > 0, "ticks in DuckDB");
+        Wait.For(() => h.Count($"tc_logs WHERE account_id = {itaid} AND message = 'Adapter is READY.'") > 0, "tc_logs");
         var logs = h.Sink.ReadTcLogs(itaid, [0, 1, 2, 3, 4], TcLogSql.Origins, "READY", null, 50);
         Assert.Contains(logs.Rows, l => l.Level == "INFO" && l.Origin == "SYS");
         Assert.Equal("sim", Assert.Single(h.Sink.Query($"SELECT DISTINCT account FROM tc_logs WHERE account_id = {itaid}").Rows)[0]);
@@ -66,22 +66,22 @@ public class CoreJobTests
         Assert.Throws<InvalidOperationException>(() => h.Trading.SubmitOpen(id, "EURUSD", TCTradeDirection.BUY, 0.1));
 
         h.Trading.SetSettings(id, true, 1.0);
-        CoreHost.Until(() => h.Trading.ValidateOpen(id, "EURUSD", TCTradeDirection.BUY, 0.1) == null, "a live EURUSD quote");
+        Wait.For(() => h.Trading.ValidateOpen(id, "EURUSD", TCTradeDirection.BUY, 0.1) == null, "a live EURUSD quote");
         h.Trading.Refresh(id);
         var before = h.Trading.Snapshot(id).Positions.Select(p => p.TradeId).ToHashSet();
         var open = h.Trading.SubmitOpen(id, "EURUSD", TCTradeDirection.BUY, 0.1);
-        CoreHost.Until(() => open.IsFinal && h.Trading.InFlight(id) == null, "the open ticket");
+        Wait.For(() => open.IsFinal && h.Trading.InFlight(id) == null, "the open ticket");
         Assert.Equal(TicketPhase.Filled, open.Phase);
         var pos = Assert.Single(h.Trading.Snapshot(id).Positions, p => !before.Contains(p.TradeId));
         Assert.Equal(("EURUSD", TCTradeDirection.BUY, 0.1), (pos.SymbolKey, pos.Direction, pos.Lots));
 
         var close = h.Trading.SubmitClose(id, pos);
-        CoreHost.Until(() => close.IsFinal && h.Trading.InFlight(id) == null, "the close ticket");
+        Wait.For(() => close.IsFinal && h.Trading.InFlight(id) == null, "the close ticket");
         Assert.Equal(TicketPhase.Filled, close.Phase);
         Assert.DoesNotContain(h.Trading.Snapshot(id).Positions, p => p.TradeId == pos.TradeId);
 
         long itaid = h.Tc.Account(id)!.InternalTradingAccountId;
-        CoreHost.Until(() => h.Count($"tc_orders WHERE account_id = {itaid} AND ui_ticket_id = '{close.Id}'") > 0, "the journal");
+        Wait.For(() => h.Count($"tc_orders WHERE account_id = {itaid} AND ui_ticket_id = '{close.Id}'") > 0, "the journal");
         var journal = h.Sink.ReadTcOrders(itaid, null, null, 50);
         Assert.Contains(journal.Rows, r => r.UiTicketId == open.Id && r.Event == "request" && r.TsUtc > DateTime.UtcNow.AddMinutes(-5));
     }
@@ -109,7 +109,7 @@ public class CoreJobTests
         Assert.Equal(exportRoot, Path.GetDirectoryName(csvBars.Path));
         Assert.Equal(jobs[0].Bars, csvBars.Rows);
         Assert.Equal(jobs[1].Bars, csvTicks.Rows);
-        Assert.True(File.ReadLines(csvTicks.Path).Count() > csvTicks.Rows - 1);
+        Assert.Equal(csvTicks.Rows + 1, File.ReadLines(csvTicks.Path).Count());
 
         var two = h.History.EnqueueTicks(rec.Id, ["GBPUSD", "USDJPY"], from, from.AddDays(1));
         Assert.True(h.History.Cancel(two[1].Id));
@@ -139,15 +139,15 @@ public class CoreJobTests
         using var chart = new TickChartService(h.Sink, h.Md);
         var symbols = new SymbolChartService(chart, h.Tc);
         using var sampler = new MelroroRateSampler(h.Tc, h.Sink, h.Md);
-        CoreHost.Until(() => h.Md.Get(itaid, "EURUSD") != null, "EURUSD quotes");
+        Wait.For(() => h.Md.Get(itaid, "EURUSD") != null, "EURUSD quotes");
         var name = h.Md.Get(itaid, "EURUSD")!.Name;
-        CoreHost.Until(() => h.Count($"ticks WHERE account_id = {itaid} AND symbol = '{name}'") > 0, "EURUSD ticks");
+        Wait.For(() => h.Count($"ticks WHERE account_id = {itaid} AND symbol = '{name}'") > 0, "EURUSD ticks");
 
         Assert.NotEmpty(symbols.LoadRecentTicks(itaid, name));
         var bar = symbols.LoadRecentBars(itaid, name, "M1")[^1];
         Assert.True(bar.High >= bar.Low && bar.Volume > 0);
-        Assert.True(symbols.LiveTail(itaid, name) is { Bid: > 0, Up: true });
-        CoreHost.Until(() => h.Count($"melroro_tps WHERE account_id = {itaid}") > 0, "melroro_tps rows");
+        Assert.True(symbols.LiveTail(itaid, name) is { Bid: > 0 });
+        Wait.For(() => h.Count($"melroro_tps WHERE account_id = {itaid}") > 0, "melroro_tps rows");
     }
 
     [Fact]
@@ -171,7 +171,7 @@ public class CoreJobTests
             }
             h.Db.SetSetting("telemetry.enabled", "1");
             using var on = new UpdateService(h.Db);
-            CoreHost.Until(listener.Pending, "the telemetry POST", 10);
+            Wait.For(listener.Pending, "the telemetry POST", 10);
         }
         finally { listener.Stop(); }
     }

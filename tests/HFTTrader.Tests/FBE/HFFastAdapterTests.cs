@@ -7,15 +7,6 @@ namespace HFTTrader.Tests.FBE;
 
 public class HFFastAdapterTests
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 50)
-        {
-            Assert.True(waited < 15000, "condition not met within 15 s");
-            await Task.Delay(50);
-        }
-    }
-
     private static (ITCAdapter adapter, ConcurrentQueue<TCConnectionStatus> statuses) Start(HFFastVenue venue, bool autoReconnect)
     {
         var adapter = TCAPI.Create(new TCAdapterHFFastSettings
@@ -34,18 +25,18 @@ public class HFFastAdapterTests
         using var venue = new HFFastVenue(0);
         venue.Start();
         var (adapter, statuses) = Start(venue, autoReconnect: false);
-        await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+        await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY, 15);
 
         Assert.Equal(TCSymbolRoutingInternalItemMapper.SymbolRoutings.Count, adapter.Symbols.Count);
         Assert.Equal(("USDJPY", 3), (adapter.Symbols["1001"].Name, adapter.Symbols["1001"].Digits));
-        await Until(() => adapter.Quotes["1001"].Processed > 1 && adapter.Quotes["3001"].Processed > 1);
+        await Wait.UntilAsync(() => adapter.Quotes["1001"].Processed > 1 && adapter.Quotes["3001"].Processed > 1, 15);
         var quote = adapter.Quotes["3001"];
         Assert.Equal(("NDX", 2), (quote.Name, quote.Digits));
         Assert.True(quote.Bid > 0 && quote.Ask > quote.Bid);
         Assert.True(adapter.DeadMessageQuotesCount > 0 && !adapter.Quotes.ContainsKey("2001"));
 
         adapter.Stop();
-        await Until(() => adapter.ConnectionStatus == TCConnectionStatus.DISCONNECTED);
+        await Wait.UntilAsync(() => adapter.ConnectionStatus == TCConnectionStatus.DISCONNECTED, 15);
         Assert.DoesNotContain(TCConnectionStatus.ERROR, statuses);
         TCAPI.GetManager().RemoveAdapter(adapter);
     }
@@ -56,16 +47,16 @@ public class HFFastAdapterTests
         using var venue = new HFFastVenue(0);
         venue.Start();
         var (adapter, statuses) = Start(venue, autoReconnect: true);
-        await Until(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY);
+        await Wait.UntilAsync(() => adapter.ProgressStatus == TCConnectionProgressStatus.READY, 15);
 
         venue.DropConnections();
-        await Until(() => statuses.Contains(TCConnectionStatus.ERROR));
-        await Until(() => adapter.ConnectionStatus == TCConnectionStatus.CONNECTED);
+        await Wait.UntilAsync(() => statuses.Contains(TCConnectionStatus.ERROR), 15);
+        await Wait.UntilAsync(() => adapter.ConnectionStatus == TCConnectionStatus.CONNECTED, 15);
         var processed = adapter.Quotes["1001"].Processed;
-        await Until(() => adapter.Quotes["1001"].Processed > processed);
+        await Wait.UntilAsync(() => adapter.Quotes["1001"].Processed > processed, 15);
 
         adapter.Stop();
-        await Until(() => adapter.ConnectionStatus == TCConnectionStatus.DISCONNECTED);
+        await Wait.UntilAsync(() => adapter.ConnectionStatus == TCConnectionStatus.DISCONNECTED, 15);
         TCAPI.GetManager().RemoveAdapter(adapter);
     }
 }

@@ -2,6 +2,8 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using HFTTrader.Core.Services;
+using HFTTrader.Core.Trading;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HFTTrader.Tests.Mcp;
@@ -221,6 +223,7 @@ public class McpToolTests(McpServer mcp)
         Assert.StartsWith("The \"trading\" scope is turned off", refused.Text);
 
         mcp.Control.TradingEnabled = true;
+        mcp.Services.GetRequiredService<TradingService>().Cooldown = TimeSpan.Zero;
         var status = await mcp.Ok("trading_status", new { account = "sim" });
         Assert.True(status.GetProperty("trading_enabled").GetBoolean());
         var open = (await mcp.Ok("order_open", new { account = "sim", symbol = "EURUSD", side = "BUY", lots = 0.1 })).GetProperty("ticket");
@@ -229,7 +232,6 @@ public class McpToolTests(McpServer mcp)
         var positions = await mcp.Ok("trading_positions", new { account = "sim" });
         Assert.Contains(Each(positions, "positions"), p => p.GetProperty("trade_id").GetString() == tradeId && p.GetProperty("lots").GetDouble() == 0.1);
 
-        await Task.Delay(1100); // TradingService's cooldown between orders
         var close = (await mcp.Ok("position_close", new { account = "sim", tradeId })).GetProperty("ticket");
         Assert.Equal(("CLOSE", "Filled"), (close.GetProperty("kind").GetString(), close.GetProperty("phase").GetString()));
         Assert.DoesNotContain(Each(await mcp.Ok("trading_positions", new { account = "sim" }), "positions"), p => p.GetProperty("trade_id").GetString() == tradeId);

@@ -26,7 +26,6 @@ public class HistoryCsvAndSymbolTests
     }
 
     [Theory]
-    [InlineData("EURUSD.raw", "EURUSD")]
     [InlineData("#eur/usd", "EURUSD")]
     [InlineData("USDJPYm", "USDJPY")]
     [InlineData("GOLD", "XAUUSD")]

@@ -10,7 +10,7 @@ public class MtApiAdapterTests
     {
         var adapter = TCAPI.Create(settings);
         adapter.Start(quotes, books);
-        Until(() => adapter.ProgressStatus is TCConnectionProgressStatus.READY or TCConnectionProgressStatus.FAILED_TO_START);
+        Wait.For(() => adapter.ProgressStatus is TCConnectionProgressStatus.READY or TCConnectionProgressStatus.FAILED_TO_START);
         return adapter;
     }
 
@@ -19,13 +19,6 @@ public class MtApiAdapterTests
 
     static ITCAdapter T5(string password = "demo5") => Start(new TCAdapterT5Settings
         { ID = "mt5", Host = "127.0.0.1", Port = 443, Username = 50001, Password = password }, ["XAUUSD"], ["XAUUSD"]);
-
-    static void Until(Func<bool> condition, int seconds = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition() && DateTime.UtcNow < end) Thread.Sleep(20);
-        Assert.True(condition());
-    }
 
     static void AssertRefused(ITCAdapter adapter)
     {
@@ -65,7 +58,7 @@ public class MtApiAdapterTests
     public void T4_quotes_tick()
     {
         var adapter = T4();
-        Until(() => adapter.Quotes["EURUSD"].Processed >= 3);
+        Wait.For(() => adapter.Quotes["EURUSD"].Processed >= 3);
         var quote = adapter.Quotes["EURUSD"];
         Assert.True(quote.Ask > quote.Bid && quote.Bid > 1);
         adapter.Stop();
@@ -75,7 +68,7 @@ public class MtApiAdapterTests
     public void T5_quotes_tick_and_order_book_streams()
     {
         var adapter = T5();
-        Until(() => adapter.Quotes["XAUUSD"].Processed >= 3 && adapter.OrderBooks["XAUUSD"].Last != null);
+        Wait.For(() => adapter.Quotes["XAUUSD"].Processed >= 3 && adapter.OrderBooks["XAUUSD"].Last != null);
         var book = adapter.OrderBooks["XAUUSD"].Last!;
         Assert.Equal(5, book.Bids.Length);
         Assert.Equal(5, book.Asks.Length);
@@ -87,7 +80,7 @@ public class MtApiAdapterTests
     {
         var open = adapter.OpenTrade(symbol, 0.1, 0, TCTradeDirection.BUY, "mtapi test");
         Assert.True(open.IsSuccess);
-        Until(() => adapter.Trades.Count == 1);
+        Wait.For(() => adapter.Trades.Count == 1);
         var trade = adapter.Trades.Values.Single();
         Assert.True(trade.OpenPrice > 0 && trade.LotSize == 0.1);
         adapter.LoadTrades();
@@ -95,7 +88,7 @@ public class MtApiAdapterTests
 
         Assert.True(adapter.CloseTrade(trade.TradeID, 0, "mtapi test").IsSuccess);
         Assert.Empty(adapter.Trades);
-        Until(() => { adapter.LoadTrades(); return adapter.Trades.Count == 0; });
+        Wait.For(() => { adapter.LoadTrades(); return adapter.Trades.Count == 0; });
         Assert.Contains(adapter.LastOrders.GetValues(), o => o.OrderType == TCOrderType.CLOSE && o.Status == TCOrderStatus.FILLED);
     }
 

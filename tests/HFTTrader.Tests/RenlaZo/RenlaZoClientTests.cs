@@ -56,10 +56,7 @@ public class RenlaZoClientTests(RenlaZoVenues venues)
     public void PacerMakesAttemptsBeyondTheWindowWaitAndGivesBackRefusedOnes()
     {
         var pacer = new ConnectionPacer(maxAttempts: 2, windowMs: 60_000);
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        int closedPort = Wait.FreePort();
         // A connect the host refused never reached a server, so its slot comes back.
         using (var refused = new RenlaZoClient(RenlaZoFixVenue.Email, RenlaZoFixVenue.Password, "127.0.0.1", closedPort) { PacerOverride = pacer })
             Assert.Throws<SocketException>(() => refused.Start(RenlaZoFixVenue.UserId));

@@ -65,15 +65,15 @@ public class AccountTreeTests
         var cut = ctx.Render<TradingAccountTree>();
 
         Menu(cut, Folder(cut, "Desk"), "Start All Accounts");
-        CoreHost.Until(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
+        Wait.For(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
         Menu(cut, Folder(cut, "Desk"), "Stop All Accounts");
-        CoreHost.Until(() => !Live(h, rec), "stopped");
+        Wait.For(() => !Live(h, rec), "stopped");
 
         Folder(cut, "Desk").Click();
         cut.WaitForElement("button[title='Connect SIM-1']").Click();
-        CoreHost.Until(() => Live(h, rec), "connected");
+        Wait.For(() => Live(h, rec), "connected");
         cut.WaitForElement("button[title='Disconnect SIM-1']").Click();
-        CoreHost.Until(() => !Live(h, rec), "disconnected");
+        Wait.For(() => !Live(h, rec), "disconnected");
     }
 
     [Fact]
@@ -86,7 +86,7 @@ public class AccountTreeTests
         Assert.Contains("SIM-1", cut.Find(".utable").TextContent);
 
         cut.FindAll("button").Single(b => b.TextContent.Contains("Connect")).Click();
-        CoreHost.Until(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
+        Wait.For(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
         cut.WaitForAssertion(() => Assert.StartsWith("Connections1 / 1 up", cut.Find(".ws-card").TextContent), TimeSpan.FromSeconds(10));
 
         cut.Find("button[title='Delete SIM-1']").Click();

@@ -18,9 +18,6 @@ public class ChartHistoryTests
 {
     static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
 
-    static void Do<T>(IRenderedComponent<T> cut, Action act) where T : IComponent =>
-        cut.InvokeAsync(act).GetAwaiter().GetResult();
-
     static IElement Button(IRenderedComponent<MarketHistoryView> cut, string start) =>
         cut.FindAll("button").First(b => b.TextContent.Trim().StartsWith(start));
 
@@ -42,11 +39,11 @@ public class ChartHistoryTests
         var cut = ctx.Render<SymbolChartView>(p => p.Add(v => v.AccountId, rec.InternalTradingAccountId).Add(v => v.Symbol, "Euro vs US Dollar"));
         cut.WaitForAssertion(() => Assert.NotEmpty(Lines(ctx)), Patience);
 
-        Do(cut, () => cut.FindAll(".mpill").Single(m => m.TextContent == "M1").Click());
-        Do(cut, () => Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "lightweightChartsBlazor.addSeries" && (string)i.Arguments[1]! == "Candlestick"));
+        cut.Do(() => cut.FindAll(".mpill").Single(m => m.TextContent == "M1").Click());
+        cut.Do(() => Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "lightweightChartsBlazor.addSeries" && (string)i.Arguments[1]! == "Candlestick"));
         cut.WaitForAssertion(() => Assert.Contains("\"open\"", Candles(ctx).LastOrDefault()), Patience);
         var shown = Candles(ctx)[^1].Split("\"open\"").Length;
-        Do(cut, () => cut.FindComponent<ChartComponent>().Instance.OnVisibleLogicalRangeChanged(0, 100));
+        cut.Do(() => cut.FindComponent<ChartComponent>().Instance.OnVisibleLogicalRangeChanged(0, 100));
         cut.WaitForAssertion(() => Assert.True(Candles(ctx)[^1].Split("\"open\"").Length > shown, "older bars are prepended"), Patience);
     }
 
@@ -59,24 +56,24 @@ public class ChartHistoryTests
         var cut = ctx.Render<MarketHistoryView>(p => p.Add(v => v.AccountId, rec.InternalTradingAccountId));
         var row = () => cut.FindAll(".tk-r").Single(r => r.QuerySelector(".p-sym")?.TextContent.StartsWith("EURUSD") == true);
 
-        Do(cut, () => cut.Find("button[aria-label='Previous day']").Click());
-        Do(cut, () => row().QuerySelector("input[type=checkbox]")!.Change(true));
-        Do(cut, () => Button(cut, "Download (1)").Click());
+        cut.Do(() => cut.Find("button[aria-label='Previous day']").Click());
+        cut.Do(() => row().QuerySelector("input[type=checkbox]")!.Change(true));
+        cut.Do(() => Button(cut, "Download (1)").Click());
         cut.WaitForAssertion(() => Assert.Contains("1,440", row().TextContent), Patience);
-        Do(cut, () => Button(cut, "TICK").Click());
-        Do(cut, () => Button(cut, "Download (1)").Click());
+        cut.Do(() => Button(cut, "TICK").Click());
+        cut.Do(() => Button(cut, "Download (1)").Click());
         cut.WaitForAssertion(() => Assert.Contains("86,400", row().TextContent), Patience);
 
-        Do(cut, () => Button(cut, "Export CSV (1)").Click());
+        cut.Do(() => Button(cut, "Export CSV (1)").Click());
         cut.WaitForAssertion(() => Assert.Contains("exported 1 file(s) · 86,400 rows", cut.Markup), Patience);
         Assert.Single(Directory.GetFiles(Path.Combine(h.Dir, "exports"), "EURUSD_TICKS_*.csv", SearchOption.AllDirectories));
 
-        Do(cut, () => row().QuerySelector("button[aria-label='View EURUSD']")!.Click());
+        cut.Do(() => row().QuerySelector("button[aria-label='View EURUSD']")!.Click());
         Assert.Equal($"sd:{rec.InternalTradingAccountId}:EURUSD", ctx.Services.GetRequiredService<AppState>().ActiveTabKey);
         var sd = ctx.Render<StoredDataView>(p => p.Add(v => v.AccountId, rec.InternalTradingAccountId).Add(v => v.SymbolKey, "EURUSD"));
         sd.WaitForAssertion(() => Assert.Contains("86,400", sd.Find(".tk-meta").TextContent), Patience);
         sd.WaitForAssertion(() => Assert.NotEmpty(Lines(ctx)), Patience);
-        Do(sd, () => sd.FindAll("button").Single(b => b.TextContent == "Table").Click());
+        sd.Do(() => sd.FindAll("button").Single(b => b.TextContent == "Table").Click());
         sd.WaitForAssertion(() => Assert.Contains("00:00:00.000", sd.Find(".sd-table").TextContent), Patience);
     }
 }

@@ -12,8 +12,6 @@ namespace HFTTrader.Tests.Ui;
 [Collection("Core")]
 public class ConnectorViewsTests
 {
-    static void Click(IRenderedComponent<Shell> cut, string selector) =>
-        cut.InvokeAsync(() => cut.Find(selector).Click()).GetAwaiter().GetResult();
 
     static void Node(IRenderedComponent<Shell> cut, string label) =>
         cut.InvokeAsync(() => cut.FindAll(".tree .node").First(n => n.QuerySelector(".nlabel")?.TextContent == label).Click())
@@ -31,11 +29,11 @@ public class ConnectorViewsTests
         using var h = new CoreHost();
         using var ctx = UiServices.Context(h);
         var cut = ctx.Render<Shell>();
-        Click(cut, "button[aria-label='Expand Trading Account Types']");
+        cut.Click("button[aria-label='Expand Trading Account Types']");
         Assert.Equal(9, TcAccountStore.AdapterTypes.Count);
         foreach (var type in TcAccountStore.AdapterTypes)
         {
-            Click(cut, $"button[aria-label='Expand {type.DisplayName}']");
+            cut.Click($"button[aria-label='Expand {type.DisplayName}']");
             Node(cut, "Documentation");
             Assert.Contains(type.TypeName + " · " + type.SettingsTypeName, Main(cut));
             Assert.NotEmpty(cut.Find(".main .md").TextContent.Trim());
@@ -47,8 +45,8 @@ public class ConnectorViewsTests
 
             Node(cut, "Add Account");
             Assert.Contains(type.TypeName, cut.Find(".modal .cx-card.sel").TextContent);
-            Click(cut, ".modal-head .x");
-            Click(cut, $"button[aria-label='Collapse {type.DisplayName}']");
+            cut.Click(".modal-head .x");
+            cut.Click($"button[aria-label='Collapse {type.DisplayName}']");
         }
     }
 
@@ -58,7 +56,7 @@ public class ConnectorViewsTests
         using var h = new CoreHost();
         using var ctx = UiServices.Context(h);
         var cut = ctx.Render<Shell>();
-        Click(cut, "button[aria-label='Expand Symbol Mapping']");
+        cut.Click("button[aria-label='Expand Symbol Mapping']");
 
         Node(cut, "ISMIDs");
         Assert.Equal(ctx.Services.GetRequiredService<SymbolMapCatalog>().Entries.Count, cut.FindAll(".main .sy-name").Count);

@@ -17,18 +17,12 @@ public class DepthLadderTests
     static IRenderedComponent<DepthLadder> Ladder(BunitContext ctx, CoreHost h, out TCAccountRecord rec)
     {
         rec = h.StartSimulation();
-        ctx.Services.AddSingleton(h.Db).AddSingleton(h.Md).AddSingleton(h.Sink).AddSingleton(h.Tc)
-            .AddSingleton(h.Trading).AddSingleton(h.History).AddSingleton<ICaptureReads>(new DuckCaptureReads(h.Sink));
         var itaid = rec.InternalTradingAccountId;
         return ctx.Render<DepthLadder>(p => p.Add(l => l.AccountId, itaid).Add(l => l.SymbolKey, "EURUSD"));
     }
 
     static string[] Rows(IRenderedComponent<DepthLadder> cut, string side) =>
         cut.FindAll(".l2-row." + side).Select(r => r.TextContent).ToArray();
-
-    /// <summary>Finds and clicks on the renderer's thread, so the ladder's beat cannot re-render in between.</summary>
-    static void Click(IRenderedComponent<DepthLadder> cut, Func<AngleSharp.Dom.IElement> find) =>
-        cut.InvokeAsync(() => find().Click()).GetAwaiter().GetResult();
 
     static IEnumerable<string> Levels(IEnumerable<TCBookLevel> side, int digits) =>
         side.Select(l => OrderBookFmt.Price(l.Price, digits) + OrderBookFmt.Lots(l.Volume));
@@ -37,11 +31,11 @@ public class DepthLadderTests
     public void StreamOnShowsTheBookLevelsAndTheLevelsChoiceCutsThem()
     {
         using var h = new CoreHost();
-        using var ctx = new BunitContext();
+        using var ctx = UiServices.Context(h);
         var cut = Ladder(ctx, h, out var rec);
         Assert.Contains("not streaming", cut.Markup);
 
-        Click(cut, () => cut.Find(".sub-pill.off"));
+        cut.Do(() => cut.Find(".sub-pill.off").Click());
         cut.WaitForAssertion(() =>
         {
             var b = h.Tc.OrderBookRow(rec.Id, "EURUSD")?.Last;
@@ -53,7 +47,7 @@ public class DepthLadderTests
         Assert.True(h.Tc.SymbolBook(rec.Id).Single(s => s.SymbolKey == "EURUSD").BookLive);
         Assert.NotNull(cut.Find(".sub-pill.on"));
 
-        Click(cut, () => cut.FindAll(".mpill").Single(x => x.TextContent == "5"));
+        cut.Do(() => cut.FindAll(".mpill").Single(x => x.TextContent == "5").Click());
         Assert.Equal(5, Rows(cut, "ask").Length);
         Assert.Equal(5, Rows(cut, "bid").Length);
     }
@@ -62,20 +56,20 @@ public class DepthLadderTests
     public void FrozenLadderKeepsItsRowsWhileTheBookMoves()
     {
         using var h = new CoreHost();
-        using var ctx = new BunitContext();
+        using var ctx = UiServices.Context(h);
         var cut = Ladder(ctx, h, out var rec);
         Assert.True(h.Tc.SetOrderBookSubscription(rec.Id, "EURUSD", true).Ok);
         cut.WaitForAssertion(() => Assert.Equal(10, Rows(cut, "bid").Length), Patience);
 
-        Click(cut, () => cut.Find("button.uact"));
+        cut.Do(() => cut.Find("button.uact").Click());
         var frozen = cut.Find(".l2-ladder").InnerHtml;
         var seen = h.Tc.OrderBookRow(rec.Id, "EURUSD")!.Value.Processed;
-        CoreHost.Until(() => h.Tc.OrderBookRow(rec.Id, "EURUSD")!.Value.Processed > seen + 5, "the book to move");
+        Wait.For(() => h.Tc.OrderBookRow(rec.Id, "EURUSD")!.Value.Processed > seen + 5, "the book to move");
         cut.Render(_ => { });
         Assert.Equal(frozen, cut.Find(".l2-ladder").InnerHtml);
         Assert.Contains("FROZEN", cut.Find(".l2-sum").TextContent);
 
-        Click(cut, () => cut.Find("button.uact"));
+        cut.Do(() => cut.Find("button.uact").Click());
         cut.WaitForAssertion(() => Assert.NotEqual(frozen, cut.Find(".l2-ladder").InnerHtml), Patience);
     }
 }

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text;
 using Bunit;
 using HFTTrader.Core.Mcp;
 using HFTTrader.Mcp;
@@ -15,8 +11,6 @@ namespace HFTTrader.Tests.Ui;
 [Collection("Core")]
 public class McpViewTests
 {
-    static void Click(IRenderedComponent<McpView> cut, string selector) =>
-        cut.InvokeAsync(() => cut.Find(selector).Click()).GetAwaiter().GetResult();
 
     [Fact]
     public async Task ListeningServerShowsPortTokenScopesSnippetAndTheCallsOfAClient()
@@ -24,10 +18,7 @@ public class McpViewTests
         using var h = new CoreHost();
         using var ctx = UiServices.Context(h);
         var mcp = ctx.Services.GetRequiredService<McpControl>();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        mcp.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        mcp.Port = Wait.FreePort();
         await using var host = new McpHost(ctx.Services);
         await host.StartAsync();
 
@@ -36,15 +27,15 @@ public class McpViewTests
         Assert.Contains(mcp.Url, cut.Markup);
         var token = mcp.Token;
         Assert.DoesNotContain(token, cut.Markup);
-        Click(cut, "button[title='Show the token']");
+        cut.Click("button[title='Show the token']");
         Assert.Contains(token, cut.Markup);
-        Click(cut, "button[title='Copy the token']");
+        cut.Click("button[title='Copy the token']");
         Assert.Equal(token, ctx.JSInterop.VerifyInvoke("hfttrader.copyText").Arguments[0]);
         Assert.Contains("claude mcp add --transport http hfttrader " + mcp.Url, cut.Markup);
 
-        Click(cut, ".act-link.danger");
+        cut.Click(".act-link.danger");
         Assert.Equal(token, mcp.Token);
-        Click(cut, ".act-link.danger");
+        cut.Click(".act-link.danger");
         Assert.NotEqual(token, mcp.Token);
         Assert.Contains(mcp.Token, cut.Markup);
 
@@ -52,15 +43,7 @@ public class McpViewTests
         cut.InvokeAsync(() => cut.FindAll(".set-toggle input")[1].Change(true)).GetAwaiter().GetResult();
         Assert.True(mcp.TradingEnabled);
 
-        using var http = new HttpClient();
-        var req = new HttpRequestMessage(HttpMethod.Post, mcp.Url)
-        {
-            Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"app_info","arguments":{}}}""", Encoding.UTF8, "application/json"),
-        };
-        req.Headers.Accept.ParseAdd("application/json");
-        req.Headers.Accept.ParseAdd("text/event-stream");
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", mcp.Token);
-        Assert.True((await http.SendAsync(req)).IsSuccessStatusCode);
+        await new Mcp.McpClient { Url = mcp.Url, Token = mcp.Token }.Ok("app_info");
         cut.WaitForAssertion(() => Assert.Contains("app_info", cut.Find(".mcp-act").TextContent), TimeSpan.FromSeconds(10));
     }
 }

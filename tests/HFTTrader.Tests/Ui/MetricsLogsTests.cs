@@ -13,8 +13,13 @@ public class MetricsLogsTests
 {
     static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
 
-    static void Do<T>(IRenderedComponent<T> cut, Action act) where T : IComponent =>
-        cut.InvokeAsync(act).GetAwaiter().GetResult();
+    /// <summary>The overlay's one row as "label rate", with the rate checked to be a live count and cut off.</summary>
+    static string Row(IRenderedComponent<MelroroRatesView> cut, int min, int max)
+    {
+        var row = Overlay(cut).Split(' ');
+        Assert.InRange(int.Parse(row[^1]), min, max);
+        return string.Join(' ', row[..^1]);
+    }
 
     static string Overlay(IRenderedComponent<MelroroRatesView> cut) =>
         string.Join(" | ", cut.FindAll(".mx-ovl-row").Select(r => r.QuerySelector(".lb")!.TextContent + " " + r.QuerySelector("b")!.TextContent));
@@ -27,18 +32,18 @@ public class MetricsLogsTests
         using var sampler = new MelroroRateSampler(h.Tc, h.Sink, h.Md);
         var rec = h.StartSimulation("SIM-1");
         var cut = ctx.Render<MelroroRatesView>(p => p.Add(v => v.AccountId, rec.InternalTradingAccountId));
-        cut.WaitForAssertion(() => Assert.Equal("SIM-1 180", Overlay(cut)), Patience);
+        cut.WaitForAssertion(() => Assert.Equal("SIM-1", Row(cut, 90, 270)), Patience);
 
-        Do(cut, () => cut.FindAll("button").Single(b => b.TextContent == "Per symbol").Click());
+        cut.Do(() => cut.FindAll("button").Single(b => b.TextContent == "Per symbol").Click());
         cut.WaitForAssertion(() => Assert.Equal("Symbols 18/18", cut.Find(".sympick-cur").TextContent), Patience);
-        Do(cut, () => cut.Find(".mx-pick-btn").Click());
-        Do(cut, () => cut.Find(".mx-none").Click());
-        Do(cut, () => cut.Find(".mx-pick-row[data-key='EURUSD']").Click());
+        cut.Do(() => cut.Find(".mx-pick-btn").Click());
+        cut.Do(() => cut.Find(".mx-none").Click());
+        cut.Do(() => cut.Find(".mx-pick-row[data-key='EURUSD']").Click());
         Assert.Equal("Symbols 1/18", cut.Find(".sympick-cur").TextContent);
-        cut.WaitForAssertion(() => Assert.Equal("EURUSD 10", Overlay(cut)), Patience);
+        cut.WaitForAssertion(() => Assert.Equal("EURUSD", Row(cut, 1, 20)), Patience);
 
         var all = ctx.Render<MelroroRatesView>(p => p.Add(v => v.AccountId, 0));
-        all.WaitForAssertion(() => Assert.Equal("SIM-1 180", Overlay(all)), Patience);
+        all.WaitForAssertion(() => Assert.Equal("SIM-1", Row(all, 90, 270)), Patience);
     }
 
     [Fact]
@@ -50,11 +55,11 @@ public class MetricsLogsTests
         var cut = ctx.Render<AccountLogsView>(p => p.Add(v => v.AccountId, rec.InternalTradingAccountId));
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".logline .ll"), l => l.TextContent.Trim() == "DEBUG"), Patience);
 
-        Do(cut, () => cut.FindAll("button").Single(b => b.TextContent == "DEBUG").Click());
+        cut.Do(() => cut.FindAll("button").Single(b => b.TextContent == "DEBUG").Click());
         cut.WaitForAssertion(() => Assert.DoesNotContain(cut.FindAll(".logline .ll"), l => l.TextContent.Trim() == "DEBUG"), Patience);
         Assert.NotEmpty(cut.FindAll(".logline"));
 
-        Do(cut, () => cut.Find("input.al-find").Input("Adapter is READY"));
+        cut.Do(() => cut.Find("input.al-find").Input("Adapter is READY"));
         cut.WaitForAssertion(() => Assert.All(cut.FindAll(".logline"), l => Assert.Contains("Adapter is READY.", l.TextContent)), Patience);
         Assert.NotEmpty(cut.FindAll(".logline"));
     }

@@ -13,8 +13,6 @@ namespace HFTTrader.Tests.Ui;
 [Collection("Core")]
 public class SettingsTests
 {
-    static void Click<T>(IRenderedComponent<T> cut, string selector) where T : Microsoft.AspNetCore.Components.IComponent =>
-        cut.InvokeAsync(() => cut.Find(selector).Click()).GetAwaiter().GetResult();
 
     [Fact]
     public void SettingsStoreTheUpdateChannelAndTheTelemetrySwitch()
@@ -24,7 +22,7 @@ public class SettingsTests
         var cut = ctx.Render<SettingsView>();
         Assert.Contains(h.Db.DbPath, cut.Markup);
 
-        Click(cut, ".dd-btn");
+        cut.Click(".dd-btn");
         cut.InvokeAsync(() => cut.FindAll(".ctx-item").Single(i => i.TextContent.Contains("Beta")).Click()).GetAwaiter().GetResult();
         Assert.Equal(UpdateChannel.Beta, ctx.Services.GetRequiredService<UpdateService>().Channel);
         Assert.Equal("beta", h.Db.GetSetting("update.channel"));
@@ -52,10 +50,10 @@ public class SettingsTests
         }, TimeSpan.FromSeconds(10));
 
         var st = ctx.Services.GetRequiredService<AppState>();
-        Click(cut, ".sb-theme");
+        cut.Click(".sb-theme");
         Assert.Equal("light", st.Theme);
         Assert.Equal("light", ctx.JSInterop.VerifyInvoke("hfttrader.setTheme").Arguments[0]);
-        Click(cut, ".sb-theme");
+        cut.Click(".sb-theme");
         Assert.Equal("", st.Theme);
         Assert.Equal("", ctx.JSInterop.VerifyInvoke("hfttrader.setTheme", 2)[1].Arguments[0]);
     }

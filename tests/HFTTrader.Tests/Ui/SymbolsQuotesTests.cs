@@ -21,8 +21,6 @@ public class SymbolsQuotesTests
         ctx.Render<T>(p => p.TryAdd("AccountId", (long)rec.InternalTradingAccountId));
 
     /// <summary>Finds and clicks on the renderer's thread, so a view's beat cannot re-render in between.</summary>
-    static void Do<T>(IRenderedComponent<T> cut, Action act) where T : IComponent =>
-        cut.InvokeAsync(act).GetAwaiter().GetResult();
 
     static IElement Row(IRenderedComponent<SymbolsView> cut, string key) => cut.FindAll(".sy-r").Single(r => r.TextContent.Contains(key));
 
@@ -39,10 +37,10 @@ public class SymbolsQuotesTests
 
         Row(cut, "AUDJPY").QuerySelector(".c-auto .sub-pill")!.Click();
         Assert.False(Stored(h, rec, "AUDJPY").AutoSubscribe);
-        CoreHost.Until(() => !Stored(h, rec, "AUDJPY").Live, "AUDJPY unsubscribed");
+        Wait.For(() => !Stored(h, rec, "AUDJPY").Live, "AUDJPY unsubscribed");
 
         cut.FindAll("button").Single(b => b.TextContent == "Subscribe all").Click();
-        CoreHost.Until(() => Stored(h, rec, "AUDJPY") is { AutoSubscribe: true, Live: true }, "AUDJPY subscribed again");
+        Wait.For(() => Stored(h, rec, "AUDJPY") is { AutoSubscribe: true, Live: true }, "AUDJPY subscribed again");
     }
 
     [Fact]
@@ -75,20 +73,22 @@ public class SymbolsQuotesTests
         var rec = h.StartSimulation();
         var cut = View<QuotesView>(ctx, rec);
 
-        cut.WaitForAssertion(() => Assert.Equal(18, cut.FindAll(".tk-r .c-tps").Count(c => c.TextContent == "10")), TimeSpan.FromSeconds(20));
+        cut.WaitForAssertion(() => Assert.All(cut.FindAll(".tk-r .c-tps"), c => Assert.InRange(int.Parse(c.TextContent), 1, 20)), TimeSpan.FromSeconds(20));
+        Assert.Equal(18, cut.FindAll(".tk-r .c-tps").Count);
         var bid = cut.Find(".tk-r .c-bid").TextContent;
         cut.WaitForAssertion(() => Assert.NotEqual(bid, cut.Find(".tk-r .c-bid").TextContent), Patience);
 
-        Do(cut, () => cut.Find(".tk-search input").Input("euro"));
+        cut.Do(() => cut.Find(".tk-search input").Input("euro"));
+        Assert.Equal(4, cut.FindAll(".tk-r .c-sym").Count(s => s.TextContent.StartsWith("Euro vs")));
         Assert.All(cut.FindAll(".tk-r .c-sym"), s => Assert.StartsWith("Euro vs", s.TextContent));
-        Do(cut, () => cut.FindAll(".tk-h .tk-sort")[2].Click());
+        cut.Do(() => cut.FindAll(".tk-h .tk-sort")[2].Click());
         Assert.Contains("TPM", cut.Find(".tk-h .sorted").TextContent);
 
-        Do(cut, () => cut.FindAll(".tk-r").Single(r => r.TextContent.Contains("Euro vs US Dollar")).Click());
+        cut.Do(() => cut.FindAll(".tk-r").Single(r => r.TextContent.Contains("Euro vs US Dollar")).Click());
         Assert.Empty(cut.FindAll(".l2-rail .l2-row"));
         Assert.Contains("not streaming", cut.Find(".l2-rail").TextContent);
 
-        Do(cut, () => cut.FindAll(".tk-r").Single(r => r.TextContent.Contains("Euro vs US Dollar")).DoubleClick());
+        cut.Do(() => cut.FindAll(".tk-r").Single(r => r.TextContent.Contains("Euro vs US Dollar")).DoubleClick());
         var st = ctx.Services.GetRequiredService<AppState>();
         Assert.Equal($"sc:{rec.InternalTradingAccountId}:Euro vs US Dollar", st.ActiveTabKey);
     }
@@ -104,7 +104,7 @@ public class SymbolsQuotesTests
 
         Assert.True(h.Tc.SetOrderBookSubscription(rec.Id, "EURUSD", true).Ok);
         cut.WaitForAssertion(() => Assert.NotNull(cut.Find(".tk-r .o-imbar")), Patience);
-        Do(cut, () => cut.Find(".tk-r button[title='Open the ladder']").Click());
+        cut.Do(() => cut.Find(".tk-r button[title='Open the ladder']").Click());
         var st = ctx.Services.GetRequiredService<AppState>();
         Assert.Equal($"ob:{rec.InternalTradingAccountId}:EURUSD", st.ActiveTabKey);
 

@@ -14,8 +14,6 @@ public class TradingViewTests
         ctx.Render<TradingView>(p => p.Add(v => v.AccountId, itaid).Add(v => v.Page, page));
 
     /// <summary>Finds and clicks on the renderer's thread, so the page's poll cannot re-render in between.</summary>
-    static void Click(IRenderedComponent<TradingView> cut, string selector) =>
-        cut.InvokeAsync(() => cut.Find(selector).Click()).GetAwaiter().GetResult();
 
     [Fact]
     public void BuyFromTheTicketIsAPositionUntilClosedThenInOrderFlowAndHistory()
@@ -29,9 +27,9 @@ public class TradingViewTests
         var ticket = Page(ctx, itaid, "neworder");
         ticket.WaitForAssertion(() => Assert.False(ticket.Find("button.btn.primary").HasAttribute("disabled")), Patience);
         var symbol = ticket.Find("select.pf-in").GetAttribute("value")!;
-        Click(ticket, "button.btn.primary");
+        ticket.Click("button.btn.primary");
         Assert.Contains("Confirm market order", ticket.Find(".modal").TextContent);
-        Click(ticket, ".modal-foot button:last-child");
+        ticket.Click(".modal-foot button:last-child");
         ticket.WaitForAssertion(() => Assert.Contains("FILLED", ticket.Find(".utable").TextContent), Patience);
 
         // The Simulation seeds positions of 1.00 and 0.50 lots; the new one is the 0.01 on the ticket's symbol.
@@ -43,9 +41,9 @@ public class TradingViewTests
         var row = $".tk-r:has(.p-id[title='{trade}'])";
         // A close waits out the service's pause between two orders on one account.
         positions.WaitForAssertion(() => Assert.False(positions.Find(row + " .act-link.danger").HasAttribute("disabled")), Patience);
-        Click(positions, row + " .act-link.danger");
+        positions.Click(row + " .act-link.danger");
         Assert.Contains("Confirm close", positions.Find(".modal").TextContent);
-        Click(positions, ".modal-foot button:last-child");
+        positions.Click(".modal-foot button:last-child");
         positions.WaitForAssertion(() => Assert.Empty(positions.FindAll(row)), Patience);
 
         var flow = Page(ctx, itaid, "orders");

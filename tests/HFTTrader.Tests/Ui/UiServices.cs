@@ -1,8 +1,7 @@
 using Bunit;
-using HFTTrader.Core.Mcp;
-using HFTTrader.Core.Services;
 using HFTTrader.Tests.Core;
 using HFTTrader.Ui;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace HFTTrader.Tests.Ui;
@@ -15,14 +14,16 @@ public static class UiServices
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var chart = new TickChartService(h.Sink, h.Md);
-        ctx.Services.AddSingleton(h.Db).AddSingleton(h.Md).AddSingleton(h.Sink).AddSingleton(h.Tc)
-            .AddSingleton(new TcValidationService()).AddSingleton(h.Trading).AddSingleton(h.History)
-            .AddSingleton(chart).AddSingleton(new SymbolChartService(chart, h.Tc)).AddSingleton(new SymbolMapCatalog())
-            .AddSingleton(new UpdateService(h.Db)).AddSingleton(AppLogBuffer.Instance).AddSingleton(new McpControl(h.Db))
-            .AddSingleton<ICaptureReads>(new DuckCaptureReads(h.Sink))
+        h.Register(ctx.Services)
             .AddScoped<AppState>().AddScoped<QueryTabs>()
             .AddScoped<IWindowChrome, NativeWindowChrome>().AddScoped<IFileDialog, NullFileDialog>();
         return ctx;
     }
+
+    /// <summary>Acts on the renderer's thread, so a component's own timer cannot re-render in between.</summary>
+    public static void Do<T>(this IRenderedComponent<T> cut, Action act) where T : IComponent =>
+        cut.InvokeAsync(act).GetAwaiter().GetResult();
+
+    public static void Click<T>(this IRenderedComponent<T> cut, string selector) where T : IComponent =>
+        cut.Do(() => cut.Find(selector).Click());
 }

@@ -1,0 +1,8 @@
+namespace HFTTrader.Ui;
+
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}
