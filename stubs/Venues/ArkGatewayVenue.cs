@@ -6,11 +6,8 @@ using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using StackExchange.Redis;
 
 namespace Venues;
@@ -62,24 +59,17 @@ public sealed class ArkGatewayVenue : IVenue
     {
         try { _redis = ConnectionMultiplexer.Connect(_redisEndpoint); }
         catch (Exception e) { throw new InvalidOperationException($"The ARK gateway stand-in needs Redis at {_redisEndpoint}: {e.Message}", e); }
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        // The venues program owns Ctrl+C and SIGTERM, not the web host.
-        builder.Services.AddSingleton<IHostLifetime, ProgramLifetime>();
-        builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, _port));
-        _app = builder.Build();
-        _app.MapGet("/brokers", () => Results.Text(Brokers().ToJsonString(), "application/json"));
-        _app.Map("/apigateway/{service}/api/v1/{**path}", Handle);
-        _app.StartAsync().GetAwaiter().GetResult();
-        Port = new Uri(_app.Urls.First()).Port;
+        _app = WebVenue.Start(_port, MapRoutes);
+        Port = WebVenue.PortOf(_app);
         _pump = new Timer(_ => PublishPrices(), null, 0, 250);
     }
 
-    private sealed class ProgramLifetime : IHostLifetime
+    private void MapRoutes(WebApplication app)
     {
-        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        app.MapGet("/brokers", () => Results.Text(Brokers().ToJsonString(), "application/json"));
+        app.Map("/apigateway/{service}/api/v1/{**path}", Handle);
     }
+
 
     public void Dispose()
     {
@@ -199,7 +189,7 @@ public sealed class ArkGatewayVenue : IVenue
             rows.Add(new JsonObject
             {
                 ["id"] = s.Id, ["name"] = s.Name, ["currencyTypeId"] = 1, ["decimalDigits"] = s.Digits,
-                ["bid"] = _mid[i], ["ask"] = _mid[i] + s.SourceSpread * Point(s.Digits), ["spreadFromBid"] = false,
+                ["bid"] = _mid[i] - s.SourceSpread / 2 * Point(s.Digits), ["ask"] = _mid[i] + s.SourceSpread / 2 * Point(s.Digits), ["spreadFromBid"] = false,
                 ["contractSize"] = 1, ["referenceCurrencyId"] = 1, ["directCalculation"] = true,
                 ["refDirectCalculation"] = true, ["tradingStatus"] = 1, ["amountUnitId"] = s.UnitId
             });

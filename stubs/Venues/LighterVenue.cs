@@ -12,11 +12,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Venues;
 
@@ -54,13 +51,14 @@ public sealed class LighterVenue : IVenue
     {
         var certificate = SelfSignedCertificate();
         File.WriteAllText(CertificateFile, certificate.ExportCertificatePem());
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, _requestedPort, l => l.UseHttps(certificate)));
-        builder.Logging.ClearProviders();
-        builder.Services.AddSingleton<IHostLifetime, HostLifetime>();
-        _app = builder.Build();
-        _app.UseWebSockets();
-        _app.MapGet("/api/v1/orderBooks", () => Results.Json(new
+        _app = WebVenue.Start(_requestedPort, MapRoutes, certificate);
+        Port = WebVenue.PortOf(_app);
+    }
+
+    private void MapRoutes(WebApplication app)
+    {
+        app.UseWebSockets();
+        app.MapGet("/api/v1/orderBooks", () => Results.Json(new
         {
             code = 200,
             order_books = Markets.Select(m => new
@@ -70,13 +68,13 @@ public sealed class LighterVenue : IVenue
                 supported_price_decimals = m.PriceDecimals, supported_quote_decimals = 6,
             }),
         }));
-        _app.MapGet("/api/v1/nextNonce", (long account_index, int api_key_index) =>
+        app.MapGet("/api/v1/nextNonce", (long account_index, int api_key_index) =>
         {
             if (account_index != AccountIndex) return Fail(21100, "account not found");
             lock (_gate) return Results.Json(new { code = 200, nonce = _nonces.GetValueOrDefault(api_key_index) });
         });
-        _app.MapPost("/api/v1/sendTx", async (HttpRequest request) => SendTx(await request.ReadFormAsync()));
-        _app.MapGet("/api/v1/account", (string by, long value) =>
+        app.MapPost("/api/v1/sendTx", async (HttpRequest request) => SendTx(await request.ReadFormAsync()));
+        app.MapGet("/api/v1/account", (string by, long value) =>
         {
             if (by != "index" || value != AccountIndex) return Fail(21100, "account not found");
             lock (_gate)
@@ -91,16 +89,14 @@ public sealed class LighterVenue : IVenue
                     }).ToList() } },
                 });
         });
-        _app.MapGet("/api/v1/trades", (HttpRequest request, long account_index, string sort_by, int limit) =>
+        app.MapGet("/api/v1/trades", (HttpRequest request, long account_index, string sort_by, int limit) =>
         {
             if (!Authorized(request.Headers.Authorization.ToString(), account_index))
                 return Results.Json(new { code = 20001, message = "invalid auth" }, statusCode: 401);
             lock (_gate)
                 return Results.Json(new { code = 200, trades = Enumerable.Reverse(_trades).Take(Math.Clamp(limit, 1, 100)).ToList() });
         });
-        _app.Map("/stream", Stream);
-        _app.StartAsync().GetAwaiter().GetResult();
-        Port = RenlaZoSignInVenue.PortOf(_app);
+        app.Map("/stream", Stream);
     }
 
     private static X509Certificate2 SelfSignedCertificate()
@@ -306,11 +302,6 @@ public sealed class LighterVenue : IVenue
         }
     }
 
-    private sealed class HostLifetime : IHostLifetime
-    {
-        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-    }
 
     public void Dispose()
     {

@@ -7,7 +7,9 @@ var venues = typeof(IVenue).Assembly.GetTypes()
     .ToList();
 foreach (var v in venues)
 {
-    v.Start();
+    // One venue that cannot start (the ARK gateway without Redis) leaves the others running.
+    try { v.Start(); }
+    catch (Exception e) { Console.WriteLine($"{v.Name} did not start: {e.Message}"); continue; }
     Console.WriteLine($"{v.Name} listening on 127.0.0.1:{v.Port}");
 }
 var done = new TaskCompletionSource();

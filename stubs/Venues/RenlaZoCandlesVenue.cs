@@ -24,7 +24,7 @@ public sealed class RenlaZoCandlesVenue : IVenue
 
     public void Start()
     {
-        _app = RenlaZoSignInVenue.StartWeb(_requestedPort, app =>
+        _app = WebVenue.Start(_requestedPort, app =>
         {
             app.MapGet("/api/candles/symbols", (HttpRequest request) => !Authorized(request) ? Results.Unauthorized()
                 : Results.Json(RenlaZoFixVenue.Symbols.Select(s => new { id = (int)s.Id, name = s.Name })));
@@ -44,7 +44,7 @@ public sealed class RenlaZoCandlesVenue : IVenue
                 return Results.Json(new { bars, forming = newest + MinuteMs > now, nextBefore = bars.Count > 0 && oldest > first ? oldest : (long?)null });
             });
         });
-        Port = RenlaZoSignInVenue.PortOf(_app);
+        Port = WebVenue.PortOf(_app);
     }
 
     private static bool Authorized(HttpRequest request) =>

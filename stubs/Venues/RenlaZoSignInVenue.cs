@@ -5,12 +5,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Venues;
 
@@ -36,7 +31,7 @@ public sealed class RenlaZoSignInVenue : IVenue
 
     public void Start()
     {
-        _app = StartWeb(_requestedPort, app => app.MapPost(
+        _app = WebVenue.Start(_requestedPort, app => app.MapPost(
             "/identitytoolkit.googleapis.com/v1/accounts:signInWithPassword", async (HttpRequest request) =>
             {
                 using var body = await JsonDocument.ParseAsync(request.Body);
@@ -48,31 +43,7 @@ public sealed class RenlaZoSignInVenue : IVenue
                 Tokens[idToken] = DateTime.UtcNow.AddHours(1);
                 return Results.Json(new { idToken, email, localId = RenlaZoFixVenue.UserId, expiresIn = "3600", registered = true });
             }));
-        Port = PortOf(_app);
-    }
-
-    /// <summary>A loopback web server on <paramref name="port"/> (0 = any free one) with the routes <paramref name="map"/> adds.</summary>
-    internal static WebApplication StartWeb(int port, Action<WebApplication> map)
-    {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        builder.Logging.ClearProviders();
-        // The venues program handles Ctrl+C itself; the host's console lifetime would swallow SIGTERM.
-        builder.Services.AddSingleton<IHostLifetime, HostLifetime>();
-        var app = builder.Build();
-        map(app);
-        app.StartAsync().GetAwaiter().GetResult();
-        return app;
-    }
-
-    internal static int PortOf(WebApplication app) =>
-        new Uri(app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
-            .Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-
-    private sealed class HostLifetime : IHostLifetime
-    {
-        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        Port = WebVenue.PortOf(_app);
     }
 
     public void Dispose() => _app?.DisposeAsync().AsTask().GetAwaiter().GetResult();
