@@ -16,10 +16,12 @@ public class AccountTreeTests
     static IElement Folder(IRenderedComponent<TradingAccountTree> cut, string name) =>
         cut.FindAll(".tcfolder").Single(f => f.TextContent.Contains(name));
 
-    static void Menu(IRenderedComponent<TradingAccountTree> cut, IElement row, string item)
+    /// <summary>Opens a folder's menu and picks an item, each on the renderer's thread: a running account
+    /// re-renders the tree on its own.</summary>
+    static void Menu(IRenderedComponent<TradingAccountTree> cut, string folder, string item)
     {
-        row.ContextMenu();
-        cut.FindAll(".ctx-item").Single(i => i.TextContent.Contains(item)).Click();
+        cut.Do(() => Folder(cut, folder).ContextMenu());
+        cut.Do(() => cut.FindAll(".ctx-item").Single(i => i.TextContent.Contains(item)).Click());
     }
 
     static void NewFolder(IRenderedComponent<TradingAccountTree> cut, string name)
@@ -42,7 +44,7 @@ public class AccountTreeTests
         NewFolder(cut, "Desk A");
         NewFolder(cut, "Desk B");
         Assert.Equal(["Desk A", "Desk B"], h.Tc.Folders.Select(f => f.Name));
-        Menu(cut, Folder(cut, "Desk B"), "Move Up");
+        Menu(cut, "Desk B", "Move Up");
         Assert.Equal(["Desk B", "Desk A"], h.Tc.Folders.Select(f => f.Name));
 
         cut.Find(".tcacct").DragStart();
@@ -50,7 +52,7 @@ public class AccountTreeTests
         var deskA = h.Tc.Folders.Single(f => f.Name == "Desk A");
         Assert.Equal(deskA.Id, h.Tc.Accounts.Single().FolderId);
 
-        Menu(cut, Folder(cut, "Desk A"), "Delete Folder");
+        Menu(cut, "Desk A", "Delete Folder");
         cut.FindAll(".ctx-item").Single(i => i.TextContent.Contains("Delete “Desk A”")).Click();
         Assert.Equal(["Desk B"], h.Tc.Folders.Select(f => f.Name));
         Assert.Null(h.Tc.Accounts.Single().FolderId);
@@ -64,15 +66,17 @@ public class AccountTreeTests
         var rec = h.Tc.CreateAccount("TCAdapterSimulation", "SIM-1", "{}", h.Tc.CreateFolder("Desk").Id);
         var cut = ctx.Render<TradingAccountTree>();
 
-        Menu(cut, Folder(cut, "Desk"), "Start All Accounts");
+        Menu(cut, "Desk", "Start All Accounts");
         Wait.For(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
-        Menu(cut, Folder(cut, "Desk"), "Stop All Accounts");
+        Menu(cut, "Desk", "Stop All Accounts");
         Wait.For(() => !Live(h, rec), "stopped");
 
-        Folder(cut, "Desk").Click();
-        cut.WaitForElement("button[title='Connect SIM-1']").Click();
+        cut.Do(() => Folder(cut, "Desk").Click());
+        cut.WaitForElement("button[title='Connect SIM-1']");
+        cut.Click("button[title='Connect SIM-1']");
         Wait.For(() => Live(h, rec), "connected");
-        cut.WaitForElement("button[title='Disconnect SIM-1']").Click();
+        cut.WaitForElement("button[title='Disconnect SIM-1']");
+        cut.Click("button[title='Disconnect SIM-1']");
         Wait.For(() => !Live(h, rec), "disconnected");
     }
 
@@ -85,11 +89,11 @@ public class AccountTreeTests
         var cut = ctx.Render<OverviewView>();
         Assert.Contains("SIM-1", cut.Find(".utable").TextContent);
 
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Connect")).Click();
+        cut.Do(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Connect")).Click());
         Wait.For(() => h.Tc.State(rec.Id).Progress == TCConnectionProgressStatus.READY, "READY");
         cut.WaitForAssertion(() => Assert.StartsWith("Connections1 / 1 up", cut.Find(".ws-card").TextContent), TimeSpan.FromSeconds(10));
 
-        cut.Find("button[title='Delete SIM-1']").Click();
+        cut.Do(() => cut.Find("button[title='Delete SIM-1']").Click());
         Assert.Empty(h.Tc.Accounts);
         cut.WaitForAssertion(() => Assert.Contains("no trading accounts yet", cut.Markup));
     }

@@ -35,11 +35,11 @@ public class SymbolsQuotesTests
         var cut = View<SymbolsView>(ctx, rec);
         Assert.Equal(18, cut.FindAll(".sy-r").Count);
 
-        Row(cut, "AUDJPY").QuerySelector(".c-auto .sub-pill")!.Click();
+        cut.Do(() => Row(cut, "AUDJPY").QuerySelector(".c-auto .sub-pill")!.Click());
         Assert.False(Stored(h, rec, "AUDJPY").AutoSubscribe);
         Wait.For(() => !Stored(h, rec, "AUDJPY").Live, "AUDJPY unsubscribed");
 
-        cut.FindAll("button").Single(b => b.TextContent == "Subscribe all").Click();
+        cut.Do(() => cut.FindAll("button").Single(b => b.TextContent == "Subscribe all").Click());
         Wait.For(() => Stored(h, rec, "AUDJPY") is { AutoSubscribe: true, Live: true }, "AUDJPY subscribed again");
     }
 
@@ -51,16 +51,16 @@ public class SymbolsQuotesTests
         var rec = h.StartSimulation();
         var cut = View<SymbolsView>(ctx, rec);
 
-        Row(cut, "WS30").QuerySelector("button[title='Edit symbol']")!.Click();
-        cut.FindAll(".sy-edit-modal input").Single(i => i.GetAttribute("value") == "Wall Street 30").Change("Wall St 30");
-        cut.FindAll(".sy-edit-modal button").Single(b => b.TextContent == "Save").Click();
+        cut.Do(() => Row(cut, "WS30").QuerySelector("button[title='Edit symbol']")!.Click());
+        cut.Do(() => cut.FindAll(".sy-edit-modal input").Single(i => i.GetAttribute("value") == "Wall Street 30").Change("Wall St 30"));
+        cut.Do(() => cut.FindAll(".sy-edit-modal button").Single(b => b.TextContent == "Save").Click());
         Assert.Equal("Wall St 30", Stored(h, rec, "WS30").Name);
 
-        Row(cut, "USDCHF").QuerySelector("button[title='Delete symbol']")!.Click();
+        cut.Do(() => Row(cut, "USDCHF").QuerySelector("button[title='Delete symbol']")!.Click());
         Assert.DoesNotContain(h.Tc.SymbolBook(rec.Id), s => s.SymbolKey == "USDCHF");
         Assert.Equal(17, cut.FindAll(".sy-r").Count);
 
-        cut.FindAll("button").Single(b => b.TextContent == "Reload catalog").Click();
+        cut.Do(() => cut.FindAll("button").Single(b => b.TextContent == "Reload catalog").Click());
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent == "Reload catalog" && !b.HasAttribute("disabled")), Patience);
         Assert.Contains("USDCHF", Row(cut, "USDCHF").TextContent);   // the venue's catalog is merged in again
     }
