@@ -69,6 +69,7 @@ public class TCAdapterArkTrader : TCAdapterBase
         }
     }
 
+    /// <summary>Prices for every symbol arrive on the broker's price channel; the base keeps the subscribed ones.</summary>
     public override void SubscribeSymbol(string symbolKey)
     {
     }

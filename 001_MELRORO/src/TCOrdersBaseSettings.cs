@@ -1,3 +1,4 @@
+using ProtoClient.Final;
 using System.Collections.Concurrent;
 
 namespace MELRORO

@@ -122,7 +122,7 @@ public class LighterClient : IExternalApiClient
             return new TCTradeHistory(t.TradeId.ToString(CultureInfo.InvariantCulture), symbolKey,
                 _markets.TryGetValue(symbolKey, out var market) ? market.Symbol : symbolKey,
                 t.BidAccountId == _settings.AccountIndex ? TCTradeDirection.BUY : TCTradeDirection.SELL,
-                ParseNumber(t.Size), tradePrice, time, tradePrice, time, t.Type);
+                ParseNumber(t.Size), tradePrice, time, tradePrice, time, t.Type, _settings.ID, nameof(TCAdapterLighter));
         }).ToList();
     }
 
