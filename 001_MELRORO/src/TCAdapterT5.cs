@@ -546,6 +546,22 @@ namespace MELRORO
             try
             {
                 LogInfo("Loading account info from MT5", TCLogOrigin.SYS);
+                if (_mt5Client == null)
+                {
+                    LogWarn("LoadAccountInfo: MT5 client not connected.", TCLogOrigin.SYS);
+                    return;
+                }
+
+                Balance = _mt5Client.AccountBalance;
+                Equity = _mt5Client.AccountEquity;
+                Margin = _mt5Client.AccountMargin;
+                FreeMargin = _mt5Client.AccountFreeMargin;
+                MarginLevelPercent = Margin > 0 ? (Equity / Margin) * 100 : 0;
+                Leverage = _mt5Client.AccountLeverage;
+                Currency = _mt5Client.AccountCurrency ?? "";
+                AccountType = _mt5Client.AccountType == mtapi.mt5.AccountType.Demo
+                    ? TCAccountType.DEMO
+                    : TCAccountType.LIVE;
             }
             catch (Exception ex)
             {
@@ -629,6 +645,25 @@ namespace MELRORO
         public override IEnumerable<TCTradeHistory> LoadTradesHistoryFromSource()
         {
             var tradesHistory = new List<TCTradeHistory>();
+            var orders = _mt5Client!.DownloadOrderHistory(DateTime.Now.AddDays(-360), DateTime.Now);
+            foreach (var order in orders)
+            {
+                tradesHistory.Add(new TCTradeHistory(
+                    order.Ticket.ToString(),
+                    order.Symbol,
+                    order.Symbol,
+                    order.OrderType == mtapi.mt5.OrderType.Buy ? TCTradeDirection.BUY :
+                    order.OrderType == mtapi.mt5.OrderType.Sell ? TCTradeDirection.SELL : TCTradeDirection.NONE,
+                    order.Lots,
+                    order.OpenPrice,
+                    order.OpenTime,
+                    order.ClosePrice,
+                    order.CloseTime,
+                    order.Comment,
+                    Settings.ID,
+                    GetType().Name,
+                    false));
+            }
 
             return tradesHistory;
         }

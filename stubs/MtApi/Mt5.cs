@@ -14,6 +14,7 @@ public delegate void OnOrderBook(MT5API sender, SymbolBook book);
 public delegate void OnTickHistory(MT5API sender, TickHistoryEventArgs args);
 
 public enum ConnectProgress { Connected, Disconnect }
+public enum AccountType { Demo, Real }
 public enum OrderType { Buy, Sell }
 public enum OrderSort { OpenTime }
 public enum FillPolicy { FOK }
@@ -75,12 +76,14 @@ public class Order
     public double Volume => Lots;
     public double OpenPrice { get; init; }
     public DateTime OpenTime { get; init; }
+    public double ClosePrice { get; init; }
+    public DateTime CloseTime { get; init; }
     public string Comment { get; init; }
 
     internal static Order From(StandInBroker.Position p) => new()
     {
         Ticket = p.Ticket, Symbol = p.Symbol, OrderType = p.Buy ? OrderType.Buy : OrderType.Sell, Lots = p.Lots,
-        OpenPrice = p.OpenPrice, OpenTime = p.OpenTime, Comment = p.Comment,
+        OpenPrice = p.OpenPrice, OpenTime = p.OpenTime, ClosePrice = p.ClosePrice, CloseTime = p.CloseTime, Comment = p.Comment,
     };
 }
 
@@ -195,6 +198,14 @@ public class MT5API(ulong user, string password, string host, int port)
 
     public int ServerTimeZoneInMinutes => StandInBroker.ServerTimeZoneMinutes;
 
+    public double AccountBalance => Session.Balance;
+    public double AccountEquity => Math.Round(Session.Equity, 2);
+    public double AccountMargin => Math.Round(Session.Margin, 2);
+    public double AccountFreeMargin => Math.Round(Session.Equity - Session.Margin, 2);
+    public int AccountLeverage => Session.Leverage;
+    public string AccountCurrency => Session.Currency;
+    public AccountType AccountType => Session.Demo ? AccountType.Demo : AccountType.Real;
+
     public Symbols Symbols => Connected
         ? new Symbols
         {
@@ -205,6 +216,10 @@ public class MT5API(ulong user, string password, string host, int port)
 
     public Order[] GetOpenedOrders(OrderSort sort, bool withMtOrders) =>
         StandInBroker.OpenPositions(Session).OrderBy(p => p.OpenTime).Select(Order.From).ToArray();
+
+    /// <summary>Positions closed within [from, to] server time.</summary>
+    public Order[] DownloadOrderHistory(DateTime from, DateTime to) => StandInBroker.ClosedPositions(Session)
+        .Where(p => p.CloseTime >= from && p.CloseTime <= to).Select(Order.From).ToArray();
 
     public void Subscribe(string symbol)
     {

@@ -43,10 +43,12 @@ public class MtApiAdapterTests
     }
 
     [Fact]
-    public void T5_connects_ready_with_symbols_and_refuses_a_wrong_password()
+    public void T5_connects_ready_with_account_and_symbols_and_refuses_a_wrong_password()
     {
         var adapter = T5();
         Assert.Equal(TCConnectionProgressStatus.READY, adapter.ProgressStatus);
+        Assert.True(adapter.Balance > 0 && adapter.Equity > 0);
+        Assert.Equal((100, "USD", TCAccountType.DEMO), (adapter.Leverage, adapter.Currency, adapter.AccountType));
         Assert.Equal(3, adapter.Symbols["USDJPY"].Digits);
         Assert.Equal(5, adapter.Symbols["USDJPY"].DepthLevels);
         adapter.Stop();
@@ -103,10 +105,11 @@ public class MtApiAdapterTests
     }
 
     [Fact]
-    public void T5_market_buy_opens_and_closes()
+    public void T5_market_buy_opens_and_closes_and_history_lists_it()
     {
         var adapter = T5();
         BuyOpensAndCloses(adapter, "XAUUSD");
+        Wait.For(() => { adapter.LoadTradesHistory(); return adapter.TradesHistory.Values.Any(h => h.ClosePrice > 0 && h.Comment == "mtapi test"); });
         adapter.Stop();
     }
 
