@@ -168,14 +168,7 @@ public class TCAdapterArkTrader : TCAdapterBase
         ProcessOrderResponse(new TCOrderResponse(result.Success, result.ProviderId, symbol, result.Price,
             result.Success ? result.FilledLots : lotSize, result.Message, comment, TCOrderType.OPEN, direction,
             Settings.ID, GetType().Name));
-        return new TCOrder
-        {
-            IsSuccess = result.Success,
-            OrderID = result.ProviderId,
-            ResponsePrice = result.Price,
-            ResponseLotSize = result.FilledLots,
-            ErrorMessage = result.Success ? null : result.Message
-        };
+        return ToOrder(result);
     }
 
     /// <summary>Closes the whole trade (the ticket) at market; the fill is reflection 42.</summary>
@@ -192,13 +185,15 @@ public class TCAdapterArkTrader : TCAdapterBase
                 trade.Direction, result.FilledLots, trade.OpenPrice, trade.OpenTime, result.Price,
                 _api.ServerClock.ToUtc(result.Fill?.ServerTime) ?? DateTime.UtcNow,
                 trade.Comment, Settings.ID, GetType().Name);
-        return new TCOrder
-        {
-            IsSuccess = result.Success,
-            OrderID = result.ProviderId,
-            ResponsePrice = result.Price,
-            ResponseLotSize = result.FilledLots,
-            ErrorMessage = result.Success ? null : result.Message
-        };
+        return ToOrder(result);
     }
+
+    private static TCOrder ToOrder(ArkTradeResult result) => new()
+    {
+        IsSuccess = result.Success,
+        OrderID = result.ProviderId,
+        ResponsePrice = result.Price,
+        ResponseLotSize = result.FilledLots,
+        ErrorMessage = result.Success ? null : result.Message
+    };
 }
