@@ -151,6 +151,7 @@ public class TradingAccountModal : ComponentBase, IDisposable
             // PickType also resets the symbols and validation state; at this point they are still
             // at their initial values.
             PickType(preset);
+            _step = Step.Settings;
         }
     }
 

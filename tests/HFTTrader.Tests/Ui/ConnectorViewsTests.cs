@@ -44,7 +44,8 @@ public class ConnectorViewsTests
             Assert.Contains($"{on} of 9 enabled", Main(cut));
 
             Node(cut, "Add Account");
-            Assert.Contains(type.TypeName, cut.Find(".modal .cx-card.sel").TextContent);
+            Assert.Contains("Step 2 of 5 · Settings", cut.Find(".modal").TextContent);
+            Assert.Contains(type.TypeName, cut.Find(".modal").TextContent);
             cut.Click(".modal-head .x");
             cut.Click($"button[aria-label='Collapse {type.DisplayName}']");
         }
