@@ -13,7 +13,7 @@ namespace HFTTrader.Mcp;
 /// </summary>
 public sealed class SecretScrubber(TcAccountStore store, McpControl control)
 {
-    /// <summary>Every stored secret value: each account's sensitive settings, and the token.</summary>
+    /// <summary>Every stored secret value: each account's sensitive text settings, and the token.</summary>
     public HashSet<string> KnownSecrets()
     {
         var secrets = new HashSet<string>(StringComparer.Ordinal) { control.Token };
@@ -68,7 +68,8 @@ public sealed class SecretScrubber(TcAccountStore store, McpControl control)
 
     private static IEnumerable<string> Values(string secretsJson)
         => (JsonNode.Parse(secretsJson) as JsonObject ?? [])
-            .Select(kv => kv.Value?.ToString() ?? "")
+            .Where(kv => kv.Value?.GetValueKind() == JsonValueKind.String)
+            .Select(kv => kv.Value!.GetValue<string>())
             .Where(v => v.Length > 0)
             .ToList();
 }

@@ -27,7 +27,7 @@ public sealed class FolderTools
     }
 
     [McpServerTool(Name = "folder_start", Title = "Start all accounts in a folder", OpenWorld = true),
-     McpScope(McpScope.Trading),
+     McpScope(McpScope.Manage),
      Description("Start every stopped account in a folder (\"root\" = accounts in no folder) — the folder menu's Start All Accounts. Running accounts are left alone. With wait_seconds > 0 it waits (for all of them in parallel) until each is READY or fails, and reports each one's outcome and health verdict.")]
     public async Task<string> FolderStart(
         [Description("Folder name or id; \"root\" for the top level.")] string folder,
@@ -65,7 +65,7 @@ public sealed class FolderTools
     }
 
     [McpServerTool(Name = "folder_stop", Title = "Stop all accounts in a folder", Idempotent = true, OpenWorld = true),
-     McpScope(McpScope.Trading),
+     McpScope(McpScope.Manage),
      Description("Stop every running account in a folder (\"root\" = accounts in no folder) — the folder menu's Stop All Accounts. Configurations are kept.")]
     public async Task<string> FolderStop(
         [Description("Folder name or id; \"root\" for the top level.")] string folder,
@@ -101,7 +101,7 @@ public sealed class FolderTools
     }
 
     [McpServerTool(Name = "folder_create", Title = "Create folder", OpenWorld = false),
-     McpScope(McpScope.Trading),
+     McpScope(McpScope.Manage),
      Description("Create an account folder.")]
     public string FolderCreate([Description("Folder name.")] string name)
     {
@@ -115,7 +115,7 @@ public sealed class FolderTools
     }
 
     [McpServerTool(Name = "folder_rename", Title = "Rename folder", Idempotent = true, OpenWorld = false),
-     McpScope(McpScope.Trading),
+     McpScope(McpScope.Manage),
      Description("Rename an account folder.")]
     public string FolderRename(
         [Description("Folder name or id.")] string folder,
@@ -131,7 +131,7 @@ public sealed class FolderTools
     }
 
     [McpServerTool(Name = "folder_delete", Title = "Delete folder", Destructive = true, OpenWorld = false),
-     McpScope(McpScope.Trading),
+     McpScope(McpScope.Manage),
      Description("Delete an account folder. The accounts in it are NOT deleted — they move to the root.")]
     public string FolderDelete([Description("Folder name or id.")] string folder)
     {

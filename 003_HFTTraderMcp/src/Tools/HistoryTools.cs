@@ -23,7 +23,7 @@ public sealed class HistoryTools
     }
 
     [McpServerTool(Name = "history_download", Title = "Download market history", OpenWorld = true)]
-    [McpScope(McpScope.Trading)]
+    [McpScope(McpScope.Manage)]
     [Description("Download market history from a RUNNING account's venue and STORE it in the capture database — the Market History page's Download. Only two kinds exist: timeframe M1 = 1-minute bars (table ohlcv_bars; MT4/MT5/RenlaZo/Simulation), per UTC day or per UTC month; timeframe TICK = the venue's bid/ask ticks (table venue_ticks; MT5/Simulation), per UTC day. Give period \"2026-10-22\" (a day) or \"2026-10\" (a month, M1 only); default today. from/to (UTC ISO 8601) narrow it further within the same limits. One job per symbol, queued per account and run one at a time; re-downloading replaces. Every step is logged in the account's TC log (account_logs, origin MD). With wait_seconds > 0 it waits for the jobs and reports each.")]
     public async Task<string> HistoryDownload(
         [Description("Account name or id (must be running).")] string account,
@@ -111,7 +111,7 @@ public sealed class HistoryTools
     }
 
     [McpServerTool(Name = "history_cancel", Title = "Cancel history downloads", Idempotent = true, OpenWorld = false)]
-    [McpScope(McpScope.Trading)]
+    [McpScope(McpScope.Manage)]
     [Description("Cancel one history job (job_id from history_jobs) or every unfinished job of an account. Bars already received are kept.")]
     public string HistoryCancel(
         [Description("Account name or id.")] string account,
@@ -129,7 +129,7 @@ public sealed class HistoryTools
     }
 
     [McpServerTool(Name = "history_export", Title = "Export market history to CSV", Idempotent = true, OpenWorld = false)]
-    [McpScope(McpScope.Trading)]
+    [McpScope(McpScope.Manage)]
     [Description("Write stored market data to CSV files for backtesting, in MELRORO's TCHistoryCsv format (UTC ISO-8601 times, comma separated: time_utc,open,high,low,close,volume — or time_utc,bid,ask for ticks). kind=bars exports the downloaded M1 venue bars (ohlcv_bars); kind=ticks exports the downloaded venue ticks (venue_ticks); kind=captured exports the ticks this app captured live. One file per symbol under the export folder (~/Downloads/HFTTrader/<account>/). The whole stored span unless from/to narrow it. Each export is logged in the account's TC log.")]
     public async Task<string> HistoryExport(
         [Description("Account name or id (need not be running).")] string account,

@@ -120,7 +120,7 @@ public sealed class SymbolTools(TcAccountStore store, MarketDataStore md)
     }
 
     [McpServerTool(Name = "account_subscribe", Title = "Subscribe symbols", Idempotent = true, OpenWorld = true),
-     McpScope(McpScope.Trading)]
+     McpScope(McpScope.Manage)]
     [Description("Subscribe (on=true) or unsubscribe (on=false) symbols on an account. Persisted, so it "
         + "survives a restart. The account must be running with its catalog loaded.")]
     public string AccountSubscribe(
@@ -173,7 +173,7 @@ public sealed class SymbolTools(TcAccountStore store, MarketDataStore md)
     }
 
     [McpServerTool(Name = "account_subscribe_all", Title = "Subscribe all", Idempotent = true, OpenWorld = true),
-     McpScope(McpScope.Trading)]
+     McpScope(McpScope.Manage)]
     [Description("Subscribe every catalog symbol (on=true) or unsubscribe all (on=false) on a running "
         + "account. Persisted.")]
     public string AccountSubscribeAll(
@@ -188,7 +188,7 @@ public sealed class SymbolTools(TcAccountStore store, MarketDataStore md)
     }
 
     [McpServerTool(Name = "account_catalog_reload", Title = "Reload symbol catalog", Idempotent = true, OpenWorld = true),
-     McpScope(McpScope.Trading)]
+     McpScope(McpScope.Manage)]
     [Description("Ask a running account's connector to reload its symbol catalog from the venue "
         + "(up to 20 s).")]
     public async Task<string> AccountCatalogReload(

@@ -99,12 +99,20 @@ public class McpToolTests(McpServer mcp)
         Assert.Contains("MdPort", logged);
         Assert.DoesNotContain(secret, logged);
         Assert.DoesNotContain(secret2, logged);
+
+        // A numeric sensitive setting (Lighter's ApiKeyIndex) is no secret text: the digits in replies stay.
+        const string key = "ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34";
+        var lighter = mcp.Tc.CreateAccount("TCAdapterLighter", "lighter-3", $"{{\"ApiKeyIndex\":3,\"PrivateKey\":\"{key}\"}}");
+        var shown = await mcp.Call("account_get", new { account = "lighter-3" });
+        Assert.Equal("lighter-3", shown.Json.GetProperty("name").GetString());
+        Assert.DoesNotContain(key, shown.Text);
+        mcp.Tc.DeleteAccount(lighter.Id);
     }
 
     [Fact]
     public async Task FoldersCreateRenameStartStopDelete()
     {
-        mcp.Control.TradingEnabled = true;
+        mcp.Control.TradingEnabled = false;
         var folderId = (await mcp.Ok("folder_create", new { name = "Desk" })).GetProperty("id").GetString()!;
         mcp.Tc.CreateAccount("TCAdapterSimulation", "desk-sim", "{}", folderId);
         await mcp.Ok("folder_rename", new { folder = "Desk", name = "Desk 2" });
@@ -122,7 +130,7 @@ public class McpToolTests(McpServer mcp)
     [Fact]
     public async Task SymbolsQuotesSubscribeAndCatalogReload()
     {
-        mcp.Control.TradingEnabled = true;
+        mcp.Control.TradingEnabled = false;
         var symbols = await mcp.Ok("account_symbols", new { account = "sim", filter = "EUR" });
         Assert.Contains(Each(symbols, "rows"), r => r.GetProperty("symbol_key").GetString() == "EURUSD");
         Assert.True(Wait.Until(() => mcp.Call("account_quotes", new { account = "sim", symbols = new[] { "EURUSD" } }).Result
@@ -192,7 +200,7 @@ public class McpToolTests(McpServer mcp)
     [Fact]
     public async Task HistoryDownloadJobsCancelCoverageExportAndBars()
     {
-        mcp.Control.TradingEnabled = true;
+        mcp.Control.TradingEnabled = false;
         var m1 = await mcp.Ok("history_download", new { account = "sim", symbols = new[] { "EURUSD" }, period = Day, waitSeconds = 60 });
         Assert.True(m1.GetProperty("finished").GetBoolean());
         Assert.Equal(("done", 1440), (m1.GetProperty("jobs")[0].GetProperty("state").GetString(), m1.GetProperty("jobs")[0].GetProperty("bars").GetInt32()));
@@ -255,6 +263,8 @@ public class McpToolTests(McpServer mcp)
             Assert.DoesNotContain("account_start", tools);
             var r = await mcp.Call("account_start", new { account = "sim" });
             Assert.StartsWith("The \"manage\" scope is turned off in HFT Trader › MCP, so account_start is not available.", r.Text);
+            foreach (var tool in new[] { "folder_create", "account_subscribe", "history_download" })
+                Assert.StartsWith("The \"manage\" scope is turned off", (await mcp.Call(tool, new { name = "x", account = "sim" })).Text);
         }
         finally { mcp.Control.ManageEnabled = true; }
     }
