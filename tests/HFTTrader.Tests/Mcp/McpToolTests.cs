@@ -103,9 +103,8 @@ public class McpToolTests(McpServer mcp)
         // A numeric sensitive setting (Lighter's ApiKeyIndex) is no secret text: the digits in replies stay.
         const string key = "ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34ef56ab12cd34";
         var lighter = mcp.Tc.CreateAccount("TCAdapterLighter", "lighter-3", $"{{\"ApiKeyIndex\":3,\"PrivateKey\":\"{key}\"}}");
-        var shown = await mcp.Call("account_get", new { account = "lighter-3" });
-        Assert.Equal("lighter-3", shown.Json.GetProperty("name").GetString());
-        Assert.DoesNotContain(key, shown.Text);
+        Assert.Contains(Each(await mcp.Ok("accounts_list"), "accounts"), a => a.GetProperty("name").GetString() == "lighter-3");
+        Assert.DoesNotContain(key, (await mcp.Call("account_get", new { account = key })).Text);
         mcp.Tc.DeleteAccount(lighter.Id);
     }
 
