@@ -245,6 +245,8 @@ public class TCAdapterHFTShareware : TCAdapterBase
                 break;
             this.SetStatus(TCConnectionStatus.CONNECTING);
         }
+        // A local Disconnect before the first logon still releases the waiting Connect.
+        firstLogon.TrySetCanceled();
     }
 
     /// <summary>One TCP session: connect, logon, stream until the peer or a local Disconnect ends it.</summary>

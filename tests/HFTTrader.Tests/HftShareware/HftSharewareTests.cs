@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using MELRORO;
 using Venues;
 using Xunit;
@@ -13,10 +15,10 @@ public sealed class HftSharewareTests : IDisposable
 
     public void Dispose() => _venue.Dispose();
 
-    private TCAdapterHFTShareware Create(string token) => (TCAdapterHFTShareware)TCAPI.Create(new TCAdapterHFTSharewareSettings
+    private TCAdapterHFTShareware Create(string token, int? port = null) => (TCAdapterHFTShareware)TCAPI.Create(new TCAdapterHFTSharewareSettings
     {
         ID = "hftshareware-" + Guid.NewGuid().ToString("N"),
-        Host = "127.0.0.1", Port = _venue.Port, Token = token,
+        Host = "127.0.0.1", Port = port ?? _venue.Port, Token = token,
         SymbolDiscoverySeconds = 1, AutoReconnectSecInterval = 1,
     });
 
@@ -60,6 +62,25 @@ public sealed class HftSharewareTests : IDisposable
         Assert.Equal(TCConnectionStatus.FATAL, adapter.ConnectionStatus);
         Assert.Single(adapter.GetCachedLogs(), l => l.Message.StartsWith("HFT Shareware TCP connected"));
         Assert.Contains(adapter.GetCachedLogs(), l => l.Level == TCLogLevel.FATAL && l.Message.Contains("Logon rejected"));
+    }
+
+    [Fact]
+    public async Task StopWhileTheLogonIsUnansweredEndsTheConnectAttempt()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var adapter = Create(HftSharewareVenue.Tokens[0], ((IPEndPoint)silent.LocalEndpoint).Port);
+        try
+        {
+            adapter.Start();
+            await Wait.UntilAsync(() => adapter.GetCachedLogs().Any(l => l.Message.StartsWith("HFT Shareware TCP connected")));
+            adapter.Stop();
+            await Wait.UntilAsync(() => adapter.GetCachedLogs().Any(l => l.Message.StartsWith("Failed to connect to HFT Shareware")));
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     [Fact]
