@@ -207,13 +207,16 @@ internal sealed class FixRawMessageBuffer {
         // FIX messages always end with "10=xxx\x01" — find that first, then work backwards
         // to find the start of its enclosing message.
         var span = CollectionsMarshal.AsSpan(_buffer);
-        // The first "10=" in the buffer is taken as the checksum tag; the search does not check
-        // that it starts a field.
+        // The first "10=" in the buffer that starts a field (at the buffer start or right after an
+        // SOH) is taken as the checksum tag.
         var checksumTag = "10="u8.ToArray();
 
         var ckStart = -1;
         for (var i = 0; i <= span.Length - checksumTag.Length; i++) {
             if (!span.Slice(i, checksumTag.Length).SequenceEqual(checksumTag))
+                continue;
+
+            if (i > 0 && span[i - 1] != 0x01)
                 continue;
 
             ckStart = i;

@@ -134,6 +134,35 @@ public sealed class CtraderRawTests : IDisposable
         }
     }
 
+    /// <summary>A field whose tag ends in 10 (MinQty, 110) is no checksum: the SecurityList is read whole.</summary>
+    [Fact]
+    public async Task AFieldWhoseTagEndsIn10DoesNotEndTheMessage()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            stream.Write(Fix("35=A|34=1|49=cServer|56=demo|98=0|108=30|"));
+            await stream.ReadAsync(new byte[4096]);
+            stream.Write(Fix("35=y|34=2|49=cServer|56=demo|320=1|146=2|55=1|1007=EURUSD|1008=5|110=1000|55=2|1007=GBPUSD|1008=5|"));
+            await Task.Delay(3000);
+        });
+        var session = new MDSessionCtraderRaw();
+        session.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, 30, "1001", "pw", "demo", "cServer");
+        try
+        {
+            await Wait.UntilAsync(() => session.GetSecurityListSnapshot().Count == 2, 5);
+        }
+        finally
+        {
+            session.Disconnect();
+            listener.Stop();
+        }
+    }
+
     private static byte[] Fix(string body)
     {
         body = body.Replace('|', '\x01');
