@@ -35,6 +35,7 @@ internal sealed class FixRawTcpSession : IDisposable {
     private int _expectedInboundSeqNum = 1;
     private int _heartbeatIntervalSec = 30;
     private DateTime _lastInboundUtc = DateTime.UtcNow;
+    private DateTime _lastOutboundUtc = DateTime.UtcNow;
     private string _sessionLabel = "FIX RAW";
     private Timer? _heartbeatTimer;
 
@@ -65,7 +66,7 @@ internal sealed class FixRawTcpSession : IDisposable {
         string? senderSubId = null, string? targetSubId = null, bool resetSeqNumOnLogon = true) {
         // Reconnecting on a live session first tears it down, which also clears every callback, so
         // handlers must be set again after Connect.
-        if (State != FixRawSessionState.Disconnected)
+        if (State != FixRawSessionState.Disconnected || _tcpClient != null || _readThread != null)
             Disconnect();
 
         _sessionLabel = sessionLabel;
@@ -156,6 +157,7 @@ internal sealed class FixRawTcpSession : IDisposable {
             var bytes = Encoding.ASCII.GetBytes(wireMessage);
             _stream.Write(bytes, 0, bytes.Length);
             _stream.Flush();
+            _lastOutboundUtc = DateTime.UtcNow;
         }
     }
 
@@ -169,7 +171,7 @@ internal sealed class FixRawTcpSession : IDisposable {
                 if (read <= 0)
                     break;
 
-                // Any inbound bytes count as activity and postpone the next heartbeat.
+                // Records the time of the most recent inbound bytes.
                 _lastInboundUtc = DateTime.UtcNow;
                 foreach (var raw in _receiveBuffer.Append(buffer.AsSpan(0, read))) {
                     try {
@@ -265,9 +267,9 @@ internal sealed class FixRawTcpSession : IDisposable {
             return;
 
         try {
-            // Example: with 30s interval and last inbound 31s ago, a heartbeat is sent on this
+            // Example: with 30s interval and last outbound 31s ago, a heartbeat is sent on this
             // tick.
-            if ((DateTime.UtcNow - _lastInboundUtc).TotalSeconds >= _heartbeatIntervalSec)
+            if ((DateTime.UtcNow - _lastOutboundUtc).TotalSeconds >= _heartbeatIntervalSec)
                 SendBody("0", "");
         } catch (Exception ex) {
             OnLogWarn?.Invoke(_sessionLabel + " heartbeat: " + ex.Message);
