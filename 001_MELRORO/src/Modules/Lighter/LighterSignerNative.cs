@@ -9,8 +9,13 @@ namespace MELRORO.Modules.Lighter
         // ネイティブライブラリ名
         private const string DllName = "lighter-signer";
 
-        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        public static extern string CreateClient(string url, string privateKey, int chainId, int apiKeyIndex, long accountIndex);
+        [DllImport(DllName, EntryPoint = "CreateClient", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        private static extern IntPtr CreateClientNative(string url, string privateKey, int chainId, int apiKeyIndex, long accountIndex);
+
+        public static string CreateClient(string url, string privateKey, int chainId, int apiKeyIndex, long accountIndex)
+        {
+            return Marshal.PtrToStringAnsi(CreateClientNative(url, privateKey, chainId, apiKeyIndex, accountIndex));
+        }
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern SignedTxResponse SignCreateOrder(
@@ -53,8 +58,13 @@ namespace MELRORO.Modules.Lighter
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         public static extern ApiKeyResponse GetApiKey(int apiKeyIndex, long accountIndex);
 
-        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        public static extern string CheckClient(int cApiKeyIndex, long cAccountIndex);
+        [DllImport(DllName, EntryPoint = "CheckClient", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        private static extern IntPtr CheckClientNative(int cApiKeyIndex, long cAccountIndex);
+
+        public static string CheckClient(int cApiKeyIndex, long cAccountIndex)
+        {
+            return Marshal.PtrToStringAnsi(CheckClientNative(cApiKeyIndex, cAccountIndex));
+        }
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern long GetNonce(int cApiKeyIndex, long cAccountIndex);
