@@ -55,14 +55,20 @@ public class LighterWebsocketClient : ILighterWebsocketClient
     {
         // The socket is closed before the tokens are cancelled. Cancelling first would abort the
         // close handshake, because CloseAsync uses the same token.
-        await _lighterWsApi.CloseAsync(WebSocketCloseStatus.NormalClosure, null, _messageHandlerCts.Token);
-        _lighterWsApi.Dispose();
+        try
+        {
+            await _lighterWsApi.CloseAsync(WebSocketCloseStatus.NormalClosure, null, _messageHandlerCts.Token);
+        }
+        finally
+        {
+            _lighterWsApi.Dispose();
 
-        await _messageHandlerCts.CancelAsync();
-        await _heartbeatCts.CancelAsync();
+            await _messageHandlerCts.CancelAsync();
+            await _heartbeatCts.CancelAsync();
 
-        _messageHandlerCts.Dispose();
-        _heartbeatCts.Dispose();
+            _messageHandlerCts.Dispose();
+            _heartbeatCts.Dispose();
+        }
     }
 
     private async Task ReceiveMessagesAsync()
@@ -73,8 +79,16 @@ public class LighterWebsocketClient : ILighterWebsocketClient
         {
             while (!_messageHandlerCts.IsCancellationRequested)
             {
-                WebSocketReceiveResult result =
-                    await _lighterWsApi.ReceiveAsync(segment, _messageHandlerCts.Token);
+                using var messageBytes = new MemoryStream();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await _lighterWsApi.ReceiveAsync(segment, _messageHandlerCts.Token);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        break;
+                    messageBytes.Write(buffer, 0, result.Count);
+                } while (!result.EndOfMessage);
+
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     await _lighterWsApi.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing",
@@ -82,32 +96,38 @@ public class LighterWebsocketClient : ILighterWebsocketClient
                     return;
                 }
 
-                // Each received frame is decoded on its own, using at most 8192 bytes. A message
-                // that spans several frames is therefore decoded piecewise and will not parse as
-                // JSON.
-                string receiveMessage = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                // Frames are collected until the end of the message, so a message that spans
+                // several frames is decoded as a whole.
+                string receiveMessage = Encoding.UTF8.GetString(messageBytes.GetBuffer(), 0, (int)messageBytes.Length);
 
 
-                // Dispatch uses substring matching, so the order matters. Order-book updates are
-                // checked first because their text can also contain "ping" or the channel prefix.
-                // The bare channel prefix is checked last, so only messages that are not updates
-                // fall to it.
-                if (receiveMessage.Contains("update/order_book"))
-                    ProcessMd(receiveMessage);
-                else if (receiveMessage.Contains("ping"))
-                    await SendAsync(_pongMsg, _messageHandlerCts.Token);
-                else if (receiveMessage.Contains("account_tx"))
-                    OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
-                else if (receiveMessage.Contains("account_all_orders"))
-                    OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
-                else if (receiveMessage.Contains("account_all_trades"))
-                    ProcessAccountAllTrades(receiveMessage);
-                else if (receiveMessage.Contains("account_all_positions_fe"))
-                    OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
-                else if (receiveMessage.Contains(ChannelPrefix))
-                    OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
-                else
-                    OnLog?.Invoke(new LogEventArgs("Unknown message type :" + receiveMessage, LogLevel.Debug));
+                try
+                {
+                    // Dispatch uses substring matching, so the order matters. Order-book updates are
+                    // checked first because their text can also contain "ping" or the channel prefix.
+                    // The bare channel prefix is checked last, so only messages that are not updates
+                    // fall to it.
+                    if (receiveMessage.Contains("update/order_book"))
+                        ProcessMd(receiveMessage);
+                    else if (receiveMessage.Contains("ping"))
+                        await SendAsync(_pongMsg, _messageHandlerCts.Token);
+                    else if (receiveMessage.Contains("account_tx"))
+                        OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
+                    else if (receiveMessage.Contains("account_all_orders"))
+                        OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
+                    else if (receiveMessage.Contains("account_all_trades"))
+                        ProcessAccountAllTrades(receiveMessage);
+                    else if (receiveMessage.Contains("account_all_positions_fe"))
+                        OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
+                    else if (receiveMessage.Contains(ChannelPrefix))
+                        OnLog?.Invoke(new LogEventArgs(receiveMessage, LogLevel.Debug));
+                    else
+                        OnLog?.Invoke(new LogEventArgs("Unknown message type :" + receiveMessage, LogLevel.Debug));
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    OnLog?.Invoke(new LogEventArgs($"Unexpected exception occured: {ex.Message}", LogLevel.Error, ex));
+                }
             }
         }
         catch (OperationCanceledException)
