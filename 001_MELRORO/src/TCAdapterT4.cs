@@ -386,7 +386,7 @@ namespace MELRORO
                             TickSize = (originalInfoEx != null ? originalInfoEx.point : originalInfo.Point),
                             TickValue = (originalInfoEx != null ? originalInfoEx.bid_tickvalue : 0),
                             Currency = originalInfo.Currency ?? "",
-                            ProfitCurrency = originalInfo.MarginCurrency ?? "",
+                            ProfitCurrency = originalInfo.Currency ?? "",
                             SpreadPoints = originalInfo.Spread
                         };
 

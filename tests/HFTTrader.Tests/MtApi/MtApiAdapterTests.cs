@@ -36,6 +36,7 @@ public class MtApiAdapterTests
         Assert.True(adapter.Balance > 0 && adapter.Equity > 0);
         Assert.Equal((100, "USD", TCAccountType.DEMO), (adapter.Leverage, adapter.Currency, adapter.AccountType));
         Assert.Equal(5, adapter.Symbols["EURUSD"].Digits);
+        Assert.Equal("USD", adapter.Symbols["EURUSD"].ProfitCurrency);
         Assert.Equal(100, adapter.Symbols["XAUUSD"].ContractSize);
         adapter.Stop();
 
