@@ -1017,7 +1017,7 @@ namespace MELRORO
         /// bid or ask.
         /// <para>
         /// When the first answer stops without its end marker, the newer part is asked again from the
-        /// day after the newest tick received. If the range still cannot be completed, a
+        /// venue day of the newest tick received. If the range still cannot be completed, a
         /// <see cref="TimeoutException"/> describes what is missing.
         /// </para>
         /// </summary>
@@ -1041,8 +1041,10 @@ namespace MELRORO
             // the beginning of the range may be missing.
             DateTime? missingOlder = first.OldestVenue > startDay ? first.OldestVenue : null;
 
-            // An answer that stopped: everything since the newest tick is asked again from the next day.
-            DateTime next = first.NewestVenue.Date.AddDays(1);
+            // An answer that stopped: everything since the newest tick is asked again from that tick's day.
+            DateTime next = first.NewestVenue.Date;
+            DateTime resumeUtc = ToUtc(first.NewestVenue).AddTicks(1);
+            if (resumeUtc < fromUtc) resumeUtc = fromUtc;
             // Nothing is retried when the first answer delivered no ticks or when the next day
             // lies past the last venue day of the range.
             if (first.Received > 0 && next <= lastDay)
@@ -1054,7 +1056,7 @@ namespace MELRORO
                     TCLogOrigin.MD);
 
                 var remaining = await RequestTicksAsync(api, symbolKey, name, next,
-                        fromUtc, toUtc, deliver, cancellationToken)
+                        resumeUtc, toUtc, deliver, cancellationToken)
                     .ConfigureAwait(false);
                 // If the retry also stalls, the older watermark is cleared so the message falls
                 // back to the generic "some ticks are missing".
