@@ -90,7 +90,8 @@ namespace MELRORO
                     TimestampStarted = DateTime.UtcNow;
                     TimestampStopped = DateTime.MinValue;
                 }
-                if (status == TCConnectionStatus.DISCONNECTED || status == TCConnectionStatus.ERROR || status == TCConnectionStatus.FATAL)
+                if ((status == TCConnectionStatus.DISCONNECTED || status == TCConnectionStatus.ERROR || status == TCConnectionStatus.FATAL)
+                    && TimestampStopped == DateTime.MinValue)
                 {
                     // ERROR and FATAL also stamp the stop time, so Uptime stays frozen at the
                     // session length after a failure, not only after a clean disconnect.
