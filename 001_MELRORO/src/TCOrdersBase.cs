@@ -92,38 +92,44 @@ namespace MELRORO
             OrderOriginSourceEnum orderOriginSource = OrderOriginSourceEnum.Unknown , string? orderOriginSubSource=null, string? orderOriginSubSourceID=null,
             TCTimeInForce timeInForce = TCTimeInForce.Day, TCOpenTradeExtras? fixExtras = null, bool isSimulation = false, int simulationOrderProcessingMs = 50)
         {
-            // The sequence number is bumped before any validation, so rejected and failed requests
-            // also consume a number.
-            OrderSeqNumber++;
-            // Example: sequence 7, EURUSD, BUY, 0.1 lots gives "ORDER|7|EURUSD|BUY|0.1".
-            string internalOrderId = $"ORDER|{OrderSeqNumber}|{symbol}|{direction}|{lotSize}";
-
-            // The order is stored before the support check so that RejectUnsent can claim it
-            // through TakePending like any other pending order.
-            _orders[internalOrderId] = new TCOrder()
+            string internalOrderId;
+            TCOrder pendingOrder;
+            lock (_ordersGate)
             {
-                OrderType = TCOrderType.OPEN,
-                SequenceNumber = OrderSeqNumber,
-                Time = DateTime.UtcNow,
-                OrderID = internalOrderId,
-                SymbolKey = symbol,
-                LotSize = lotSize,
-                Price = price,
-                Direction = direction,
-                Comment = comment,
-                OrderOriginSource = orderOriginSource,
-                OrderOriginSubSource = orderOriginSubSource,
-                OrderOriginSubSourceID = orderOriginSubSourceID,
-                TimeInForce = timeInForce,
-                Status = TCOrderStatus.PENDING,
-                AdapterID = Settings.ID,
-                AdapterType = GetType().Name,
-                IsSimulation = isSimulation,
-            };
+                // The sequence number is bumped before any validation, so rejected and failed requests
+                // also consume a number.
+                OrderSeqNumber++;
+                // Example: sequence 7, EURUSD, BUY, 0.1 lots gives "ORDER|7|EURUSD|BUY|0.1".
+                internalOrderId = $"ORDER|{OrderSeqNumber}|{symbol}|{direction}|{lotSize}";
+
+                // The order is stored before the support check so that RejectUnsent can claim it
+                // through TakePending like any other pending order.
+                pendingOrder = new TCOrder()
+                {
+                    OrderType = TCOrderType.OPEN,
+                    SequenceNumber = OrderSeqNumber,
+                    Time = DateTime.UtcNow,
+                    OrderID = internalOrderId,
+                    SymbolKey = symbol,
+                    LotSize = lotSize,
+                    Price = price,
+                    Direction = direction,
+                    Comment = comment,
+                    OrderOriginSource = orderOriginSource,
+                    OrderOriginSubSource = orderOriginSubSource,
+                    OrderOriginSubSourceID = orderOriginSubSourceID,
+                    TimeInForce = timeInForce,
+                    Status = TCOrderStatus.PENDING,
+                    AdapterID = Settings.ID,
+                    AdapterType = GetType().Name,
+                    IsSimulation = isSimulation,
+                };
+                _orders[internalOrderId] = pendingOrder;
+            }
 
             // Consumers see the PENDING state first; every later path fires OnOrder again with the
             // final state.
-            OnOrder?.Invoke(_orders[internalOrderId]);
+            OnOrder?.Invoke(pendingOrder);
 
             string? unsupportedReason = UnsupportedOpenReason(direction, isSimulation);
             if (unsupportedReason != null)
@@ -152,7 +158,7 @@ namespace MELRORO
                         Direction = direction,
                         OrderType = TCOrderType.OPEN,
                         Status = TCOrderStatus.PENDING,
-                        Time = _orders[internalOrderId].Time,
+                        Time = pendingOrder.Time,
                         Comment = comment,
                         OrderOriginSource = orderOriginSource,
                         OrderOriginSubSource = orderOriginSubSource,
@@ -220,7 +226,10 @@ namespace MELRORO
                 var errorOrder = _orders[internalOrderId];
 
                 LastOrders.Add(errorOrder);
-                _orders.Remove(internalOrderId);
+                lock (_ordersGate)
+                {
+                    _orders.Remove(internalOrderId);
+                }
                 OnOrder?.Invoke(errorOrder);
 
                 SetStatus(TCConnectionStatus.ERROR);
@@ -270,7 +279,7 @@ namespace MELRORO
             // Example: sequence 8 closing trade "T1" gives "ORDER|8|CLOSE|T1".
             string internalOrderId = $"ORDER|{OrderSeqNumber}|CLOSE|{tradeID}";
 
-            _orders[internalOrderId] = new TCOrder()
+            lock (_ordersGate) _orders[internalOrderId] = new TCOrder()
             {
                 OrderType = TCOrderType.CLOSE,
                 SequenceNumber = OrderSeqNumber,
@@ -395,7 +404,7 @@ namespace MELRORO
                 // lot 0, then marks it ERROR, reports it and removes it before rethrowing.
                 internalOrderId = $"ORDER|{OrderSeqNumber}|CLOSE|{tradeID}";
 
-                _orders[internalOrderId] = new TCOrder()
+                lock (_ordersGate) _orders[internalOrderId] = new TCOrder()
                 {
                     OrderType = TCOrderType.CLOSE,
                     SequenceNumber = OrderSeqNumber,
@@ -421,7 +430,7 @@ namespace MELRORO
                 var errorOrder = _orders[internalOrderId];
 
                 LastOrders.Add(errorOrder);
-                _orders.Remove(internalOrderId);
+                lock (_ordersGate) _orders.Remove(internalOrderId);
                 OnOrder?.Invoke(errorOrder);
 
                 SetStatus(TCConnectionStatus.ERROR);
