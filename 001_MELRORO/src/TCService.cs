@@ -451,9 +451,10 @@ namespace MELRORO
 
                     // The adapter is registered and wired before Start. Status events raised
                     // during start-up then already reach OnAdapterStatusChange.
+                    if (!_adapters.TryAdd(canonicalAccountId, adapter))
+                        return;
                     _adapterManager.AddAdapter(adapter);
                     WireAdapterEvents(canonicalAccountId, record.AdapterType, adapter);
-                    _adapters[canonicalAccountId] = adapter;
 
                     var symbolsToSubscribe = NormalizeHftBridgeFixSymbolsToSubscribe(
                         record.AdapterType,
@@ -483,7 +484,18 @@ namespace MELRORO
                     }
 
                     var orderBooksToSubscribe = TCSymbolConfigs.ParseOrderBooksToSubscribe(record.SymbolsJson);
-                    adapter.Start(symbolsToSubscribe, orderBooksToSubscribe);
+                    try
+                    {
+                        adapter.Start(symbolsToSubscribe, orderBooksToSubscribe);
+                    }
+                    catch
+                    {
+                        _adapters.TryRemove(new KeyValuePair<string, ITCAdapter>(canonicalAccountId, adapter));
+                        _adapterManager.RemoveAdapter(adapter);
+                        try { adapter.Stop(); }
+                        catch { }
+                        throw;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -645,13 +657,13 @@ namespace MELRORO
                 adapter = (ITCAdapter)Activator.CreateInstance(settings.AdapterType, settings)!;
                 _validationAdapters[validationId] = adapter;
 
-                // The timeout also cancels Task.Run itself, so the await ends even when the
+                // The timeout also cancels the wait on Task.Run itself, so the await ends even when the
                 // adapter ignores the token.
                 using var cts = new CancellationTokenSource(effectiveTimeout);
 
                 // Run validation on a background task so adapters that ignore the CancellationToken
                 // can still be abandoned by the outer await when our timeout fires.
-                var result = await Task.Run(async () => await adapter.ValidateConnectionAsync(cts.Token), cts.Token);
+                var result = await Task.Run(async () => await adapter.ValidateConnectionAsync(cts.Token), cts.Token).WaitAsync(cts.Token);
                 return result;
             }
             catch (OperationCanceledException)
@@ -757,9 +769,12 @@ namespace MELRORO
             ushort internalTransientId;
             lock (_lock)
             {
-                if (_nextTransientId < MinTransientAccountId)
-                    throw new InvalidOperationException($"Maximum number of transient accounts ({MaxTransientAccountId - 60000}) reached.");
-                internalTransientId = _nextTransientId++;
+                do
+                {
+                    if (_nextTransientId < MinTransientAccountId)
+                        throw new InvalidOperationException($"Maximum number of transient accounts ({MaxTransientAccountId - 60000}) reached.");
+                    internalTransientId = _nextTransientId++;
+                } while (_externalAccounts.ContainsKey(internalTransientId.ToString(CultureInfo.InvariantCulture)));
             }
 
             var internalId = internalTransientId.ToString(CultureInfo.InvariantCulture);
@@ -874,7 +889,11 @@ namespace MELRORO
                 // The record is stored before the adapter starts because
                 // CreateAndStartExternalAdapter requires it to be present. If the start fails, it
                 // is removed again.
-                _externalAccounts[accountId] = record;
+                if (!_externalAccounts.TryAdd(accountId, record))
+                {
+                    throw new InvalidOperationException(
+                        $"Trading account ITAID '{request.InternalTradingAccountId}' is already connected.");
+                }
                 try
                 {
                     CreateAndStartExternalAdapter(record);
