@@ -444,6 +444,8 @@ public class TCSimulationEngine : IDisposable
             if (!Symbols.ContainsKey(symbolKey))
                 return (false, "", 0.0, 0.0, "Symbol not found.");
             symbol = Symbols[symbolKey];
+            if (symbol.Ask == 0 && symbol.Bid == 0)
+                symbol.GenerateQuote();
         }
 
         if (lotSize <= 0)
@@ -530,7 +532,7 @@ public class TCSimulationEngine : IDisposable
             if (TradesHistory.Count >= MaxTradesHistorySize)
             {
                 // Remove oldest trade to prevent unlimited growth
-                var oldestTradeId = TradesHistory.Keys.First();
+                var oldestTradeId = TradesHistory.MinBy(kv => kv.Value.CloseTime).Key;
                 TradesHistory.Remove(oldestTradeId);
             }
             TradesHistory[tradeId] = trade;

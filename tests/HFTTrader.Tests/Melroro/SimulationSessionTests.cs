@@ -38,6 +38,11 @@ public class SimulationSessionTests
             adapter.CloseTrade(trade.TradeID, 0);
             Assert.True(Wait.Until(() => { lock (filled) return filled.Any(o => o.OrderType == TCOrderType.CLOSE); }));
             Assert.False(adapter.Trades.ContainsKey(trade.TradeID));
+
+            // A symbol that was never subscribed has no quote yet; its fill still comes at a real price.
+            adapter.OpenTrade("USDCHF", 0.1, 0, TCTradeDirection.BUY);
+            Assert.True(Wait.Until(() => adapter.Trades.Values.Any(t => t.SymbolKey == "USDCHF")));
+            Assert.True(adapter.Trades.Values.Single(t => t.SymbolKey == "USDCHF").OpenPrice > 0);
         }
         finally
         {
