@@ -141,7 +141,7 @@ namespace MELRORO
             SymbolRoutings.Add(new TCSymbolRoutingInternalItem("GBPHKD", "FOREX", 5, 1034, 0.00002, 0, new Regex(@"[^a-zA-Z0-9]*GBP[\/*|\.]?HKD[^a-zA-Z0-9]*")));
             SymbolRoutings.Add(new TCSymbolRoutingInternalItem("USDHKD", "FOREX", 5, 1035, 0.00002, 0, new Regex(@"[^a-zA-Z0-9]*USD[\/*|\.]?HKD[^a-zA-Z0-9]*")));
             SymbolRoutings.Add(new TCSymbolRoutingInternalItem("EURHUF", "FOREX", 5, 1036, 0.00002, 0, new Regex(@"[^a-zA-Z0-9]*EUR[\/*|\.]?HUF[^a-zA-Z0-9]*")));
-            SymbolRoutings.Add(new TCSymbolRoutingInternalItem("NZDJPY", "FOREX", 5, 1037, 0.00002, 0, new Regex(@"[^a-zA-Z0-9]*NZD[\/*|\.]?JPY[^a-zA-Z0-9]*")));
+            SymbolRoutings.Add(new TCSymbolRoutingInternalItem("NZDJPY", "FOREX", 3, 1037, 0.002, 0, new Regex(@"[^a-zA-Z0-9]*NZD[\/*|\.]?JPY[^a-zA-Z0-9]*")));
 
             // STOCKS (4001-4033)
             SymbolRoutings.Add(new TCSymbolRoutingInternalItem("MMM.NYSE", "STOCKS", 2, 4001, 1, 0, new Regex(@"(?i)\b(?:3M[\s]*Company|3M[\s]*Inc\.|MMM|3M|Minnesota[\s]*Mining[\s]*and[\s]*Manufacturing[\s]*Company)\b")));
