@@ -288,7 +288,7 @@ namespace MELRORO
 
         private void SendOrdersLoop()
         {
-            while (_sendLoopRunning)
+            while (_sendLoopRunning && System.Threading.Volatile.Read(ref _sendThread) == System.Threading.Thread.CurrentThread)
             {
                 try
                 {
@@ -303,6 +303,10 @@ namespace MELRORO
                         System.Threading.Thread.Sleep(10);
                         continue;
                     }
+
+                    // An order whose caller already gave up (timeout or disconnect) is dropped unsent.
+                    if (!_pendingResponses.ContainsKey(req.ClOrdId))
+                        continue;
 
                     // A failed send puts the order at the back of the queue, so retries can
                     // reorder it behind later orders, and it keeps retrying until the caller's
