@@ -942,9 +942,9 @@ public class Shell : ComponentBase, IDisposable
         // The leaf test comes before the "sc", "ob", "sd" and "acct" checks. Any key whose leaf is
         // "schema" or "features" opens a type view, whatever its prefix.
         if (leaf == "schema" || leaf == "features") return ("tt-" + TreeNodes.LeafOfTab(key), 0);
-        // A chart key needs exactly three parts and a numeric account id, as in "sc:12:SYM". A key
-        // with extra colons falls through to the overview.
-        if (p.Length == 3 && p[0] == "sc" && long.TryParse(p[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var cid))
+        // A chart key needs three or more parts and a numeric account id, as in "sc:12:SYM". Extra
+        // colons belong to the symbol.
+        if (p.Length >= 3 && p[0] == "sc" && long.TryParse(p[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var cid))
             return ("sc", cid);
         // Order-book and stored-data keys allow three or more parts, so symbols containing colons
         // still match.
