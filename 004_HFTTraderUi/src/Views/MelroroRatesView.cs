@@ -1166,17 +1166,17 @@ public class MelroroRatesView : ComponentBase, IAsyncDisposable
     // Collects each line's value under the crosshair; leaving the plot clears it.
     private void OnCrosshair(object? sender, MouseEventParams<long> e)
     {
-        Dictionary<string, double>? at = null;
+        Dictionary<Line, double>? at = null;
         if (e.Time.HasValue && e.SeriesPrices is { Length: > 0 } prices)
         {
-            at = new Dictionary<string, double>(StringComparer.Ordinal);
+            at = new Dictionary<Line, double>();
             foreach (var sp in prices)
             {
                 // Lines are matched by series instance, so a line whose series failed to attach,
                 // with a null Api, never shows a crosshair value.
                 var l = _lines.FirstOrDefault(x => ReferenceEquals(x.Api, sp.SeriesApi));
                 if (l is not null && sp.DataItem is SingleValueData<long> v)
-                    at[l.Symbol] = v.Value;
+                    at[l] = v.Value;
             }
         }
         // The prices are collected before the disposed check, but nothing is handed to the
@@ -1187,7 +1187,7 @@ public class MelroroRatesView : ComponentBase, IAsyncDisposable
             // Both null means the crosshair stayed off the plot, so the render is skipped; a null
             // after a non-null still goes through, which returns the legend to latest values.
             if (_disposed || at is null && _atCrosshair is null) return;
-            SetCrosshair(at);
+            _atCrosshair = at;
             StateHasChanged();
         }));
     }
