@@ -375,7 +375,7 @@ public sealed class DuckDbSink : IDisposable
         int cap = Volatile.Read(ref _pendingTicks) + TickChunk;
         while (total < cap && !_ticks.IsEmpty)
         {
-            int n = 0;
+            int n = 0, taken = 0;
             var a = Stopwatch.GetTimestamp();
             lock (_writeLock)
             {
@@ -383,32 +383,43 @@ public sealed class DuckDbSink : IDisposable
                 // queue between the loop test and taking the lock. This avoids opening an appender
                 // for nothing.
                 if (_ticks.IsEmpty) break;
-                using var ap = _wcon.CreateAppender("ticks");
-                while (n < TickChunk && _ticks.TryDequeue(out var r))
+                try
                 {
-                    // Tracks the newest tick timestamp written. It is only published after the
-                    // batch is appended, so readers never see a "captured through" time ahead of
-                    // the rows actually in the table.
-                    if (r.TsUtc.Ticks > _capturedThroughTicks) _capturedThroughTicks = r.TsUtc.Ticks;
-                    ap.CreateRow()
-                        .AppendValue(r.TsUtc)
-                        .AppendValue(r.AccountId)
-                        .AppendValue(r.WireId)
-                        .AppendValue(r.Symbol)
-                        .AppendValue(r.Bid).AppendValue(r.Ask).AppendValue(r.Mid).AppendValue(r.Digits)
-                        .EndRow();
-                    n++;
+                    using var ap = _wcon.CreateAppender("ticks");
+                    while (n < TickChunk && _ticks.TryDequeue(out var r))
+                    {
+                        taken++;
+                        // Tracks the newest tick timestamp written. It is only published after the
+                        // batch is appended, so readers never see a "captured through" time ahead of
+                        // the rows actually in the table.
+                        if (r.TsUtc.Ticks > _capturedThroughTicks) _capturedThroughTicks = r.TsUtc.Ticks;
+                        ap.CreateRow()
+                            .AppendValue(r.TsUtc)
+                            .AppendValue(r.AccountId)
+                            .AppendValue(r.WireId)
+                            .AppendValue(r.Symbol)
+                            .AppendValue(r.Bid).AppendValue(r.Ask).AppendValue(r.Mid).AppendValue(r.Digits)
+                            .EndRow();
+                        n++;
+                    }
+                    // The pending count is decremented only after the rows are appended, so the
+                    // producer-side cap counts in-flight rows as well.
+                    Interlocked.Add(ref _pendingTicks, -taken);
+                    taken = 0;
+                    _ticksPersisted += n;
+                    _rowsPersisted += n;
+                    if (n > _batchMaxWindow) _batchMaxWindow = n;
+                    _lastFlushUtc = DateTime.UtcNow;
+                    // Published inside the lock after the appender has flushed the rows.
+                    // CapturedThroughUtc reads this value without any lock.
+                    Volatile.Write(ref _capturedThroughPublished, _capturedThroughTicks);
                 }
-                // The pending count is decremented only after the rows are appended, so the
-                // producer-side cap counts in-flight rows as well.
-                Interlocked.Add(ref _pendingTicks, -n);
-                _ticksPersisted += n;
-                _rowsPersisted += n;
-                if (n > _batchMaxWindow) _batchMaxWindow = n;
-                _lastFlushUtc = DateTime.UtcNow;
-                // Published inside the lock after the appender has flushed the rows.
-                // CapturedThroughUtc reads this value without any lock.
-                Volatile.Write(ref _capturedThroughPublished, _capturedThroughTicks);
+                catch (Exception ex)
+                {
+                    Interlocked.Add(ref _pendingTicks, -taken);
+                    AppLog.Error("capture", InvariantText.Inv($"tick batch failed — {taken:n0} tick(s) lost: {ex.Message}"), ex);
+                    throw;
+                }
             }
             Interlocked.Add(ref _drainTicks, Stopwatch.GetTimestamp() - a);
             Interlocked.Increment(ref _drainCount);
