@@ -309,7 +309,7 @@ public sealed partial class TcAccountStore : IDisposable
         adapter.EnabledQuoteBase = true;
         // Every catalog update merges the saved book with the new symbols, so new broker symbols
         // show up in the editor without a manual reload.
-        adapter.OnSymbolsUpdate = _ => { try { LoadBook(rec, adapter); } catch { /* display table must not throw inside the callback */ } Raise(); };
+        adapter.OnSymbolsUpdate = _ => { try { if (Account(accountId) is { } cur) LoadBook(cur, adapter); } catch { /* display table must not throw inside the callback */ } Raise(); };
         adapter.OnQuote = q =>
         {
             var info = adapter.GetSymbolInfo(q.SymbolKey);
@@ -319,7 +319,7 @@ public sealed partial class TcAccountStore : IDisposable
         };
         // The connector is registered before the hooks run and before Start, so Adapter() and
         // State() already find it from inside early callbacks.
-        _adapters[accountId] = adapter;
+        if (!_adapters.TryAdd(accountId, adapter)) return;
         try { LogCapture?.Invoke(adapter, accountId); } catch { /* a bad logger factory must not abort the start */ }
         try { AdapterCreated?.Invoke(adapter, rec); }                  // attach before connect — a fill may arrive in the first frames
         catch (Exception e)
@@ -329,7 +329,8 @@ public sealed partial class TcAccountStore : IDisposable
         }
         // The subscribe lists are read from the saved book at start time. Edits made later reach a
         // running connector only through the live calls in the symbol methods.
-        adapter.Start(SubscribeList(rec), TCSymbolConfigs.ParseOrderBooksToSubscribe(rec.SymbolsJson));
+        try { adapter.Start(SubscribeList(rec), TCSymbolConfigs.ParseOrderBooksToSubscribe(rec.SymbolsJson)); }
+        catch { Stop(accountId); throw; }
         Raise();
     }
 
