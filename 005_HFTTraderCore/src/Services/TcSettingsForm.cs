@@ -116,7 +116,7 @@ public sealed class TcSettingsForm
             var v = this[f.Name];
             // A required field holding only whitespace counts as missing; an optional field that
             // is empty skips the type check.
-            if (f.IsRequired && v.Trim().Length == 0)
+            if (f.IsRequired && v.Trim().Length == 0 && !(f.IsSensitive && IsEdit && v.Length == 0))
             {
                 list.Add(f.DisplayName + " is required.");
                 continue;

@@ -81,4 +81,20 @@ public class WizardTests
         Assert.Equal("SIM-A", saved.Name);
         Assert.Contains("\"OrderBookLevels\":20", saved.SettingsJson);
     }
+
+    [Fact]
+    public void EditSavesWithARequiredSecretLeftBlank()
+    {
+        using var h = new CoreHost();
+        using var ctx = UiServices.Context(h);
+        var rec = h.Tc.CreateAccount("TCAdapterLighter", "L-1", "{\"AccountIndex\":7,\"ApiKeyIndex\":3,\"AutoReconnectEnabled\":false,"
+            + "\"AutoReconnectSecInterval\":5,\"ChainId\":304,\"PrivateKey\":\"pk-1\",\"Url\":\"127.0.0.1:18443\"}");
+        var cut = ctx.Render<TradingAccountModal>(p => p.Add(m => m.Account, rec).Add(m => m.OnClose, () => { }));
+
+        cut.Find("input[placeholder='e.g. SIM-1']").Input("L-2");
+        cut.FindAll(".wz-step").Last().Click();
+        Button(cut, "Save changes").Click();
+
+        Assert.Equal("L-2", h.Tc.Accounts.Single().Name);
+    }
 }
