@@ -18,16 +18,16 @@ public sealed class DuckCaptureReads : ICaptureReads
     public bool Enabled => duck.Enabled;
     public long TcLogsPersisted => duck.TcLogsPersisted;
     /// <summary>
-    /// afterRowid is passed through unchanged for the sink's paging. Filters and the limit pass
+    /// beforeSeq is passed through unchanged for the sink's paging. Filters and the limit pass
     /// through as given.
     /// </summary>
-    public TcLogPage ReadTcLogs(long afterRowid, IReadOnlyCollection<int> types, IReadOnlyCollection<string> symbols, string? query, long? account, int limit)
-        => duck.ReadTcLogs(afterRowid, types, symbols, query, account, limit);
-    public List<(DateTime Ts, long Ticks)> ReadMelroroRates(string itable, long account, string symbol, DateTime fromUtc)
-        => duck.ReadMelroroRates(itable, account, symbol, fromUtc);
-    public List<(string Symbol, DateTime Ts, long Ticks)> ReadMelroroSymbolRates(string itable, long account, DateTime fromUtc)
-        => duck.ReadMelroroSymbolRates(itable, account, fromUtc);
+    public TcLogPage ReadTcLogs(long accountId, IReadOnlyCollection<int> levelCodes, IReadOnlyCollection<string> origins, string? search, long? beforeSeq, int limit)
+        => duck.ReadTcLogs(accountId, levelCodes, origins, search, beforeSeq, limit);
+    public List<(DateTime Ts, long Ticks)> ReadMelroroRates(string table, long accountId, string symbol, DateTime fromUtc)
+        => duck.ReadMelroroRates(table, accountId, symbol, fromUtc);
+    public List<(string Symbol, DateTime Ts, long Ticks)> ReadMelroroSymbolRates(string table, long accountId, DateTime fromUtc)
+        => duck.ReadMelroroSymbolRates(table, accountId, fromUtc);
     public List<long> MelroroRateAccounts() => duck.MelroroRateAccounts();
-    public TcOrderPage ReadTcOrders(long account, string? symbol, IReadOnlyCollection<string> states, int limit)
-        => duck.ReadTcOrders(account, symbol, states, limit);
+    public TcOrderPage ReadTcOrders(long accountId, string? search, IReadOnlyCollection<string> events, int limit)
+        => duck.ReadTcOrders(accountId, search, events, limit);
 }
