@@ -412,7 +412,7 @@ public class TCAdapterRenlaZo : TCAdapterBase
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var page = api.Candles(marketId, "1m", before, 2000);
+            var page = api.Candles(marketId, "1m", before, TCRenlaZoHistoryApi.MaxPage);
             // When the page says its last bar is still forming, that bar is dropped so only closed
             // minutes are returned; an empty page stays empty instead of failing on Take(-1).
             var bars = page.Forming && page.Bars.Count > 0 ? page.Bars.Take(page.Bars.Count - 1).ToList() : page.Bars;

@@ -1416,7 +1416,7 @@ namespace MELRORO
                 if (symbols == null)
                     throw new ArgumentException("Invalid symbols JSON format.");
 
-                if (symbols.Count > 65535)
+                if (symbols.Count > MaxInternalTradingAccountSymbolId)
                     throw new ArgumentException($"Symbol count cannot exceed 65,535. Got {symbols.Count}.", nameof(symbolsJson));
             }
             catch (System.Text.Json.JsonException ex)
@@ -1433,7 +1433,7 @@ namespace MELRORO
             var symbols = System.Text.Json.JsonSerializer.Deserialize<List<TCSymbolConfig>>(symbolsJson);
             if (symbols == null || symbols.Count == 0)
                 return symbolsJson;
-            if (symbols.Count > 65535)
+            if (symbols.Count > MaxInternalTradingAccountSymbolId)
                 throw new ArgumentException($"Symbol count cannot exceed {MaxInternalTradingAccountSymbolId}. Got {symbols.Count}.", nameof(symbolsJson));
 
             TCSymbolConfigs.AssignItasids(symbols, null);
@@ -1453,7 +1453,7 @@ namespace MELRORO
             var incomingSymbols = System.Text.Json.JsonSerializer.Deserialize<List<TCSymbolConfig>>(incomingSymbolsJson);
             if (incomingSymbols == null || incomingSymbols.Count == 0)
                 return incomingSymbolsJson;
-            if (incomingSymbols.Count > 65535)
+            if (incomingSymbols.Count > MaxInternalTradingAccountSymbolId)
                 throw new ArgumentException($"Symbol count cannot exceed {MaxInternalTradingAccountSymbolId}. Got {incomingSymbols.Count}.", nameof(incomingSymbolsJson));
 
             List<TCSymbolConfig>? existingSymbols = null;
