@@ -412,7 +412,7 @@ internal sealed class ArkAccountBook
             OrderId = id,
             PositionTicket = ticket,
             CurrencyId = sltp?.CurrencyId ?? pos?.CurrencyId ?? 0,
-            OrderType = 5,
+            OrderType = (int)ArkOrderType.SLTP,
             PosType = sltp?.PosType ?? pos?.PosType ?? 0,
             Amount = ArkJson.Dec(d, "orderAmount"),
             StopLoss = ArkJson.Dec(d, "orderSLPrice"),

@@ -25,7 +25,7 @@ internal sealed class ArkOrderHit
     /// Only token 57 counts as an entry hit. Every other token is shown as an SL/TP hit, so
     /// PositionTicket is the relevant field there.
     /// </summary>
-    internal bool IsEntry => Token == 57;
+    internal bool IsEntry => Token == ArkAccountTokens.EntryOrderHit;
 
     /// <summary>
     /// Invariant culture keeps the HitPrice formatting the same on every locale.

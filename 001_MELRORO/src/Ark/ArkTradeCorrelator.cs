@@ -248,7 +248,7 @@ namespace MELRORO.Ark
                 reported.Add(fill);
                 // Only 41 and 42 feed the clock; 43 fills carry a date per leg and are not
                 // observed.
-                if (fill.Token == 41 || fill.Token == 42)
+                if (fill.Token == ArkReflectionTokens.NewMarket || fill.Token == ArkReflectionTokens.CloseMarket)
                 {
                     // The reflection time feeds the server clock.
                     ServerClock?.Observe(fill.ServerTime, fill.ReceivedUtc);
@@ -441,7 +441,7 @@ namespace MELRORO.Ark
 
             switch (r.Token)
             {
-                case 41:
+                case ArkReflectionTokens.NewMarket:
                     fills.Add(new ArkFill
                     {
                         Kind = ArkFillKind.Open,
@@ -459,7 +459,7 @@ namespace MELRORO.Ark
                         ReceivedUtc = receivedUtc,
                     });
                     break;
-                case 42:
+                case ArkReflectionTokens.CloseMarket:
                     fills.Add(new ArkFill
                     {
                         Kind = ArkFillKind.Close,
@@ -480,7 +480,7 @@ namespace MELRORO.Ark
                         ReceivedUtc = receivedUtc,
                     });
                     break;
-                case 43:    // close-by hedge completed: two legs
+                case ArkReflectionTokens.CloseMarketByHedge:    // close-by hedge completed: two legs
                     foreach (string n in new[] { "1", "2" })
                     {
                         long openTicket = ArkJson.Long(d, "openTicketId" + n);

@@ -412,14 +412,14 @@ namespace MELRORO.Ark
             if (r.AffectedId != ours) return;
             switch (r.Token)
             {
-                case 7:
+                case ArkReflectionTokens.LoginClientOffice:
                     if (Session.Info?.IsMultiSession == true) return;  // multi-session counts aren't ours to judge
                     // Judging has to wait for any in-flight login, so it runs off the reader
                     // thread.
                     Task.Run(() => JudgeLoginReflectionAsync(r));
                     break;
-                case 14:
-                case 16:
+                case ArkReflectionTokens.DisconnectClientOffice:
+                case ArkReflectionTokens.DisconnectInsideClientOffice:
                     {
                         // Only payload-less reflections or those carrying our own redisKey end this session.
                         string rk = r.Data?["redisKey"]?.Type == JTokenType.String
@@ -428,7 +428,7 @@ namespace MELRORO.Ark
                             Task.Run(() => Session.MarkExpired("ARK server disconnected this session"));
                         break;
                     }
-                case 9:
+                case ArkReflectionTokens.LogoutClientOffice:
                     ArkLog.Info("Logout_Client_Office reflection for our user (live-users update only)");
                     break;
             }

@@ -84,7 +84,7 @@ namespace MELRORO.Ark
         {
             // Only functions 47 to 52 carry confirmations for this class; all other reflections
             // are ignored.
-            if (r.Token is < 47 or > 52) return;
+            if (r.Token is < ArkAccountTokens.NewEntry or > ArkAccountTokens.DeleteSltp) return;
             List<TaskCompletionSource<ArkReflection>> hits = null;
             lock (_gate)
             {
@@ -239,7 +239,7 @@ namespace MELRORO.Ark
 
             // The waiter is registered before the request is sent, so a feed confirmation that
             // arrives while the POST is still in flight is not missed.
-            var waiter = Wait(r => r.Token == 47 && Mine(r)
+            var waiter = Wait(r => r.Token == ArkAccountTokens.NewEntry && Mine(r)
                 && MatchesEntryOrder(ArkJson.Long(r.Data, "orderID", "orderId"), r.Data));
             string body = BuildPlaceBody(entry);
             var reply = await SendAsync(HttpMethod.Post, EntryPath, body, rowsAreFailures: true, ct).ConfigureAwait(false);
@@ -310,7 +310,7 @@ namespace MELRORO.Ark
             // field differs from the book.
             if (body == "{}") return Fail(ArkOrderOperation.Modify, "Nothing to change on the entry order", orderId: orderId);
 
-            var waiter = Wait(r => r.Token == 48 && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
+            var waiter = Wait(r => r.Token == ArkAccountTokens.UpdateEntry && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
             var reply = await SendAsync(HttpMethod.Put, $"{EntryPath}/{orderId}", body, rowsAreFailures: false, ct).ConfigureAwait(false);
             ArkLog.Info($"Entry {orderId} update {body} -> {reply}");
             if (!reply.Accepted && !reply.TransportFailed)
@@ -394,7 +394,7 @@ namespace MELRORO.Ark
         {
             if (_stopped) return Fail(ArkOrderOperation.Cancel, "ARK session stopped");
             if (orderId <= 0) return Fail(ArkOrderOperation.Cancel, $"Invalid ARK entry order id {orderId}");
-            var waiter = Wait(r => r.Token == 49 && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
+            var waiter = Wait(r => r.Token == ArkAccountTokens.DeleteEntry && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
             string body = JsonConvert.SerializeObject(new ArkDeleteEntryOrderModel { EntryOrderIds = { orderId } });
             var reply = await SendAsync(HttpMethod.Delete, EntryPath, body, rowsAreFailures: true, ct).ConfigureAwait(false);
             ArkLog.Info($"Entry {orderId} cancel -> {reply}");
@@ -477,7 +477,7 @@ namespace MELRORO.Ark
                 // Exactly one new confirmation: a ticket-only fallback would let an
                 // unrelated existing order stand in for this new one.
                 var known = _book.Orders().Where(o => o.Kind == ArkOrderKind.Sltp).Select(o => o.OrderId).ToHashSet();
-                var waiter = Wait(r => r.Token == 50 && Mine(r) && ArkJson.Long(r.Data, "posTicketID", "posTicketId") == ticket && !known.Contains(ArkJson.Long(r.Data, "orderID", "orderId")));
+                var waiter = Wait(r => r.Token == ArkAccountTokens.NewSltp && Mine(r) && ArkJson.Long(r.Data, "posTicketID", "posTicketId") == ticket && !known.Contains(ArkJson.Long(r.Data, "orderID", "orderId")));
                 string body = BuildSltpBody(model);
                 var reply = await SendAsync(HttpMethod.Post, SltpPath, body, rowsAreFailures: true, ct).ConfigureAwait(false);
                 ArkLog.Info($"SL/TP for {ticket}: {body} -> {reply}");
@@ -550,7 +550,7 @@ namespace MELRORO.Ark
                         ArkOrderKind.Sltp, "SL/TP already set");
 
                 long orderId = existing.OrderId;
-                var waiter = Wait(r => r.Token == 51 && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
+                var waiter = Wait(r => r.Token == ArkAccountTokens.UpdateSltp && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
                 string body = JsonConvert.SerializeObject(model);
                 var reply = await SendAsync(HttpMethod.Put, SltpPath, body, rowsAreFailures: false, ct).ConfigureAwait(false);
                 ArkLog.Info($"SL/TP {orderId} update {body} -> {reply}");
@@ -577,7 +577,7 @@ namespace MELRORO.Ark
             // This method does not check _stopped, so the removal path from SetProtectionAsync
             // behaves the same way; requests still fail through the cancelled _cts token.
             if (orderId <= 0) return Fail(ArkOrderOperation.RemoveProtection, $"Invalid ARK SL/TP order id {orderId}", ticket: ticket);
-            var waiter = Wait(r => r.Token == 52 && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
+            var waiter = Wait(r => r.Token == ArkAccountTokens.DeleteSltp && Mine(r) && ArkJson.Long(r.Data, "orderID", "orderId") == orderId);
             string body = JsonConvert.SerializeObject(new ArkDeleteExitOrderModel { ExitOrderIds = { orderId } });
             var reply = await SendAsync(HttpMethod.Delete, SltpPath, body, rowsAreFailures: true, ct).ConfigureAwait(false);
             ArkLog.Info($"SL/TP {orderId} delete -> {reply}");
