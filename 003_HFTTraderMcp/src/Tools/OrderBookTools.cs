@@ -30,12 +30,12 @@ namespace HFTTrader.Mcp.Tools;
 [McpServerToolType]
 public sealed class OrderBookTools
 {
-    private TcAccountStore acm;
+    private TcAccountStore _store;
     private const int DefaultLevels = 10;
     private const int MaxLevels = 50;
     private const int PollMs = 50;
 
-    public OrderBookTools(TcAccountStore store) => acm = store;
+    public OrderBookTools(TcAccountStore store) => _store = store;
 
     [McpServerTool(Name = "account_orderbook_subscribe", Title = "Subscribe order books",
         Idempotent = true, OpenWorld = true),
@@ -52,8 +52,8 @@ public sealed class OrderBookTools
         [Description("true = stream the book, false = stop it. Default true.")] bool on = true,
         CancellationToken ct = default)
     {
-        var rec = Resolve.Account(acm, account);
-        var supports = acm.SupportsOrderBook(rec.Id);
+        var rec = Resolve.Account(_store, account);
+        var supports = _store.SupportsOrderBook(rec.Id);
         // Turning off is allowed even without depth support, so a saved subscription can still be
         // cleared.
         if (on && !supports)
@@ -83,7 +83,7 @@ public sealed class OrderBookTools
 
             // Runs the store call off the caller's thread. The token only cancels before the call
             // starts, not a call already running.
-            var r = await Task.Run(() => acm.SetOrderBookSubscription(rec.Id, hit.Value.SymbolKey, on), ct);
+            var r = await Task.Run(() => _store.SetOrderBookSubscription(rec.Id, hit.Value.SymbolKey, on), ct);
             if (r.Ok) okCount++;
             results.Add(new { symbol = Label(hit.Value.SymbolKey, hit.Value.Name), symbolKey = hit.Value.SymbolKey,
                 ok = r.Ok, message = r.Message });
@@ -93,12 +93,12 @@ public sealed class OrderBookTools
         {
             account = rec.Name,
             on,
-            running = acm.State(rec.Id).Running,
+            running = _store.State(rec.Id).Running,
             supportsOrderBook = supports,
             okCount,
             results,
-            streaming = acm.OrderBookRows(rec.Id).Count,
-            note = acm.State(rec.Id).Running
+            streaming = _store.OrderBookRows(rec.Id).Count,
+            note = _store.State(rec.Id).Running
                 ? null
                 : "The account is stopped: the setting is saved and the book streams on the next start.",
         });
@@ -115,19 +115,19 @@ public sealed class OrderBookTools
         [Description("Account name or id.")] string account,
         [Description("Max rows, 1–500. Default 100.")] int limit = 100)
     {
-        var rec = Resolve.Account(acm, account);
-        var rows = acm.OrderBookRows(rec.Id);
-        var adapter = acm.Adapter(rec.Id);
+        var rec = Resolve.Account(_store, account);
+        var rows = _store.OrderBookRows(rec.Id);
+        var adapter = _store.Adapter(rec.Id);
         var now = DateTime.UtcNow;
         // Out-of-range limits are clamped to 1–500 instead of rejected; truncated tells the caller
         // that rows were left out.
         var take = Math.Clamp(limit, 1, 500);
-        var supports = acm.SupportsOrderBook(rec.Id);
+        var supports = _store.SupportsOrderBook(rec.Id);
         return Json.Of(new
         {
             account = rec.Name,
             adapter = rec.AdapterType,
-            running = acm.State(rec.Id).Running,
+            running = _store.State(rec.Id).Running,
             supportsOrderBook = supports,
             count = rows.Count,
             totalPerSecond = rows.Sum(r => r.PerSecond),
@@ -152,7 +152,7 @@ public sealed class OrderBookTools
         [Description("Symbol name or key.")] string symbol,
         [Description("Levels per side to return, 1–50. Default 10.")] int levels = DefaultLevels)
     {
-        var rec = Resolve.Account(acm, account);
+        var rec = Resolve.Account(_store, account);
         var row = StreamingRow(rec, symbol);
         // A subscribed symbol has no book until the first update arrives.
         var b = row.Last ?? throw Fail.With(
@@ -201,12 +201,12 @@ public sealed class OrderBookTools
         [Description("How long to sample, 1–60 seconds. Default 5.")] int seconds = 5,
         CancellationToken ct = default)
     {
-        var rec = Resolve.Account(acm, account);
+        var rec = Resolve.Account(_store, account);
         var row = StreamingRow(rec, symbol);
         var key = row.SymbolKey;
         // The watch reads the adapter's live collections directly, so it needs a running account,
         // unlike the stored rows.
-        var adapter = acm.Adapter(rec.Id) ?? throw Fail.With($"\"{rec.Name}\" is not running — start it first.");
+        var adapter = _store.Adapter(rec.Id) ?? throw Fail.With($"\"{rec.Name}\" is not running — start it first.");
         // The row can exist while the adapter has no live entry for the key, so both have to be
         // checked.
         if (!adapter.OrderBooks.TryGetValue(key, out var item)) throw NotStreaming(rec, row.SymbolKey, row.Name);
@@ -422,7 +422,7 @@ public sealed class OrderBookTools
     /// subscribable as-is), then the whole symbol book for clearer "not subscribed" answers.</summary>
     private (string SymbolKey, string Name)? FindSymbol(string accountId, string text)
     {
-        var rows = acm.OrderBookRows(accountId);
+        var rows = _store.OrderBookRows(accountId);
         var t = text.Trim();
         // Tries an exact, case-sensitive key match first, so a key is not shadowed by another
         // symbol whose key or name matches only when case is ignored.
@@ -434,7 +434,7 @@ public sealed class OrderBookTools
                                            || string.Equals(r.Name, t, StringComparison.OrdinalIgnoreCase));
         if (row.SymbolKey is not null) return (row.SymbolKey, row.Name);
 
-        var book = acm.SymbolBook(accountId);
+        var book = _store.SymbolBook(accountId);
         var hit = book.FirstOrDefault(r => r.SymbolKey == t);
         if (hit.SymbolKey is null)
             hit = book.FirstOrDefault(r => string.Equals(r.SymbolKey, t, StringComparison.OrdinalIgnoreCase)
@@ -448,20 +448,20 @@ public sealed class OrderBookTools
     {
         var text = (symbol ?? "").Trim();
         if (text.Length == 0) throw Fail.With("Give a symbol (name or key from account_orderbooks / account_symbols).");
-        if (!acm.SupportsOrderBook(rec.Id))
+        if (!_store.SupportsOrderBook(rec.Id))
             throw Fail.With($"{rec.AdapterType} does not stream order books — see connectors_list: features.order_book.");
 
         var found = FindSymbol(rec.Id, text);
         if (found is null)
         {
             // Lists at most 20 streaming names to keep the error short.
-            var streaming = acm.OrderBookRows(rec.Id).Select(r => r.Name).Take(20).ToList();
+            var streaming = _store.OrderBookRows(rec.Id).Select(r => r.Name).Take(20).ToList();
             throw Fail.With($"No symbol \"{text}\" on \"{rec.Name}\".{(streaming.Count > 0 ? " Streaming books: " + string.Join(", ", streaming) + "." : " Use account_symbols to find the key.")}");
         }
 
         // Any symbol from the account's symbol book passes the lookup, so a missing streaming row
         // here means not subscribed or not live.
-        var r = acm.OrderBookRow(rec.Id, found.Value.Item1);
+        var r = _store.OrderBookRow(rec.Id, found.Value.Item1);
         if (r is not null) return r.Value;
 
         throw NotStreaming(rec, found.Value.Item1, found.Value.Item2);
@@ -474,9 +474,9 @@ public sealed class OrderBookTools
         var label = Label(key, name);
         // Checked in order: no depth support first, then a stopped account, then a missing
         // subscription, so each error names the most basic cause.
-        if (!acm.SupportsOrderBook(rec.Id))
+        if (!_store.SupportsOrderBook(rec.Id))
             return Fail.With($"{rec.AdapterType} does not stream order books — see connectors_list: features.order_book.");
-        if (!acm.State(rec.Id).Running)
+        if (!_store.State(rec.Id).Running)
             return Fail.With($"\"{rec.Name}\" is not running, so {label} has no live book — start the account (a saved order-book subscription streams on start).");
         return Fail.With($"The book of {label} is not streaming on \"{rec.Name}\" — call account_orderbook_subscribe first.");
     }
