@@ -178,8 +178,8 @@ public sealed class OrderBookTools
             crossed = b.IsCrossed,
             perSecond = row.PerSecond,
             quote = QuoteOf(row, b),
-            bids = b.Bids.Take(shown).Select(l => (object)Level(l, digits)).ToList(),
-            asks = b.Asks.Take(shown).Select(l => (object)Level(l, digits)).ToList(),
+            bids = b.Bids.Take(shown).Select(l => Level(l, digits)).ToList(),
+            asks = b.Asks.Take(shown).Select(l => Level(l, digits)).ToList(),
             note = "Levels are best-first (bids by descending price, asks ascending), aggregated by price. "
                  + "The sums cover every level the connector keeps, not only the ones shown.",
         });
@@ -350,8 +350,8 @@ public sealed class OrderBookTools
                 bidLevels = finalBook.Bids.Length, askLevels = finalBook.Asks.Length,
                 sumBidVolume = Math.Round(finalBook.SumBidVolume, 4), sumAskVolume = Math.Round(finalBook.SumAskVolume, 4),
                 bidShare = Math.Round(finalBook.BidShare, 4),
-                bids = finalBook.Bids.Take(5).Select(l => (object)Level(l, digits)).ToList(),
-                asks = finalBook.Asks.Take(5).Select(l => (object)Level(l, digits)).ToList(),
+                bids = finalBook.Bids.Take(5).Select(l => Level(l, digits)).ToList(),
+                asks = finalBook.Asks.Take(5).Select(l => Level(l, digits)).ToList(),
             },
             note = "books.published counts every book MELRORO published in the window (exact); observed_by_polling is how many a 50 ms poll caught. "
                  + "crossed/dropped/pruned are the connector's own counters over the window.",
