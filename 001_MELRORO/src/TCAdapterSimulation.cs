@@ -125,21 +125,20 @@ public class TCAdapterSimulation : TCAdapterBase
 
     public override IEnumerable<TCTrade> LoadTradesFromSource()
     {
-        var data = _simulationEngine.Trades.Values;
         var result = new List<TCTrade>();
 
-        foreach (var arr in data)
+        foreach (var trade in _simulationEngine.Trades.Values)
         {
             result.Add(new TCTrade
             {
-                TradeID = arr.TradeID,
-                SymbolKey = arr.SymbolKey,
-                SymbolName = arr.SymbolName,
-                Direction = arr.Direction,
-                LotSize = arr.LotSize,
-                OpenPrice = arr.OpenPrice,
-                OpenTime = arr.OpenTime,
-                Comment = arr.Comment
+                TradeID = trade.TradeID,
+                SymbolKey = trade.SymbolKey,
+                SymbolName = trade.SymbolName,
+                Direction = trade.Direction,
+                LotSize = trade.LotSize,
+                OpenPrice = trade.OpenPrice,
+                OpenTime = trade.OpenTime,
+                Comment = trade.Comment
             });
         }
         return result;
@@ -149,19 +148,19 @@ public class TCAdapterSimulation : TCAdapterBase
     {
         var result = new List<TCTradeHistory>();
 
-        foreach (var arr in _simulationEngine.TradesHistory.Values)
+        foreach (var trade in _simulationEngine.TradesHistory.Values)
         {
             result.Add(new TCTradeHistory(
-                arr.TradeID,
-                arr.SymbolKey,
-                arr.SymbolName,
-                arr.Direction,
-                arr.LotSize,
-                arr.OpenPrice,
-                arr.OpenTime,
-                arr.ClosePrice,
-                arr.CloseTime,
-                arr.Comment,
+                trade.TradeID,
+                trade.SymbolKey,
+                trade.SymbolName,
+                trade.Direction,
+                trade.LotSize,
+                trade.OpenPrice,
+                trade.OpenTime,
+                trade.ClosePrice,
+                trade.CloseTime,
+                trade.Comment,
                 "<adapter_id>",
                 "<adapter_type>",
                 false));

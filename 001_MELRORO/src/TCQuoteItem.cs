@@ -53,7 +53,7 @@ namespace MELRORO
             this.AveragePrice = Math.Round((quote.Bid + quote.Ask) / 2.0, Digits);
 
             // Store the raw spread multiplied by 10^(item.Digits) so we get integer-like values
-            this.Spread = MultiplyerForDigits(this.Digits, (quote.Ask - quote.Bid));
+            this.Spread = ScaleByDigits(this.Digits, (quote.Ask - quote.Bid));
 
             // Processed is counted by both update paths. Counter is not; it is incremented here
             // and advanced with Add(1) in the benchmark path.
@@ -72,7 +72,7 @@ namespace MELRORO
             // Delta100Ticks is the mid of GetLast minus the mid of GetFirst, scaled to points.
             // Example: with Digits 5, mids of 1.10000 and 1.10030 give 30. When the buffer holds a
             // single quote, both ends are the same quote, so the result is 0.
-            this.Delta100Ticks = MultiplyerForDigits(this.Digits, (((last.Ask + last.Bid) / 2.0) - ((first.Ask + first.Bid) / 2.0)));
+            this.Delta100Ticks = ScaleByDigits(this.Digits, (((last.Ask + last.Bid) / 2.0) - ((first.Ask + first.Bid) / 2.0)));
 
             this.Counter.Increment();
         }
@@ -87,7 +87,7 @@ namespace MELRORO
             this.AveragePrice = Math.Round((quote.Bid + quote.Ask) / 2.0, Digits);
 
             // Store the raw spread multiplied by 10^(item.Digits) so we get integer-like values
-            this.Spread = MultiplyerForDigits(this.Digits, (quote.Ask - quote.Bid));
+            this.Spread = ScaleByDigits(this.Digits, (quote.Ask - quote.Bid));
 
             this.Processed = this.Processed + 1;
 
@@ -99,11 +99,11 @@ namespace MELRORO
         }
 
         /// <summary>
-        /// Calculates a power-of-10 multiplier based on provided number of digits.
+        /// Scales a value by the power of 10 given by the number of digits.
         /// </summary>
         /// <param name="digits">Number of decimal places (0 returns 1, 4 ->10^4, 5-> 10^5 etc.).</param>
         /// <param name="value"></param>
-        private double MultiplyerForDigits(int digits, double value)
+        private double ScaleByDigits(int digits, double value)
         {
             int mult = 0;
 
@@ -111,14 +111,14 @@ namespace MELRORO
             if (digits == 0)
             {
                 mult = 1;
-                return Math.Round((double)(value * mult), digits);
+                return Math.Round(value * mult, digits);
             }
 
             // Example: with digits 5, a spread of 0.00012 becomes 12.
             if (digits > 0)
             {
                 mult = (int)Math.Pow(10, digits);
-                return Math.Round((double)(value * mult), digits);
+                return Math.Round(value * mult, digits);
             }
             else
             {

@@ -175,12 +175,12 @@ namespace MELRORO
                 _pendingResponses.TryRemove(clOrdId, out var found))
                 pending = found;
 
-            // Compute server response time if we recorded the send timestamp
-            DateTime? responseTime = null;
+            // The local send time recorded for this ClOrdID, if any
+            DateTime? sentAtUtc = null;
             // The send time is removed here even when no waiter is left, so entries do not pile up
             // for answered orders.
             if (!string.IsNullOrEmpty(clOrdId) && _sendTimeByClOrdId.TryRemove(clOrdId, out var sentAt))
-                responseTime = sentAt;
+                sentAtUtc = sentAt;
 
             var resp = new TCOrderResponse(
                 IsSuccess:       !isRejected && !isCanceled,
@@ -194,7 +194,7 @@ namespace MELRORO
                 Direction:       direction,
                 AdapterID:       "<adapter_id>",
                 AdapterType:     "<adapter_type>",
-                SentAtUtc:       responseTime);   // local clock recorded at TrySendNewOrderSingle
+                SentAtUtc:       sentAtUtc);   // local clock recorded at TrySendNewOrderSingle
 
             if (pending != null)
                 pending.Value.Item1.TrySetResult(resp);
