@@ -72,7 +72,7 @@ namespace MELRORO
         public TCAdapterT5(TCAdapterT5Settings settings)
             : base(settings)
         {
-            // TCAdapterBase ctor primes FeatureFlags from settings; this refreshes again from config.xml after other fields exist.
+            // TCAdapterBase ctor primes FeatureFlags from settings; this refreshes again from the embedded feature flags after other fields exist.
             LoadFeatureFlagsFromConfig();
             Settings = settings;
         }
