@@ -75,21 +75,21 @@ namespace MELRORO.Ark
         // the facade turns this into TCTrader's DisconnectionReason/Disconnected path.
         internal event Action<string> SessionLost;
 
-        // Orders placed from another session/device (Ark_alg.md §9): a fill not matching any pending
+        // Orders placed from another session/device: a fill not matching any pending
         // order this instance placed — hedge/PnL events carrying a positionId, or a fill whose order
         // carried our Comment but isn't tracked here.
         internal event Action<ArkFill, ArkPendingOrder> ExternalFill;
 
-        // Server-side execution confirmed for an order placed through this instance (Ark_alg.md §7).
+        // Server-side execution confirmed for an order placed through this instance.
         internal event Action<ArkOrderHit> OrderHit;
 
-        // The dealer rejected/failed an order this instance placed (Ark_alg.md §7).
+        // The dealer rejected/failed an order this instance placed.
         internal event Action<ArkPendingOrder> DealerRejected;
 
         // Testability seam: the listener-platform host list; null uses the live HttpHost endpoint.
         internal Func<CancellationToken, Task<List<BrokerModel>>> BrokerSource { get; set; }
 
-        // Ark_alg.md §3 login → Redis → account selection → snapshot.
+        // Login → Redis → account selection → snapshot.
         internal async Task ConnectAsync(CancellationToken ct = default(CancellationToken))
         {
             // Guards a second ConnectAsync even from a racing thread: Exchange returns the prior
@@ -101,8 +101,8 @@ namespace MELRORO.Ark
             // disposed when the connect ends, so later background work uses _cts.Token directly.
             using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _cts.Token))
             {
-                // Ark_alg.md §2: the broker came from the listener platform; without it LoadBrokers
-                // falls back to its hardcoded default list (kept intentionally for Phase 1).
+                // The broker came from the listener platform; without BrokerSource, LoadBrokers reads
+                // the list from its HttpHost endpoint.
                 List<BrokerModel> brokers = BrokerSource != null
                     ? await BrokerSource(linked.Token).ConfigureAwait(false)
                     : await LoadBrokers.LoadAsync(null, linked.Token).ConfigureAwait(false);
@@ -126,8 +126,8 @@ namespace MELRORO.Ark
                 Wire(_redis);
                 await RunStartupAsync(linked.Token).ConfigureAwait(false);
 
-                // Relogin events (Ark_alg.md §5): re-fetch the whole startup snapshot;
-                // lost session surfaces through Ark_alg.md §10.
+                // Relogin events: re-fetch the whole startup snapshot;
+                // a lost session surfaces through SessionLost.
                 Session.Relogged += OnRelogged;
                 Session.SessionLost += OnSessionLost;
                 Session.StartHeartbeat();
@@ -186,14 +186,14 @@ namespace MELRORO.Ark
             };
         }
 
-        // Fully event-driven, no polling (Ark_alg.md §6): each reflection updates only its own model.
+        // Fully event-driven, no polling: each reflection updates only its own model.
         private void OnAccountReflection(object sender, ArkReflection r)
         {
             if (!_stopped) Book?.OnReflection(r);
         }
 
-        // Account-level sub-channel events (Ark_alg.md §6 #27) touch only server status — they
-        // never replace balances/PnL, which come solely from the user channel (Ark_alg.md §8).
+        // Account-level sub-channel events touch only server status — they
+        // never replace balances/PnL, which come solely from the user channel.
         private void OnPublicAccountReflection(object sender, ArkReflection r)
         {
             if (!_stopped) Book?.OnPublicReflection(r);
@@ -205,7 +205,7 @@ namespace MELRORO.Ark
         }
 
         // A fill caused by a server-side order hit is recorded so the delayed OrderHit for that
-        // order is suppressed (Ark_alg.md §7 vs §9). Entries leave after 10 min.
+        // order is suppressed. Entries leave after 10 min.
         internal void RaiseExternal(ArkFill fill, ArkPendingOrder order)
         {
             // Only fills that carry a ReasonOrderId are recorded; that is the id a delayed
@@ -246,8 +246,8 @@ namespace MELRORO.Ark
             });
         }
 
-        // Generic policy broadcasts carry only a policy id (Ark_alg.md §6.5): fetch the policy detail
-        // and hand it to the book. A plain-REST failure is logged and the last policy kept (§6.5).
+        // Generic policy broadcasts carry only a policy id: fetch the policy detail
+        // and hand it to the book. A plain-REST failure is logged and the last policy kept.
         private async Task RefetchGenericPolicyAsync(long policyId)
         {
             try
@@ -258,7 +258,7 @@ namespace MELRORO.Ark
                 // treated as failure.
                 if (resp.Failed || !resp.Success || !(resp.Data is Newtonsoft.Json.Linq.JObject d))
                 {
-                    // MAG-1: swallowed read failure — the stale copy is kept, but a missed generic
+                    // Swallowed read failure — the stale copy is kept, but a missed generic
                     // policy update is account-wide, so log it.
                     ArkLog.Warn($"Generic policy {policyId} re-read failed: {resp}");
                     return;
@@ -268,7 +268,7 @@ namespace MELRORO.Ark
             catch (Exception e) { if (!_stopped) ArkLog.Warn($"Generic policy {policyId} re-read failed: {e.Message}"); }
         }
 
-        // AmountScale rides the setting broadcast (Ark_alg.md §2); block wire totals use it (§8).
+        // AmountScale rides the setting broadcast; block wire totals use it.
         private void OnSpaceStationSetting(string key, string value)
         {
             // The key is compared case-insensitively. A value that does not parse, or missing
@@ -289,7 +289,7 @@ namespace MELRORO.Ark
 
         private async Task RunStartupAsync(CancellationToken ct)
         {
-            // Whole-snapshot deadline (MAG-10): a hung HTTP step would otherwise stall ConnectAsync
+            // Whole-snapshot deadline: a hung HTTP step would otherwise stall ConnectAsync
             // with no terminal event. Abandons waiting, not the request's CancellationToken.
             try
             {
@@ -304,7 +304,7 @@ namespace MELRORO.Ark
                 throw new Exception("ARK returned no tradable symbols");
         }
 
-        // Ark_alg.md §5 phase 6/7: bind the user channel (narrow only), seed the book.
+        // Bind the user channel (narrow only), seed the book.
         internal Task SelectAccountAsync(ArkAccountSelection selection)
         {
             // The private channel is subscribed to before the book is seeded, so reflections for
@@ -318,14 +318,14 @@ namespace MELRORO.Ark
             // A missing login info keeps the book's current scale instead of resetting it.
             Book.AmountScale = Session.Info?.AmountScale ?? Book.AmountScale;
             Book.CalculateHoldingMarginLive = selection.CalculateHoldingMarginLive;
-            // The spread source (Ark_alg.md §6.4): effective bound/cash spreads derive from the
+            // The spread source: effective bound/cash spreads derive from the
             // active currency policy, not the (often zeroed) symbol ctrl.
             MD.SetSpreadPolicy(selection.CurrencyPolicy);
-            ArkLog.Info($"Account {selection.UserId} selected: currencyPolicy={selection.CurrencyPolicy?.PolicyId} ({selection.CurrencyPolicy?.Props.Count ?? 0} currencies) genericPolicy={selection.GenericPolicy?.PolicyId} hedge={selection.GenericPolicy?.HedgeCalculation}");  // NI-3
+            ArkLog.Info($"Account {selection.UserId} selected: currencyPolicy={selection.CurrencyPolicy?.PolicyId} ({selection.CurrencyPolicy?.Props.Count ?? 0} currencies) genericPolicy={selection.GenericPolicy?.PolicyId} hedge={selection.GenericPolicy?.HedgeCalculation}");
             return Task.CompletedTask;
         }
 
-        // One account refresh at a time (Ark_alg.md §6.5): concurrent triggers do NOT run
+        // One account refresh at a time: concurrent triggers do NOT run
         // in parallel — they coalesce into the widest pending scope and one follow-up refresh.
         internal void RequestRefresh(ArkRefresh scope)
         {
@@ -354,7 +354,7 @@ namespace MELRORO.Ark
                         _refreshPending = ArkRefresh.None;
                         // _refreshRunning is reset inside the same lock that checks for pending
                         // work, so a request can never be stranded with no worker running.
-                        if (next == ArkRefresh.None || _stopped) { _refreshRunning = false; break; }  // CON-8: don't refresh a stopped book
+                        if (next == ArkRefresh.None || _stopped) { _refreshRunning = false; break; }  // don't refresh a stopped book
                     }
                     try { ArkLog.Info($"Account refresh ({next})"); await _startup.RefreshAccountAsync(Session.UserId, next, _cts.Token).ConfigureAwait(false); }
                     catch (Exception e) { if (!_stopped) ArkLog.Warn($"Account refresh ({next}) failed: {e.Message}"); }
@@ -362,7 +362,7 @@ namespace MELRORO.Ark
             });
         }
 
-        // A policy-update broadcast carrying only the id (Ark_alg.md §6.5, NI-2): fetch the policy
+        // A policy-update broadcast carrying only the id: fetch the policy
         // detail by its tab and re-run selection logic with the account's userId.
         private async Task ReselectAsync(long? currencyPolicyId, long? genericPolicyId)
         {
@@ -400,10 +400,10 @@ namespace MELRORO.Ark
             catch (Exception e) { if (!_stopped) ArkLog.Warn("Account re-selection failed: " + e.Message); }
         }
 
-        // Own-session redis-subscription reflections (Ark_alg.md §5/§10) for our user only.
+        // Own-session redis-subscription reflections for our user only.
         // Token 7 (Login_Client_Office) is judged after any in-flight login, unless the account
         // is multi-session. Tokens 14 and 16 end this session unless they carry another redisKey.
-        // 9 from our user is only an "update" for the total live-user count (§11).
+        // 9 from our user is only an "update" for the total live-user count.
         internal void OnSessionReflection(object sender, ArkReflection r)
         {
             if (_stopped || Session == null) return;
@@ -515,14 +515,14 @@ namespace MELRORO.Ark
             return Symbols.AvailableSymbolsByName.Keys.ToList();
         }
 
-        // Idempotent: GUI-stop dispose can race AlgoManager's own disposal (LIB-1).
+        // Idempotent: GUI-stop dispose can race AlgoManager's own disposal.
         internal void Stop()
         {
             // _stopped is volatile, but the check and set are not atomic; two racing callers can
             // both go on, and the steps below must tolerate running twice.
             if (_stopped) return;
             _stopped = true;
-            // Cancel in-flight order round-trips so TD.Stop() can't strand a wait timeout (CON-1).
+            // Cancel in-flight order round-trips so TD.Stop() can't strand a wait timeout.
             try { _cts.Cancel(); } catch { }
             if (Session != null)
             {
@@ -542,7 +542,7 @@ namespace MELRORO.Ark
             ExternalFill = null;  // unsubscribe the facade handlers so a live late fill can't fire
             OrderHit = null;      // into a disposing owner
             DealerRejected = null;
-            // Detach the relisted-order refresh before the account drops its subscribers (CON-6).
+            // Detach the relisted-order refresh before the account drops its subscribers.
             Orders?.Stop(); TD?.Stop(); MD?.Stop(); _redis?.Stop();
             // Cleared last so that anything raised during the stop steps above can still reach the
             // facade.
