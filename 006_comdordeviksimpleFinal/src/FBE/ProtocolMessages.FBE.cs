@@ -180,9 +180,8 @@ namespace com.dordevik.simple.Final.FBE
 
         /// <summary>
         /// Allocates a new body at the end of the buffer and points the slot at FBEOffset to it.
-        /// The local named fbeStructOffset holds the body size, and fbeStructSize holds the body's
-        /// offset relative to the buffer offset. On success the buffer is left shifted to the body,
-        /// and the returned offset must go to SetEnd.
+        /// On success the buffer is left shifted to the body, and the returned offset must go to
+        /// SetEnd.
         /// </summary>
         public long SetBegin()
         {
@@ -190,22 +189,22 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)(this.FBEBody);
+            uint fbeStructSize = (uint)(this.FBEBody);
             // Allocate returns the absolute position of the new block, so subtracting the buffer
             // offset gives the value stored in the pointer slot.
-            uint fbeStructSize = (uint)(_buffer.Allocate(fbeStructOffset) - _buffer.Offset);
-            Debug.Assert(((fbeStructSize > 0) && ((_buffer.Offset + fbeStructSize + fbeStructOffset) <= _buffer.Size)), "Model is broken!");
-            if ((fbeStructSize == 0) || ((_buffer.Offset + fbeStructSize + fbeStructOffset) > _buffer.Size))
+            uint fbeStructOffset = (uint)(_buffer.Allocate(fbeStructSize) - _buffer.Offset);
+            Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + fbeStructSize) <= _buffer.Size)), "Model is broken!");
+            if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + fbeStructSize) > _buffer.Size))
                 return 0;
 
             // The pointer is written first, then the header at the body: the size at +0 and the
             // type at +4.
-            Write(FBEOffset, fbeStructSize);
-            Write(fbeStructSize, fbeStructOffset);
-            Write(fbeStructSize + 4, (uint)FBEType);
+            Write(FBEOffset, fbeStructOffset);
+            Write(fbeStructOffset, fbeStructSize);
+            Write(fbeStructOffset + 4, (uint)FBEType);
             // The shift makes the field models, built at 4 + 4 onwards, write inside the new body.
-            _buffer.Shift(fbeStructSize);
-            return fbeStructSize;
+            _buffer.Shift(fbeStructOffset);
+            return fbeStructOffset;
         }
 
         public void SetEnd(long fbeBegin)
@@ -662,17 +661,17 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)(this.FBEBody);
-            uint fbeStructSize = (uint)(_buffer.Allocate(fbeStructOffset) - _buffer.Offset);
-            Debug.Assert(((fbeStructSize > 0) && ((_buffer.Offset + fbeStructSize + fbeStructOffset) <= _buffer.Size)), "Model is broken!");
-            if ((fbeStructSize == 0) || ((_buffer.Offset + fbeStructSize + fbeStructOffset) > _buffer.Size))
+            uint fbeStructSize = (uint)(this.FBEBody);
+            uint fbeStructOffset = (uint)(_buffer.Allocate(fbeStructSize) - _buffer.Offset);
+            Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + fbeStructSize) <= _buffer.Size)), "Model is broken!");
+            if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + fbeStructSize) > _buffer.Size))
                 return 0;
 
-            Write(FBEOffset, fbeStructSize);
-            Write(fbeStructSize, fbeStructOffset);
-            Write(fbeStructSize + 4, (uint)FBEType);
-            _buffer.Shift(fbeStructSize);
-            return fbeStructSize;
+            Write(FBEOffset, fbeStructOffset);
+            Write(fbeStructOffset, fbeStructSize);
+            Write(fbeStructOffset + 4, (uint)FBEType);
+            _buffer.Shift(fbeStructOffset);
+            return fbeStructOffset;
         }
 
         public void SetEnd(long fbeBegin)
@@ -1113,17 +1112,17 @@ namespace com.dordevik.simple.Final.FBE
                 return 0;
 
             // Allocates the 26-byte body and writes its header with type 6.
-            uint fbeStructOffset = (uint)(this.FBEBody);
-            uint fbeStructSize = (uint)(_buffer.Allocate(fbeStructOffset) - _buffer.Offset);
-            Debug.Assert(((fbeStructSize > 0) && ((_buffer.Offset + fbeStructSize + fbeStructOffset) <= _buffer.Size)), "Model is broken!");
-            if ((fbeStructSize == 0) || ((_buffer.Offset + fbeStructSize + fbeStructOffset) > _buffer.Size))
+            uint fbeStructSize = (uint)(this.FBEBody);
+            uint fbeStructOffset = (uint)(_buffer.Allocate(fbeStructSize) - _buffer.Offset);
+            Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + fbeStructSize) <= _buffer.Size)), "Model is broken!");
+            if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + fbeStructSize) > _buffer.Size))
                 return 0;
 
-            Write(FBEOffset, fbeStructSize);
-            Write(fbeStructSize, fbeStructOffset);
-            Write(fbeStructSize + 4, (uint)FBEType);
-            _buffer.Shift(fbeStructSize);
-            return fbeStructSize;
+            Write(FBEOffset, fbeStructOffset);
+            Write(fbeStructOffset, fbeStructSize);
+            Write(fbeStructOffset + 4, (uint)FBEType);
+            _buffer.Shift(fbeStructOffset);
+            return fbeStructOffset;
         }
 
         public void SetEnd(long fbeBegin)

@@ -170,17 +170,17 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)(this.FBEBody);
-            uint fbeStructSize = (uint)(_buffer.Allocate(fbeStructOffset) - _buffer.Offset);
-            Debug.Assert(((fbeStructSize > 0) && ((_buffer.Offset + fbeStructSize + fbeStructOffset) <= _buffer.Size)), "Model is broken!");
-            if ((fbeStructSize == 0) || ((_buffer.Offset + fbeStructSize + fbeStructOffset) > _buffer.Size))
+            uint fbeStructSize = (uint)(this.FBEBody);
+            uint fbeStructOffset = (uint)(_buffer.Allocate(fbeStructSize) - _buffer.Offset);
+            Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + fbeStructSize) <= _buffer.Size)), "Model is broken!");
+            if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + fbeStructSize) > _buffer.Size))
                 return 0;
 
-            Write(FBEOffset, fbeStructSize);
-            Write(fbeStructSize, fbeStructOffset);
-            Write(fbeStructSize + 4, (uint)FBEType);
-            _buffer.Shift(fbeStructSize);
-            return fbeStructSize;
+            Write(FBEOffset, fbeStructOffset);
+            Write(fbeStructOffset, fbeStructSize);
+            Write(fbeStructOffset + 4, (uint)FBEType);
+            _buffer.Shift(fbeStructOffset);
+            return fbeStructOffset;
         }
 
         public void SetEnd(long fbeBegin)
