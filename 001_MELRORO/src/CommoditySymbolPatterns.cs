@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace MELRORO
 {
-    internal static partial class GeneratedRegexTests
+    internal static partial class CommoditySymbolPatterns
     {
         /// <summary>
         /// Alternation order matters: GASOLINE and GAS USD are tried before bare RB, and trailing
