@@ -291,7 +291,7 @@ internal sealed class ArkAccountBook
                             if (d["directCalculation"] is JToken a1 && a1.Type == JTokenType.Boolean)
                                 cur.directCalculation = d.Value<bool>("directCalculation");
                             if (d["refDirectCalculation"] is JToken a2 && a2.Type == JTokenType.Boolean)
-                                cur.refDirectCaluclation = d.Value<bool>("refDirectCalculation");
+                                cur.refDirectCalculation = d.Value<bool>("refDirectCalculation");
                             if (d["tradingStatus"] != null) cur.tradingStatus = (int)ArkJson.Long(d, "tradingStatus");
                             if (d["decimalDigits"] != null) cur.decimalDigits = (int)ArkJson.Long(d, "decimalDigits");
                             if (d["spreadFromBid"] is JToken a3 && a3.Type == JTokenType.Boolean) cur.spreadFromBid = d.Value<bool>("spreadFromBid");
@@ -697,8 +697,8 @@ internal sealed class ArkAccountBook
             decimal diff = p.OpenAmount * (decimal)c.contractSize *
                 (DirectPrice(c, cp) - DirectPrice(c, p.PosPrice));
             if (p.PosType == 2) diff *= -1;
-            decimal rcp = diff >= 0 ? (c.refDirectCaluclation ? rpr?.SourceBid ?? 0 : rpr?.SourceAsk ?? 0)
-                : (c.refDirectCaluclation ? rpr?.SourceAsk ?? 0 : rpr?.SourceBid ?? 0);
+            decimal rcp = diff >= 0 ? (c.refDirectCalculation ? rpr?.SourceBid ?? 0 : rpr?.SourceAsk ?? 0)
+                : (c.refDirectCalculation ? rpr?.SourceAsk ?? 0 : rpr?.SourceBid ?? 0);
             return rcp == 0;
         }
         return p.PosType == 1 ? (rpr?.SourceBid ?? 0) == 0 : (rpr?.SourceAsk ?? 0) == 0;
@@ -741,7 +741,7 @@ internal sealed class ArkAccountBook
         if (c.referenceCurrencyId == ArkAccountBook.SuperRootCurrencyId) return 1;
         if (!_symbols.TryGet(c.referenceCurrencyId, out _)) return 0;
         ArkPriceBook.Entry? pr = _prices.Get(c.referenceCurrencyId);
-        return (profitable ? c.refDirectCaluclation : !c.refDirectCaluclation) ? pr?.Bid ?? 0 : pr?.Ask ?? 0;
+        return (profitable ? c.refDirectCalculation : !c.refDirectCalculation) ? pr?.Bid ?? 0 : pr?.Ask ?? 0;
     }
 
     /// <summary>
@@ -752,7 +752,7 @@ internal sealed class ArkAccountBook
         => price == 0 ? 0 : c.directCalculation ? price : 1 / price;
 
     private static decimal RefDirectPrice(Currency c, decimal price)
-        => price == 0 ? 0 : c.refDirectCaluclation ? price : 1 / price;
+        => price == 0 ? 0 : c.refDirectCalculation ? price : 1 / price;
 
     /// <summary>
     /// Aggregates positions per currency and side, using amount-weighted average prices, then

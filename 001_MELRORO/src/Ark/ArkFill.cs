@@ -39,7 +39,7 @@ internal sealed class ArkFill
 
 	internal string Reason { get; init; }
 
-	internal long ReasonOrderId => TryParseReason(Reason, out var num, out _) ? num : 0;
+	internal long ReasonOrderId => TryParseReason(Reason, out var orderId, out _) ? orderId : 0;
 
 	internal string ReasonKind => TryParseReason(Reason, out _, out var kind) ? kind : null;
 
@@ -56,12 +56,12 @@ internal sealed class ArkFill
 		{
 			return false;
 		}
-		int num = reason.IndexOf('-');
-		if (!ArkFormat.TryParseLong((num < 0 ? reason : reason[..num]).Trim(), out orderId) || orderId <= 0)
+		int dashIndex = reason.IndexOf('-');
+		if (!ArkFormat.TryParseLong((dashIndex < 0 ? reason : reason[..dashIndex]).Trim(), out orderId) || orderId <= 0)
 		{
 			return false;
 		}
-		kind = ((num < 0) ? string.Empty : reason[(num + 1)..].Trim());
+		kind = ((dashIndex < 0) ? string.Empty : reason[(dashIndex + 1)..].Trim());
 		return true;
 	}
 

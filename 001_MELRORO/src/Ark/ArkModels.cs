@@ -51,7 +51,7 @@ internal sealed class Currency
     public double contractSize { get; set; }
     public int referenceCurrencyId { get; set; }
     public bool directCalculation { get; set; }
-    [JsonProperty("refDirectCalculation")] public bool refDirectCaluclation { get; set; }
+    [JsonProperty("refDirectCalculation")] public bool refDirectCalculation { get; set; }
     public int tradingStatus { get; set; }
     public long amountUnitId { get; set; }
 }

@@ -47,72 +47,72 @@ internal sealed class ArkServerClock
 		{
 			return TimeSpan.Zero;
 		}
-		string text2 = text.Trim();
-		bool flag = text2.StartsWith("-");
+		string trimmed = text.Trim();
+		bool negative = trimmed.StartsWith("-");
 		// The minutes part is read as two digits, padded on the right. "+5:30" and "5.3" both give
 		// 5h30m, and "-5:45" gives -5h45m. An unparseable minutes part becomes 0.
-		string[] array = text2.TrimStart('+', '-').Split('.', ':');
-		int result;
-		if (!int.TryParse(array[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
+		string[] parts = trimmed.TrimStart('+', '-').Split('.', ':');
+		int hours;
+		if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out hours))
 		{
 			return TimeSpan.Zero;
 		}
-		int result2 = 0;
-		if (array.Length > 1 && !int.TryParse(array[1].PadRight(2, '0').Substring(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture, out result2))
+		int minutes = 0;
+		if (parts.Length > 1 && !int.TryParse(parts[1].PadRight(2, '0').Substring(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture, out minutes))
 		{
-			result2 = 0;
+			minutes = 0;
 		}
-		TimeSpan timeSpan = new TimeSpan(result, result2, 0);
-		if (!flag)
+		TimeSpan offset = new TimeSpan(hours, minutes, 0);
+		if (!negative)
 		{
-			return timeSpan;
+			return offset;
 		}
-		return -timeSpan;
+		return -offset;
 	}
 
 	internal DateTime? ToUtc(string serverTime)
 	{
-		if (!ArkFormat.TryParseTickTime(serverTime, out var ticks))
+		if (!ArkFormat.TryParseTickTime(serverTime, out var serverDateTime))
 		{
 			return null;
 		}
 		// Server time minus the offset gives UTC, so a +2h offset maps 12:00 server time to 10:00
 		// UTC.
-		return DateTime.SpecifyKind(ticks - Offset, DateTimeKind.Utc);
+		return DateTime.SpecifyKind(serverDateTime - Offset, DateTimeKind.Utc);
 	}
 
 	/// <summary>Feeds an observation from a position reflection: serverTime is the server's timestamp, receivedUtc the matching UTC instant.</summary>
 	internal void Observe(string serverTime, DateTime receivedUtc)
 	{
-		if (!ArkFormat.TryParseTickTime(serverTime, out var ticks))
+		if (!ArkFormat.TryParseTickTime(serverTime, out var serverDateTime))
 		{
 			return;
 		}
 		// Rounded to the nearest 15 minutes, so a server-to-UTC gap of 1h58m becomes 2h.
-		TimeSpan timeSpan = TimeSpan.FromTicks((long)Math.Round((double)(ticks - receivedUtc).Ticks / (double)Quantum.Ticks) * Quantum.Ticks);
+		TimeSpan observedOffset = TimeSpan.FromTicks((long)Math.Round((double)(serverDateTime - receivedUtc).Ticks / (double)Quantum.Ticks) * Quantum.Ticks);
 		lock (_gate)
 		{
 			// Seeing the current offset again resets the streak, so the three agreeing
 			// observations must be consecutive.
-			if (timeSpan == _offset)
+			if (observedOffset == _offset)
 			{
 				_agree = 0;
 				return;
 			}
-			if (timeSpan == _candidate)
+			if (observedOffset == _candidate)
 			{
 				_agree++;
 			}
 			else
 			{
 				// Any different value restarts the count at one.
-				_candidate = timeSpan;
+				_candidate = observedOffset;
 				_agree = 1;
 			}
 			if (_agree >= 3)
 			{
-				ArkLog.Warn($"ARK server clock offset {_offset} -> {timeSpan} (observed from trade reflections)");
-				_offset = timeSpan;
+				ArkLog.Warn($"ARK server clock offset {_offset} -> {observedOffset} (observed from trade reflections)");
+				_offset = observedOffset;
 				_agree = 0;
 			}
 		}

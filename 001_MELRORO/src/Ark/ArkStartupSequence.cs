@@ -35,11 +35,11 @@ internal sealed class ArkStartupSequence
 		// and mail lists do not depend on it and run beside it; any failure in the three fails the
 		// whole run.
 		Task shared = Task.Run(() => UsersPoliciesAndAccountAsync(selectAccount, ct), ct);
-		Task currencies = Task.Run(() => FetchAsync("admin", "amountUnit", "amountUnit", ct), ct);
+		Task amountUnits = Task.Run(() => FetchAsync("admin", "amountUnit", "amountUnit", ct), ct);
 		// The mail window is built from the time when startup begins, not from when the request is
 		// sent.
 		Task mails = Task.Run(() => FetchAsync("admin", "email" + BuildMailQuery(DateTime.UtcNow, _session.Info?.ServerGmtOffset), "email", ct), ct);
-		await Task.WhenAll(shared, currencies, mails).ConfigureAwait(continueOnCapturedContext: false);
+		await Task.WhenAll(shared, amountUnits, mails).ConfigureAwait(continueOnCapturedContext: false);
 	}
 
 	internal Action<JToken> CurrenciesLoaded { get; set; }
@@ -91,27 +91,27 @@ internal sealed class ArkStartupSequence
 			throw new InvalidOperationException($"ARK account {userId} cannot be selected: currency policy {arkUserInfo.CurrencyPolicyId} details unavailable ({details})");
 		}
 		ArkCurrencyPolicy currencyPolicy = ArkCurrencyPolicy.FromDetails(arkUserInfo.CurrencyPolicyId, details.Data, SymbolExists);
-		ArkApiResponse arkApiResponse = await generic.ConfigureAwait(continueOnCapturedContext: false);
+		ArkApiResponse genericPolicyResponse = await generic.ConfigureAwait(continueOnCapturedContext: false);
 		// One retry of the generic policy when the overlapped fetch failed or returned something
 		// other than a JSON object.
-		if (!GenericOk(arkApiResponse) && arkUserInfo.GenericPolicyId > 0)
+		if (!GenericOk(genericPolicyResponse) && arkUserInfo.GenericPolicyId > 0)
 		{
-			arkApiResponse = await FetchAsync("admin", $"dealer/policy/1/{arkUserInfo.GenericPolicyId}", "clientGenericPolicy", ct).ConfigureAwait(continueOnCapturedContext: false);
+			genericPolicyResponse = await FetchAsync("admin", $"dealer/policy/1/{arkUserInfo.GenericPolicyId}", "clientGenericPolicy", ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
-		if (!GenericOk(arkApiResponse))
+		if (!GenericOk(genericPolicyResponse))
 		{
-			throw new InvalidOperationException($"ARK account {userId} cannot be selected: generic policy {arkUserInfo.GenericPolicyId} unavailable ({arkApiResponse?.ToString() ?? "no id"})");
+			throw new InvalidOperationException($"ARK account {userId} cannot be selected: generic policy {arkUserInfo.GenericPolicyId} unavailable ({genericPolicyResponse?.ToString() ?? "no id"})");
 		}
-		ArkGenericPolicy genericPolicy = ArkGenericPolicy.Parse(arkUserInfo.GenericPolicyId, arkApiResponse.Data);
-		JToken token = _state.Get("publicSettings");
+		ArkGenericPolicy genericPolicy = ArkGenericPolicy.Parse(arkUserInfo.GenericPolicyId, genericPolicyResponse.Data);
+		JToken publicSettings = _state.Get("publicSettings");
 		ArkAccountSelection arkAccountSelection = new ArkAccountSelection
 		{
 			UserId = userId,
 			User = arkUserInfo,
 			CurrencyPolicy = currencyPolicy,
 			GenericPolicy = genericPolicy,
-			RefScriptFromPnL = ArkSpaceStation.GetBool(token, "refscriptfrompnl"),
-			CalculateHoldingMarginLive = ArkSpaceStation.GetBool(token, "calculateholdingmarginlive")
+			RefScriptFromPnL = ArkSpaceStation.GetBool(publicSettings, "refscriptfrompnl"),
+			CalculateHoldingMarginLive = ArkSpaceStation.GetBool(publicSettings, "calculateholdingmarginlive")
 		};
 		// With no callback the account is not handed over, but alerts and the financial refresh
 		// still run.
@@ -231,13 +231,13 @@ internal sealed class ArkStartupSequence
 		{
 			return false;
 		}
-		int? num = (int?)r.StatusCode;
-		if (num.HasValue)
+		int? statusCode = (int?)r.StatusCode;
+		if (statusCode.HasValue)
 		{
-			int valueOrDefault = num.GetValueOrDefault();
-			if (valueOrDefault >= 200)
+			int status = statusCode.GetValueOrDefault();
+			if (status >= 200)
 			{
-				return valueOrDefault < 300;
+				return status < 300;
 			}
 		}
 		return false;
@@ -262,12 +262,12 @@ internal sealed class ArkStartupSequence
 	internal static string BuildMailQuery(DateTime utcNow, string serverGmtOffset)
 	{
 		// Trims sub-second ticks so the formatted server time has whole seconds.
-		DateTime value = new DateTime(utcNow.Year, utcNow.Month, utcNow.Day, utcNow.Hour, utcNow.Minute, utcNow.Second);
+		DateTime nowWholeSeconds = new DateTime(utcNow.Year, utcNow.Month, utcNow.Day, utcNow.Hour, utcNow.Minute, utcNow.Second);
 		// The range starts one month back, shifted into server wall time. For example, 2024-03-31
 		// with offset "+2" gives 2024-03-01 02:00, because AddMonths clamps to the month's last
 		// day.
-		DateTime value2 = value.AddMonths(-1).AddHours(ArkFormat.ParseGmtOffset(serverGmtOffset));
+		DateTime fromServerTime = nowWholeSeconds.AddMonths(-1).AddHours(ArkFormat.ParseGmtOffset(serverGmtOffset));
 		DateTime maxValue = DateTime.MaxValue;
-		return "?fromDate=" + HttpUtility.UrlEncode(ArkFormat.FormatServerDateTime(value2)) + "&toDate=" + HttpUtility.UrlEncode(ArkFormat.FormatServerDateTime(maxValue));
+		return "?fromDate=" + HttpUtility.UrlEncode(ArkFormat.FormatServerDateTime(fromServerTime)) + "&toDate=" + HttpUtility.UrlEncode(ArkFormat.FormatServerDateTime(maxValue));
 	}
 }

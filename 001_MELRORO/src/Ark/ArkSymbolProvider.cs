@@ -28,10 +28,10 @@ internal class ArkSymbolProvider
 
 	internal int Load(JToken currencyData)
 	{
-		Dictionary<int, Currency> dictionary = new Dictionary<int, Currency>();
-		Dictionary<string, Currency> dictionary2 = new Dictionary<string, Currency>();
-		Dictionary<int, Currency> dictionary3 = new Dictionary<int, Currency>();
-		if (currencyData is JArray value)
+		Dictionary<int, Currency> availableById = new Dictionary<int, Currency>();
+		Dictionary<string, Currency> availableByName = new Dictionary<string, Currency>();
+		Dictionary<int, Currency> allById = new Dictionary<int, Currency>();
+		if (currencyData is JArray rows)
 		{
 			// Rows that fail to deserialize are skipped instead of aborting the whole load.
 			JsonSerializer jsonSerializer = JsonSerializer.Create(new JsonSerializerSettings
@@ -43,7 +43,7 @@ internal class ArkSymbolProvider
 					e.ErrorContext.Handled = true;
 				}
 			});
-			List<Currency> list = value.ToObject<List<Currency>>(jsonSerializer);
+			List<Currency> list = rows.ToObject<List<Currency>>(jsonSerializer);
 			foreach (Currency item in list)
 			{
 				if (item != null)
@@ -51,31 +51,31 @@ internal class ArkSymbolProvider
 					// AllById keeps every row. The by-name and available maps keep only named rows
 					// with currencyTypeId 1, and a later duplicate id or name replaces the earlier
 					// one.
-					dictionary3[item.id] = item;
+					allById[item.id] = item;
 					if (item.currencyTypeId == 1 && !string.IsNullOrEmpty(item.name))
 					{
-						dictionary[item.id] = item;
-						dictionary2[item.name] = item;
+						availableById[item.id] = item;
+						availableByName[item.name] = item;
 					}
 				}
 			}
 		}
 		// Any non-array input replaces all three maps with empty ones.
-		_byId = dictionary;
-		_byName = dictionary2;
-		_all = dictionary3;
-		ArkLog.Info($"Symbols loaded: {dictionary2.Count}");
+		_byId = availableById;
+		_byName = availableByName;
+		_all = allById;
+		ArkLog.Info($"Symbols loaded: {availableByName.Count}");
 		try
 		{
 			// An exception in a handler is logged and does not undo the load that has just been
 			// published.
-			this.Loaded?.Invoke(dictionary3);
+			this.Loaded?.Invoke(allById);
 		}
 		catch (Exception ex)
 		{
 			ArkLog.Error("Symbols Loaded handler failed: " + ex.Message);
 		}
-		return dictionary2.Count;
+		return availableByName.Count;
 	}
 
 	internal bool TryGetByName(string name, out Currency currency)
