@@ -139,8 +139,8 @@ internal sealed class ArkAccountBook
     {
         List<ArkOrder> list = [];
         if (data is not JObject) data = null;
-        foreach (JObject r in (data?[(object)"pendingOpenPositions"] as JArray ?? []).OfType<JObject>()) list.Add(PendingOpenFrom(r));
-        foreach (JObject r in (data?[(object)"pendingClosePositions"] as JArray ?? []).OfType<JObject>()) list.Add(PendingCloseFrom(r));
+        foreach (JObject r in (data?["pendingOpenPositions"] as JArray ?? []).OfType<JObject>()) list.Add(PendingOpenFrom(r));
+        foreach (JObject r in (data?["pendingClosePositions"] as JArray ?? []).OfType<JObject>()) list.Add(PendingCloseFrom(r));
         ReplaceOrders(ArkOrderKind.PendingOpen, list, ArkOrderKind.PendingOpen, ArkOrderKind.PendingClose);
     }
 
@@ -170,7 +170,7 @@ internal sealed class ArkAccountBook
         // Each one does its own locking and raises its own events before the outer event is
         // applied.
         if (r.Token == FB.WSPPosMarketingClose)
-            foreach (ArkReflection child in NestedReflections(d?[(object)"deleteCloseMarketingReflections"]))
+            foreach (ArkReflection child in NestedReflections(d?["deleteCloseMarketingReflections"]))
                 OnReflection(child);
         try
         {
@@ -547,7 +547,7 @@ internal sealed class ArkAccountBook
 
     private void TradingStatusLocked(JToken? d)
     {
-        foreach (JObject c in (d?[(object)"currencies"] as JArray ?? []).OfType<JObject>())
+        foreach (JObject c in (d?["currencies"] as JArray ?? []).OfType<JObject>())
             if (_symbols.TryGet(ArkJson.Long(c, "currencyId"), out Currency? cur))
                 cur.tradingStatus = (int)ArkJson.Long(c, "tradingStatus");
     }

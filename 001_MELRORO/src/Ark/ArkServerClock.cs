@@ -89,7 +89,7 @@ internal sealed class ArkServerClock
 			return;
 		}
 		// Rounded to the nearest 15 minutes, so a server-to-UTC gap of 1h58m becomes 2h.
-		TimeSpan observedOffset = TimeSpan.FromTicks((long)Math.Round((double)(serverDateTime - receivedUtc).Ticks / (double)Quantum.Ticks) * Quantum.Ticks);
+		TimeSpan observedOffset = TimeSpan.FromTicks((long)Math.Round((double)(serverDateTime - receivedUtc).Ticks / Quantum.Ticks) * Quantum.Ticks);
 		lock (_gate)
 		{
 			// Seeing the current offset again resets the streak, so the three agreeing
