@@ -24,9 +24,9 @@ namespace com.dordevik.simple.Final.FBE
         /// variable-length string data is counted separately in FBEExtra.
         /// </summary>
         public long FBEBody { get {
-            long _size = 4 + 4;
-            _size += Notification.FBESize;
-            return _size;
+            long size = 4 + 4;
+            size += Notification.FBESize;
+            return size;
         } }
         public override long FBEExtra {
             get {
@@ -392,18 +392,18 @@ namespace com.dordevik.simple.Final.FBE
 
         public long GetFields(out SimpleNotify fbeValue)
         {
+            long fbeCurrentOffset = 0;
             long fbeCurrentSize = 0;
-            long fbeFullSize = 0;
             fbeValue = SimpleNotify.Default;
 
             long fbeFieldSize;
 
-            Notification.FBEOffset = fbeCurrentSize;
+            Notification.FBEOffset = fbeCurrentOffset;
             fbeFieldSize = Notification.Get(out fbeValue.Notification);
+            fbeCurrentOffset += fbeFieldSize;
             fbeCurrentSize += fbeFieldSize;
-            fbeFullSize += fbeFieldSize;
 
-            return fbeFullSize;
+            return fbeCurrentSize;
         }
 
         public override long Set(SimpleNotify fbeValue)
@@ -416,17 +416,17 @@ namespace com.dordevik.simple.Final.FBE
 
         public long SetFields(SimpleNotify fbeValue)
         {
+            long fbeCurrentOffset = 0;
             long fbeCurrentSize = 0;
-            long fbeFullSize = 0;
 
             long fbeFieldSize;
 
-            Notification.FBEOffset = fbeCurrentSize;
+            Notification.FBEOffset = fbeCurrentOffset;
             fbeFieldSize = Notification.Set(fbeValue.Notification);
+            fbeCurrentOffset += fbeFieldSize;
             fbeCurrentSize += fbeFieldSize;
-            fbeFullSize += fbeFieldSize;
 
-            return fbeFullSize;
+            return fbeCurrentSize;
         }
     }
 
@@ -469,9 +469,9 @@ namespace com.dordevik.simple.Final.FBE
             // The estimate comes from FBEAllocationSize. The actual size written by Set replaces
             // it below.
             uint fbeFullSize = (uint)(8 + _model.FBEAllocationSize(value));
-            uint fbeStructSize = (uint)(Buffer.Allocate(fbeFullSize) - Buffer.Offset);
-            Debug.Assert(((Buffer.Offset + fbeStructSize + fbeFullSize) <= Buffer.Size), "Model is broken!");
-            if ((Buffer.Offset + fbeStructSize + fbeFullSize) > Buffer.Size)
+            uint fbeStructOffset = (uint)(Buffer.Allocate(fbeFullSize) - Buffer.Offset);
+            Debug.Assert(((Buffer.Offset + fbeStructOffset + fbeFullSize) <= Buffer.Size), "Model is broken!");
+            if ((Buffer.Offset + fbeStructOffset + fbeFullSize) > Buffer.Size)
                 return 0;
 
             fbeFullSize = (uint)(8 + _model.Set(value));
@@ -528,9 +528,9 @@ namespace com.dordevik.simple.Final.FBE
 
         public override long FBESize { get => 4; }
         public long FBEBody { get {
-            long _size = 4 + 4;
-            _size += id.FBESize;
-            return _size;
+            long size = 4 + 4;
+            size += id.FBESize;
+            return size;
         } }
         public override long FBEExtra {
             get {
@@ -827,18 +827,18 @@ namespace com.dordevik.simple.Final.FBE
 
         public long GetFields(out DisconnectRequest fbeValue)
         {
+            long fbeCurrentOffset = 0;
             long fbeCurrentSize = 0;
-            long fbeFullSize = 0;
             fbeValue = DisconnectRequest.Default;
 
             long fbeFieldSize;
 
-            id.FBEOffset = fbeCurrentSize;
+            id.FBEOffset = fbeCurrentOffset;
             fbeFieldSize = id.Get(out fbeValue.id);
+            fbeCurrentOffset += fbeFieldSize;
             fbeCurrentSize += fbeFieldSize;
-            fbeFullSize += fbeFieldSize;
 
-            return fbeFullSize;
+            return fbeCurrentSize;
         }
 
         public override long Set(DisconnectRequest fbeValue)
@@ -851,17 +851,17 @@ namespace com.dordevik.simple.Final.FBE
 
         public long SetFields(DisconnectRequest fbeValue)
         {
+            long fbeCurrentOffset = 0;
             long fbeCurrentSize = 0;
-            long fbeFullSize = 0;
 
             long fbeFieldSize;
 
-            id.FBEOffset = fbeCurrentSize;
+            id.FBEOffset = fbeCurrentOffset;
             fbeFieldSize = id.Set(fbeValue.id);
+            fbeCurrentOffset += fbeFieldSize;
             fbeCurrentSize += fbeFieldSize;
-            fbeFullSize += fbeFieldSize;
 
-            return fbeFullSize;
+            return fbeCurrentSize;
         }
     }
 
@@ -896,9 +896,9 @@ namespace com.dordevik.simple.Final.FBE
             long fbeBegin = Buffer.Size;
             uint fbeType = (uint)FBEType;
             uint fbeFullSize = (uint)(8 + _model.FBEAllocationSize(value));
-            uint fbeStructSize = (uint)(Buffer.Allocate(fbeFullSize) - Buffer.Offset);
-            Debug.Assert(((Buffer.Offset + fbeStructSize + fbeFullSize) <= Buffer.Size), "Model is broken!");
-            if ((Buffer.Offset + fbeStructSize + fbeFullSize) > Buffer.Size)
+            uint fbeStructOffset = (uint)(Buffer.Allocate(fbeFullSize) - Buffer.Offset);
+            Debug.Assert(((Buffer.Offset + fbeStructOffset + fbeFullSize) <= Buffer.Size), "Model is broken!");
+            if ((Buffer.Offset + fbeStructOffset + fbeFullSize) > Buffer.Size)
                 return 0;
 
             fbeFullSize = (uint)(8 + _model.Set(value));
@@ -956,11 +956,11 @@ namespace com.dordevik.simple.Final.FBE
 
         public override long FBESize { get => 4; }
         public long FBEBody { get {
-            long _size = 4 + 4;
-            _size += symbolkey.FBESize;
-            _size += ask.FBESize;
-            _size += bid.FBESize;
-            return _size;
+            long size = 4 + 4;
+            size += symbolkey.FBESize;
+            size += ask.FBESize;
+            size += bid.FBESize;
+            return size;
         } }
         public override long FBEExtra {
             get {

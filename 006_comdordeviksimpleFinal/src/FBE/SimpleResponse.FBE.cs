@@ -21,11 +21,11 @@ namespace com.dordevik.simple.Final.FBE
 
         public override long FBESize { get => 4; }
         public long FBEBody { get {
-            long _size = 4 + 4;
-            _size += id.FBESize;
-            _size += Length.FBESize;
-            _size += Hash.FBESize;
-            return _size;
+            long size = 4 + 4;
+            size += id.FBESize;
+            size += Length.FBESize;
+            size += Hash.FBESize;
+            return size;
         } }
         public override long FBEExtra {
             get {

@@ -868,17 +868,17 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = SimpleRequestModel.model.GetBegin();
+                long fbeBegin = SimpleRequestModel.model.GetBegin();
                 // GetBegin returning 0 is treated as an unreadable body, and the message is
                 // rejected before the handler is called.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 // The handler gets the model while it is positioned inside the body, so it can
                 // read fields in place without deserializing.
                 listener.OnProxy(SimpleRequestModel, type, buffer, offset, size);
                 // GetEnd takes the value from GetBegin and must be paired with it after the
                 // handler returns; an exception in the handler skips it.
-                SimpleRequestModel.model.GetEnd(proxyModel);
+                SimpleRequestModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case SimpleResponseModel.FBETypeConst:
@@ -888,13 +888,13 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = SimpleResponseModel.model.GetBegin();
+                long fbeBegin = SimpleResponseModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(SimpleResponseModel, type, buffer, offset, size);
                 // Pairs with GetBegin after the handler returns, as in the SimpleRequest case.
-                SimpleResponseModel.model.GetEnd(proxyModel);
+                SimpleResponseModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case SimpleRejectModel.FBETypeConst:
@@ -904,12 +904,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = SimpleRejectModel.model.GetBegin();
+                long fbeBegin = SimpleRejectModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(SimpleRejectModel, type, buffer, offset, size);
-                SimpleRejectModel.model.GetEnd(proxyModel);
+                SimpleRejectModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case SimpleNotifyModel.FBETypeConst:
@@ -919,12 +919,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = SimpleNotifyModel.model.GetBegin();
+                long fbeBegin = SimpleNotifyModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(SimpleNotifyModel, type, buffer, offset, size);
-                SimpleNotifyModel.model.GetEnd(proxyModel);
+                SimpleNotifyModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case DisconnectRequestModel.FBETypeConst:
@@ -934,12 +934,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = DisconnectRequestModel.model.GetBegin();
+                long fbeBegin = DisconnectRequestModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(DisconnectRequestModel, type, buffer, offset, size);
-                DisconnectRequestModel.model.GetEnd(proxyModel);
+                DisconnectRequestModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case NewMdNotifyModel.FBETypeConst:
@@ -949,12 +949,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = NewMdNotifyModel.model.GetBegin();
+                long fbeBegin = NewMdNotifyModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(NewMdNotifyModel, type, buffer, offset, size);
-                NewMdNotifyModel.model.GetEnd(proxyModel);
+                NewMdNotifyModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case GetSymbolRequestModel.FBETypeConst:
@@ -964,12 +964,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = GetSymbolRequestModel.model.GetBegin();
+                long fbeBegin = GetSymbolRequestModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(GetSymbolRequestModel, type, buffer, offset, size);
-                GetSymbolRequestModel.model.GetEnd(proxyModel);
+                GetSymbolRequestModel.model.GetEnd(fbeBegin);
                 return true;
             }
             case GetSymbolResponseModel.FBETypeConst:
@@ -979,12 +979,12 @@ public class Proxy : com.dordevik.FBE.Final.Receiver, IProxyListener
                     return false;
 
                 // Call proxy handler
-                long proxyModel = GetSymbolResponseModel.model.GetBegin();
+                long fbeBegin = GetSymbolResponseModel.model.GetBegin();
                 // A zero from GetBegin rejects the message, as in the SimpleRequest case.
-                if (proxyModel == 0)
+                if (fbeBegin == 0)
                     return false;
                 listener.OnProxy(GetSymbolResponseModel, type, buffer, offset, size);
-                GetSymbolResponseModel.model.GetEnd(proxyModel);
+                GetSymbolResponseModel.model.GetEnd(fbeBegin);
                 return true;
             }
         }
