@@ -90,12 +90,10 @@ namespace MELRORO.Ark
             // The caller's log sink is captured before any callback can fire, so WithSink can
             // restore it on library threads.
             _logSink = ArkLog.Current;
-            var p = await ConnectOneAsync("P-Redis", _broker.RedisURL).ConfigureAwait(false);
-            _pRedis = p;
+            _pRedis = await ConnectOneAsync("P-Redis", _broker.RedisURL).ConfigureAwait(false);
             try
             {
-                var c = await ConnectOneAsync("C-Redis", _broker.CRedisURL).ConfigureAwait(false);
-                _cRedis = c;
+                _cRedis = await ConnectOneAsync("C-Redis", _broker.CRedisURL).ConfigureAwait(false);
             }
             catch
             {
