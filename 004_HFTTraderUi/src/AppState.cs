@@ -16,10 +16,10 @@ public sealed class AppState : IDisposable
     public string DockTab { get; set; } = "SQL";
     public bool DockOpen { get; set; } = true;
     // Dock panel height (px) — user-resizable by dragging the divider.
-    public int DockHeight { get; set; } = 300;
+    public int DockHeight { get; set; } = ShellLayout.DockDefault;
     // Left sidebar (tree / watchlists) persisted shell state.
     public bool SidebarOpen { get; set; } = true;
-    public int SidebarWidth { get; set; } = 300;
+    public int SidebarWidth { get; set; } = ShellLayout.SidebarDefault;
     public string? Theme { get; set; } = "";
     /// SQL result row cap, persisted with the rest of the shell state. Restored
     /// only when it is one of <see cref="SqlRowCaps"/>, so a corrupt state value
@@ -398,7 +398,7 @@ public sealed class AppState : IDisposable
     private sealed record Persisted(List<OpenTab> Tabs, string ActiveTabKey, string DockTab, bool DockOpen, bool SidebarOpen,
                                     long FocusAccountId, string? Theme,
                                     long[] ExpandedAccounts,
-                                    int DockHeight = 300, int SidebarWidth = 300, SidebarSource SidebarSource = SidebarSource.Accounts,
+                                    int DockHeight = ShellLayout.DockDefault, int SidebarWidth = ShellLayout.SidebarDefault, SidebarSource SidebarSource = SidebarSource.Accounts,
                                     string TickChartMode = "tick", string TickChartTimeframe = "1m",
                                     int SqlRowCap = 1000, bool TcTreeExpanded = true, string[]? ExpandedTcFolders = null,
                                     string[]? ExpandedNodes = null, int TickRateBucketSeconds = 1,

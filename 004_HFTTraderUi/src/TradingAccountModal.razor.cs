@@ -549,9 +549,9 @@ public class TradingAccountModal : ComponentBase, IDisposable
             return;
         }
         // MaxLots is only null here when CanSave did not need it. That happens when the connector
-        // has no trading caps, and that case already returns above. 0.1 matches the field's stated
-        // default.
-        trading.SetSettings(accountId, _tradingOn, MaxLots ?? 0.1);
+        // has no trading caps, and that case already returns above. DefaultMaxLots matches the
+        // field's stated default.
+        trading.SetSettings(accountId, _tradingOn, MaxLots ?? TradingService.DefaultMaxLots);
     }
 
     public void Dispose()

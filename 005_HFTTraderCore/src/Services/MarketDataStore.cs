@@ -56,7 +56,7 @@ public sealed class MarketDataStore : IDisposable
     }
 
     /// <summary>Attach (or refcount) a tick ring on the quote.</summary>
-    public TickRing AcquireRing(QuoteState q, int capacity = 256 * 1024)
+    public TickRing AcquireRing(QuoteState q, int capacity = TickRing.DefaultCapacity)
     {
         lock (_ringGate)
         {

@@ -53,12 +53,12 @@ public sealed class SymbolChartService(TickChartService chart, TcAccountStore tc
 
     /// <summary>The newest 2,000 rows for the symbol (initial chart paint).</summary>
     public List<ChartTickRow> LoadRecentTicks(long accountId, string symbol) =>
-        chart.LoadRecentTicks(accountId, symbol, 2000);
+        chart.LoadRecentTicks(accountId, symbol, TickChartService.PageRowCap);
 
     /// <summary>Up to 2,000 rows before the given UTC instant — the
     /// window-scroll / zoom-out backfill page.</summary>
     public List<ChartTickRow> LoadOlderTicks(long accountId, string symbol, DateTime beforeUtc) =>
-        chart.LoadOlderTicks(accountId, symbol, beforeUtc, 2000);
+        chart.LoadOlderTicks(accountId, symbol, beforeUtc, TickChartService.PageRowCap);
 
     /// <summary>The db's live edge as reported by TickChartService — the
     /// anchor that history backfill pages older than.</summary>

@@ -187,7 +187,7 @@ public sealed class TickChartService : IDisposable
         // The seam is the bucket after the current one. The current bucket may have ticks written
         // before the reader existed, so it is left to the database whole. With the clock at
         // 1,000,005 ms the bucket starts at 1,000,000 and the seam is 1,000,008.
-        l.SeamMs = TickThinner.BucketStartMs(NowMs()) + 8;
+        l.SeamMs = TickThinner.BucketStartMs(NowMs()) + TickThinner.BucketMs;
         // Only moves the cursor forward, so a chart that has already read past the seam is not
         // sent back over it.
         if (l.CursorMs < l.SeamMs) l.CursorMs = l.SeamMs;
