@@ -98,14 +98,14 @@ namespace com.dordevik.simple.Final.FBE
             {
                 // Fields beyond the recorded size are taken as absent from an older, shorter
                 // layout and pass verification.
-                if (((long)fbeCurrentOffset + id.FBESize) > fbeStructSize)
+                if ((fbeCurrentOffset + id.FBESize) > fbeStructSize)
                     return true;
                 if (!id.Verify())
                     return false;
                 fbeCurrentOffset += id.FBESize;
             }
             {
-                if (((long)fbeCurrentOffset + Message.FBESize) > fbeStructSize)
+                if ((fbeCurrentOffset + Message.FBESize) > fbeStructSize)
                     return true;
                 if (!Message.Verify())
                     return false;
@@ -171,7 +171,7 @@ namespace com.dordevik.simple.Final.FBE
 
             {
                 // An id missing from a short block gets a fresh sequential id, not the empty Guid.
-                if (((long)fbeCurrentOffset + id.FBESize) <= fbeStructSize)
+                if ((fbeCurrentOffset + id.FBESize) <= fbeStructSize)
                     id.Get(out fbeValue.id, UuidGenerator.Sequential());
                 else
                     fbeValue.id = UuidGenerator.Sequential();
@@ -180,7 +180,7 @@ namespace com.dordevik.simple.Final.FBE
 
             {
                 // A Message missing from a short block reads as an empty string.
-                if (((long)fbeCurrentOffset + Message.FBESize) <= fbeStructSize)
+                if ((fbeCurrentOffset + Message.FBESize) <= fbeStructSize)
                     Message.Get(out fbeValue.Message);
                 else
                     fbeValue.Message = "";

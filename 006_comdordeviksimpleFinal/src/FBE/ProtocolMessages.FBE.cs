@@ -36,7 +36,7 @@ namespace com.dordevik.simple.Final.FBE
 
                 // The 4-byte slot at FBEOffset holds the buffer-relative offset of the struct
                 // body. An offset of 0 means no body is present.
-                uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+                uint fbeStructOffset = ReadUInt32(FBEOffset);
                 if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4) > _buffer.Size))
                     return 0;
 
@@ -69,19 +69,19 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return true;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             // The body must hold at least its 8-byte header (size, then type) before either value
             // is read.
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return false;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             // A declared size smaller than the header cannot hold any field, so the body is
             // rejected.
             if (fbeStructSize < 4 + 4)
                 return false;
 
-            uint fbeStructType = (uint)ReadUInt32(fbeStructOffset + 4);
+            uint fbeStructType = ReadUInt32(fbeStructOffset + 4);
             if ((fbeVerifyType) && (fbeStructType != FBEType))
                 return false;
 
@@ -118,14 +118,14 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             // The asserts fire only in debug builds. The checks that follow repeat them, so
             // release builds fall back to returning 0.
             Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + 4 + 4) <= _buffer.Size)), "Model is broken!");
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return 0;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             Debug.Assert((fbeStructSize >= 4 + 4), "Model is broken!");
             if (fbeStructSize < 4 + 4)
                 return 0;
@@ -153,7 +153,7 @@ namespace com.dordevik.simple.Final.FBE
 
             // After GetBegin the buffer starts at the body, so offset 0 holds the body's declared
             // size.
-            uint fbeStructSize = (uint)ReadUInt32(0);
+            uint fbeStructSize = ReadUInt32(0);
             GetFields(out fbeValue, fbeStructSize);
 
             GetEnd(fbeBegin);
@@ -253,7 +253,7 @@ namespace com.dordevik.simple.Final.FBE
             if ((Buffer.Offset + model.FBEOffset - 4) > Buffer.Size)
                 return false;
 
-            uint fbeSize = (uint)ReadUInt32(model.FBEOffset - 4);
+            uint fbeSize = ReadUInt32(model.FBEOffset - 4);
             // A message whose declared size cannot even cover the 4-byte pointer slot is rejected
             // before the body is followed.
             if (fbeSize < model.FBESize)
@@ -304,7 +304,7 @@ namespace com.dordevik.simple.Final.FBE
                 return 0;
             }
 
-            uint fbeSize = (uint)ReadUInt32(model.FBEOffset - 4);
+            uint fbeSize = ReadUInt32(model.FBEOffset - 4);
             Debug.Assert(fbeSize >= model.FBESize, "Model is broken!");
             if (fbeSize < model.FBESize)
             {
@@ -537,7 +537,7 @@ namespace com.dordevik.simple.Final.FBE
                 if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                     return 0;
 
-                uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+                uint fbeStructOffset = ReadUInt32(FBEOffset);
                 if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4) > _buffer.Size))
                     return 0;
 
@@ -564,15 +564,15 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return true;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return false;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             if (fbeStructSize < 4 + 4)
                 return false;
 
-            uint fbeStructType = (uint)ReadUInt32(fbeStructOffset + 4);
+            uint fbeStructType = ReadUInt32(fbeStructOffset + 4);
             if ((fbeVerifyType) && (fbeStructType != FBEType))
                 return false;
 
@@ -600,12 +600,12 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + 4 + 4) <= _buffer.Size)), "Model is broken!");
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return 0;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             Debug.Assert((fbeStructSize >= 4 + 4), "Model is broken!");
             if (fbeStructSize < 4 + 4)
                 return 0;
@@ -629,7 +629,7 @@ namespace com.dordevik.simple.Final.FBE
                 return;
             }
 
-            uint fbeStructSize = (uint)ReadUInt32(0);
+            uint fbeStructSize = ReadUInt32(0);
             GetFields(out fbeValue, fbeStructSize);
 
             GetEnd(fbeBegin);
@@ -714,7 +714,7 @@ namespace com.dordevik.simple.Final.FBE
             if ((Buffer.Offset + model.FBEOffset - 4) > Buffer.Size)
                 return false;
 
-            uint fbeSize = (uint)ReadUInt32(model.FBEOffset - 4);
+            uint fbeSize = ReadUInt32(model.FBEOffset - 4);
             if (fbeSize < model.FBESize)
                 return false;
 
@@ -755,7 +755,7 @@ namespace com.dordevik.simple.Final.FBE
                 return 0;
             }
 
-            uint fbeSize = (uint)ReadUInt32(model.FBEOffset - 4);
+            uint fbeSize = ReadUInt32(model.FBEOffset - 4);
             Debug.Assert(fbeSize >= model.FBESize, "Model is broken!");
             if (fbeSize < model.FBESize)
             {
@@ -967,7 +967,7 @@ namespace com.dordevik.simple.Final.FBE
                 if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                     return 0;
 
-                uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+                uint fbeStructOffset = ReadUInt32(FBEOffset);
                 if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4) > _buffer.Size))
                     return 0;
 
@@ -992,15 +992,15 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return true;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return false;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             if (fbeStructSize < 4 + 4)
                 return false;
 
-            uint fbeStructType = (uint)ReadUInt32(fbeStructOffset + 4);
+            uint fbeStructType = ReadUInt32(fbeStructOffset + 4);
             if ((fbeVerifyType) && (fbeStructType != FBEType))
                 return false;
 
@@ -1044,12 +1044,12 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + 4 + 4) <= _buffer.Size)), "Model is broken!");
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return 0;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             Debug.Assert((fbeStructSize >= 4 + 4), "Model is broken!");
             if (fbeStructSize < 4 + 4)
                 return 0;
@@ -1073,7 +1073,7 @@ namespace com.dordevik.simple.Final.FBE
                 return;
             }
 
-            uint fbeStructSize = (uint)ReadUInt32(0);
+            uint fbeStructSize = ReadUInt32(0);
             GetFields(out fbeValue, fbeStructSize);
 
             GetEnd(fbeBegin);

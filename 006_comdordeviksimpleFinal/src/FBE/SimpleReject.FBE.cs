@@ -78,14 +78,14 @@ namespace com.dordevik.simple.Final.FBE
             long fbeCurrentOffset = 8;
 
             {
-                if (((long)fbeCurrentOffset + id.FBESize) > fbeStructSize)
+                if ((fbeCurrentOffset + id.FBESize) > fbeStructSize)
                     return true;
                 if (!id.Verify())
                     return false;
                 fbeCurrentOffset += id.FBESize;
             }
             {
-                if (((long)fbeCurrentOffset + Error.FBESize) > fbeStructSize)
+                if ((fbeCurrentOffset + Error.FBESize) > fbeStructSize)
                     return true;
                 if (!Error.Verify())
                     return false;
@@ -143,7 +143,7 @@ namespace com.dordevik.simple.Final.FBE
             fbeValue = SimpleReject.Default;
 
             {
-                if (((long)fbeCurrentOffset + id.FBESize) <= fbeStructSize)
+                if ((fbeCurrentOffset + id.FBESize) <= fbeStructSize)
                     id.Get(out fbeValue.id, UuidGenerator.Sequential());
                 else
                     fbeValue.id = UuidGenerator.Sequential();
@@ -151,7 +151,7 @@ namespace com.dordevik.simple.Final.FBE
             }
 
             {
-                if (((long)fbeCurrentOffset + Error.FBESize) <= fbeStructSize)
+                if ((fbeCurrentOffset + Error.FBESize) <= fbeStructSize)
                     Error.Get(out fbeValue.Error);
                 else
                     fbeValue.Error = "";

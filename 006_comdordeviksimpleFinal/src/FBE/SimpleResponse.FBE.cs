@@ -32,7 +32,7 @@ namespace com.dordevik.simple.Final.FBE
                 if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                     return 0;
 
-                uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+                uint fbeStructOffset = ReadUInt32(FBEOffset);
                 if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4) > _buffer.Size))
                     return 0;
 
@@ -56,15 +56,15 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return true;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return false;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             if (fbeStructSize < 4 + 4)
                 return false;
 
-            uint fbeStructType = (uint)ReadUInt32(fbeStructOffset + 4);
+            uint fbeStructType = ReadUInt32(fbeStructOffset + 4);
             if ((fbeVerifyType) && (fbeStructType != FBEType))
                 return false;
 
@@ -104,12 +104,12 @@ namespace com.dordevik.simple.Final.FBE
             if ((_buffer.Offset + FBEOffset + FBESize) > _buffer.Size)
                 return 0;
 
-            uint fbeStructOffset = (uint)ReadUInt32(FBEOffset);
+            uint fbeStructOffset = ReadUInt32(FBEOffset);
             Debug.Assert(((fbeStructOffset > 0) && ((_buffer.Offset + fbeStructOffset + 4 + 4) <= _buffer.Size)), "Model is broken!");
             if ((fbeStructOffset == 0) || ((_buffer.Offset + fbeStructOffset + 4 + 4) > _buffer.Size))
                 return 0;
 
-            uint fbeStructSize = (uint)ReadUInt32(fbeStructOffset);
+            uint fbeStructSize = ReadUInt32(fbeStructOffset);
             Debug.Assert((fbeStructSize >= 4 + 4), "Model is broken!");
             if (fbeStructSize < 4 + 4)
                 return 0;
@@ -133,7 +133,7 @@ namespace com.dordevik.simple.Final.FBE
                 return;
             }
 
-            uint fbeStructSize = (uint)ReadUInt32(0);
+            uint fbeStructSize = ReadUInt32(0);
             GetFields(out fbeValue, fbeStructSize);
 
             GetEnd(fbeBegin);
