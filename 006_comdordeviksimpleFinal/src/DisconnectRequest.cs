@@ -37,22 +37,22 @@ public struct DisconnectRequest : System.IComparable, System.IComparable<Disconn
 
     public int CompareTo(object other)
     {
-        int результат = 0;
+        int result = 0;
         // Throws InvalidCastException for a non-DisconnectRequest and NullReferenceException for
         // null.
-        результат = id.CompareTo(((DisconnectRequest)other).id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        result = id.CompareTo(((DisconnectRequest)other).id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public int CompareTo(DisconnectRequest other)
     {
-        int результат = 0;
-        результат = id.CompareTo(other.id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        int result = 0;
+        result = id.CompareTo(other.id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -73,9 +73,9 @@ public struct DisconnectRequest : System.IComparable, System.IComparable<Disconn
 
     public override int GetHashCode()
     {
-        int результат = 17;
-        результат = результат * 31 + id.GetHashCode();
-        return результат;
+        int hash = 17;
+        hash = hash * 31 + id.GetHashCode();
+        return hash;
     }
     public static bool operator ==(DisconnectRequest lhs, DisconnectRequest rhs) => lhs.Equals(rhs);
     public static bool operator !=(DisconnectRequest lhs, DisconnectRequest rhs) => !(lhs == rhs);

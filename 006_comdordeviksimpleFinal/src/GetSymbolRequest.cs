@@ -34,14 +34,14 @@ public struct GetSymbolRequest : System.IComparable, System.IComparable<GetSymbo
 
     public int CompareTo(object other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public int CompareTo(GetSymbolRequest other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -58,8 +58,8 @@ public struct GetSymbolRequest : System.IComparable, System.IComparable<GetSymbo
 
     public override int GetHashCode()
     {
-        int результат = 17;
-        return результат;
+        int hash = 17;
+        return hash;
     }
     public static bool operator ==(GetSymbolRequest lhs, GetSymbolRequest rhs) => lhs.Equals(rhs);
     public static bool operator !=(GetSymbolRequest lhs, GetSymbolRequest rhs) => !(lhs == rhs);

@@ -40,14 +40,14 @@ public struct GetSymbolResponse : System.IComparable, System.IComparable<GetSymb
 
     public int CompareTo(object other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public int CompareTo(GetSymbolResponse other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -64,8 +64,8 @@ public struct GetSymbolResponse : System.IComparable, System.IComparable<GetSymb
 
     public override int GetHashCode()
     {
-        int результат = 17;
-        return результат;
+        int hash = 17;
+        return hash;
     }
     public static bool operator ==(GetSymbolResponse lhs, GetSymbolResponse rhs) => lhs.Equals(rhs);
     public static bool operator !=(GetSymbolResponse lhs, GetSymbolResponse rhs) => !(lhs == rhs);

@@ -44,14 +44,14 @@ public struct NewMdNotify : System.IComparable, System.IComparable<NewMdNotify>,
     /// </summary>
     public int CompareTo(object other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public int CompareTo(NewMdNotify other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -68,8 +68,8 @@ public struct NewMdNotify : System.IComparable, System.IComparable<NewMdNotify>,
 
     public override int GetHashCode()
     {
-        int результат = 17;
-        return результат;
+        int hash = 17;
+        return hash;
     }
     public static bool operator ==(NewMdNotify lhs, NewMdNotify rhs) => lhs.Equals(rhs);
     public static bool operator !=(NewMdNotify lhs, NewMdNotify rhs) => !(lhs == rhs);

@@ -39,14 +39,14 @@ public struct SimpleNotify : System.IComparable, System.IComparable<SimpleNotify
     /// </summary>
     public int CompareTo(object other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public int CompareTo(SimpleNotify other)
     {
-        int результат = 0;
-        return результат;
+        int result = 0;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -66,8 +66,8 @@ public struct SimpleNotify : System.IComparable, System.IComparable<SimpleNotify
     /// </summary>
     public override int GetHashCode()
     {
-        int результат = 17;
-        return результат;
+        int hash = 17;
+        return hash;
     }
     public static bool operator ==(SimpleNotify lhs, SimpleNotify rhs) => lhs.Equals(rhs);
     public static bool operator !=(SimpleNotify lhs, SimpleNotify rhs) => !(lhs == rhs);

@@ -39,21 +39,21 @@ public struct SimpleReject : System.IComparable, System.IComparable<SimpleReject
 
     public int CompareTo(object other)
     {
-        int результат = 0;
+        int result = 0;
         // Throws on null or on any object that is not a SimpleReject.
-        результат = id.CompareTo(((SimpleReject)other).id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        result = id.CompareTo(((SimpleReject)other).id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public int CompareTo(SimpleReject other)
     {
-        int результат = 0;
-        результат = id.CompareTo(other.id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        int result = 0;
+        result = id.CompareTo(other.id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -74,9 +74,9 @@ public struct SimpleReject : System.IComparable, System.IComparable<SimpleReject
 
     public override int GetHashCode()
     {
-        int результат = 17;
-        результат = результат * 31 + id.GetHashCode();
-        return результат;
+        int hash = 17;
+        hash = hash * 31 + id.GetHashCode();
+        return hash;
     }
     public static bool operator ==(SimpleReject lhs, SimpleReject rhs) => lhs.Equals(rhs);
     public static bool operator !=(SimpleReject lhs, SimpleReject rhs) => !(lhs == rhs);

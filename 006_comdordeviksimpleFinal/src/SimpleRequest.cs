@@ -45,20 +45,20 @@ public struct SimpleRequest : System.IComparable, System.IComparable<SimpleReque
     /// </summary>
     public int CompareTo(object other)
     {
-        int результат = 0;
-        результат = id.CompareTo(((SimpleRequest)other).id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        int result = 0;
+        result = id.CompareTo(((SimpleRequest)other).id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public int CompareTo(SimpleRequest other)
     {
-        int результат = 0;
-        результат = id.CompareTo(other.id);
-        if (результат != 0)
-            return результат;
-        return результат;
+        int result = 0;
+        result = id.CompareTo(other.id);
+        if (result != 0)
+            return result;
+        return result;
     }
 
     public override bool Equals(object other)
@@ -82,9 +82,9 @@ public struct SimpleRequest : System.IComparable, System.IComparable<SimpleReque
     /// </summary>
     public override int GetHashCode()
     {
-        int результат = 17;
-        результат = результат * 31 + id.GetHashCode();
-        return результат;
+        int hash = 17;
+        hash = hash * 31 + id.GetHashCode();
+        return hash;
     }
     public static bool operator ==(SimpleRequest lhs, SimpleRequest rhs) => lhs.Equals(rhs);
     public static bool operator !=(SimpleRequest lhs, SimpleRequest rhs) => !(lhs == rhs);
