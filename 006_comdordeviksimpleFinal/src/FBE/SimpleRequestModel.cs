@@ -49,8 +49,7 @@ namespace com.dordevik.simple.Final.FBE
         public long CreateBegin()
         {
             var fullModelSize = 4 + model.FBESize;
-            var fbeBegin = Buffer.Allocate(fullModelSize);
-            return fbeBegin;
+            return Buffer.Allocate(fullModelSize);
         }
 
         public long CreateEnd(long fbeBegin)
@@ -74,8 +73,7 @@ namespace com.dordevik.simple.Final.FBE
 
             model.Set(value);
 
-            var size = CreateEnd(fbeBegin);
-            return size;
+            return CreateEnd(fbeBegin);
         }
 
         public long Deserialize(out SimpleRequest value)
