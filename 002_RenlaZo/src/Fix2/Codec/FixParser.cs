@@ -56,14 +56,14 @@ public static class FixParser
         {
             // This branch sits inside Length < 12, so with MaxFrameBytes = 4096 it can never be
             // taken.
-            if (input.Length > MaxFrameBytes)    // P2
+            if (input.Length > MaxFrameBytes)
             {
                 return Garbled(input, FixParseError.FrameTooLarge, out consumed, out error);
             }
             return FixParseStatus.NeedMore;
         }
 
-        // P0: BeginString must be the first 12 bytes. If not, immediately resync instead of
+        // BeginString must be the first 12 bytes. If not, immediately resync instead of
         // waiting for more data behind poisoned framing.
         if (!input[..PrefixLength].SequenceEqual(BeginStringPrefix))
         {
@@ -83,7 +83,7 @@ public static class FixParser
             // full frame could.
             if (pos >= input.Length)
             {
-                if (input.Length > MaxFrameBytes)    // P2
+                if (input.Length > MaxFrameBytes)
                 {
                     return Garbled(input, FixParseError.FrameTooLarge, out consumed, out error);
                 }
@@ -94,7 +94,7 @@ public static class FixParser
             byte b = input[pos];
             if (b == Soh) break;
             uint d = (uint)(b - (byte)'0');
-            if (d > 9 || bodyLenDigits >= 6)     // P1: 32.9.4 bound
+            if (d > 9 || bodyLenDigits >= 6)     // 32.9.4 bound
             {
                 return Garbled(input, FixParseError.BadBodyLength, out consumed, out error);
             }
@@ -116,7 +116,7 @@ public static class FixParser
         int frameEnd = checksumStart + TrailerLength;
         // Per 32.9.4 the hard ceiling is MAX_LENGTH (BodyLength digits). Values beyond it are
         // a protocol violation, not merely unsupported.
-        if (frameEnd > MaxFrameBytes)            // P2
+        if (frameEnd > MaxFrameBytes)
         {
             return Garbled(input, FixParseError.FrameTooLarge, out consumed, out error);
         }
@@ -127,7 +127,7 @@ public static class FixParser
             return FixParseStatus.NeedMore;
         }
 
-        // P0: trailer is exactly tag 10, three digits, SOH at the final byte.
+        // trailer is exactly tag 10, three digits, SOH at the final byte.
         // A non-empty body must end with SOH right before the checksum field.
         if (input[checksumStart] != '1' || input[checksumStart + 1] != '0' ||
             input[checksumStart + 2] != '=' || input[frameEnd - 1] != Soh ||
@@ -183,7 +183,7 @@ public static class FixParser
                 byte b = frame[idx];
                 if (b == (byte)'=') break;
                 uint d = (uint)(b - (byte)'0');
-                if (d > 9 || tagDigits >= 6)     // P1: 32.9.6 bound
+                if (d > 9 || tagDigits >= 6)     // 32.9.6 bound
                 {
                     return GarbledFrame(frameEnd, FixParseError.MalformedField, out consumed, out error);
                 }
