@@ -5,7 +5,7 @@ namespace HFTTrader.Ui;
 /// <summary>
 /// Thin indirection that keeps the CaptureDb file name literal out
 /// of the UI. <see cref="App"/> owns the env lookup
-/// (<c>capture-db-env</c> rule) and the open/close ordering against
+/// and the open/close ordering against
 /// WithCapture's service; the Logs and Data-tree panels take this
 /// interface instead of the service so both windows observe the
 /// single <see cref="CaptureDb"/> instance <see cref="WithCapture"/>

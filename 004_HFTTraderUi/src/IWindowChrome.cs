@@ -43,18 +43,18 @@ public interface IWindowChrome
     /// <summary>The window's current top-left corner in screen pixels (SteamVR overlay offset).</summary>
     int[] GetPosition();
     /// <summary>Moves the window's top-left corner to the given screen point, keeping its size
-    /// (SteamVR overlay offset). Overlay-windows-x1j5 M3: reposition-only — the desktop title-bar
+    /// (SteamVR overlay offset). Reposition-only — the desktop title-bar
     /// drag uses <see cref="StartNativeDrag"/> instead, so Windows owns snap/DWM/fullscreen-exit.</summary>
     void MoveTo(int left, int top);
 
-    /// <summary>The window's full outer rect (en-nbcb F4): left, top, width, height in physical
+    /// <summary>The window's full outer rect: left, top, width, height in physical
     /// pixels. The PopOut child-window opener feeds this to <c>BuildChildChrome</c> so the
     /// ClipCursor confinement band can be derived directly from the rect (the HWND-lookup-by-title
-    /// path returned 0 for real main-window titles, which is exactly what this fork fixes).</summary>
+    /// path returned 0 for real main-window titles).</summary>
     int[] GetBounds();
 
     /// <summary>The window's full outer rect applied via a single SetWindowPos with no intermediate
-    /// move (div-w3si follow-up): the multi-window restore path used to MoveTo(position) and then
+    /// move: the multi-window restore path used to MoveTo(position) and then
     /// SetWindowPos(restore size), which fired both WM_MOVE and WM_SIZE in two separate OS messages —
     /// the main window's resize dispatcher and the child windows' cluster dispatcher both observed a
     /// transient (position, oldsize) state between the two, the cluster dispatcher derived a band

@@ -2,8 +2,8 @@ namespace HFTTrader.Ui;
 
 /// <summary>
 /// Coarse per-account session-health state. Drives the accounts-sidebar
-/// status dot and (separately, on folder rows) the tinted-icon treatment
-/// — see HFTTrader-bwge-j3m-16p. The state is derived
+/// status dot and (separately, on folder rows) the tinted-icon treatment.
+/// The state is derived
 /// today from "is the engine session marked up" + engine-side error
 /// counters; the literal `Failed` case is reserved for a future signal
 /// (e.g. seeded session failed to attach the last N connects).

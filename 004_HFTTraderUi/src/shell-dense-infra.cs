@@ -188,8 +188,7 @@ public sealed record TreeMenuItem(
 }
 
 /// <summary>Renderer-safe contextual menu geometry and option sets that mirror the design's
-/// folderTreeMenu (menus.jsx): 210px wide, 27px rows and a 6px edge margin.
-/// The actions themselves land in the MELRORO slices (MELRORO-UI-Build.md §1).</summary>
+/// folderTreeMenu (menus.jsx): 210px wide, 27px rows and a 6px edge margin.</summary>
 public static class TreeMenu
 {
     /// <summary>.ctx-menu width: min-width 210 in the design.</summary>

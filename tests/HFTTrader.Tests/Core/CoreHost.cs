@@ -13,7 +13,7 @@ namespace HFTTrader.Tests.Core;
 public sealed class CoreCollection { }
 
 /// <summary>
-/// The Core services wired as the program wires them (note 005 §0), over a fresh data folder.
+/// The Core services wired as the program wires them, over a fresh data folder.
 /// AppPaths caches the data folder on first read, so the services get their paths from that folder explicitly;
 /// HFTTRADER_DATADIR / HFTTRADER_EXPORTDIR point at it as well.
 /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Job 2: the account tree with its folders and menus, and the Overview workspace.</summary>
+/// <summary>The account tree with its folders and menus, and the Overview workspace.</summary>
 [Collection("Core")]
 public class AccountTreeTests
 {

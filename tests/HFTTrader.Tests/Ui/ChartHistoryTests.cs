@@ -11,7 +11,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Jobs 7–8: the symbol chart, Market History and the stored data it opens. The chart stand-in's
+/// <summary>The symbol chart, Market History and the stored data it opens. The chart stand-in's
 /// calls land in bUnit's JS interop, where the series data they carry can be read back.</summary>
 [Collection("Core")]
 public class ChartHistoryTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Jobs 9–10: the Metrics view (one account and all accounts) and an account's logs.</summary>
+/// <summary>The Metrics view (one account and all accounts) and an account's logs.</summary>
 [Collection("Core")]
 public class MetricsLogsTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Job 3: an account's session overview.</summary>
+/// <summary>An account's session overview.</summary>
 [Collection("Core")]
 public class SessionOverviewTests
 {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Jobs 4–6: an account's Symbols, Live Quotes and Order Books screens on a started Simulation.</summary>
+/// <summary>An account's Symbols, Live Quotes and Order Books screens on a started Simulation.</summary>
 [Collection("Core")]
 public class SymbolsQuotesTests
 {

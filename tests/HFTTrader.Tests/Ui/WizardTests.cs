@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HFTTrader.Tests.Ui;
 
-/// <summary>Job 1: the account wizard (TradingAccountModal) over the program's registrations.</summary>
+/// <summary>The account wizard (TradingAccountModal) over the program's registrations.</summary>
 [Collection("Core")]
 public class WizardTests
 {
