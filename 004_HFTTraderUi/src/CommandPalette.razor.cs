@@ -305,9 +305,8 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
         foreach (var a in Tc.Accounts)
         {
             var aid = HFTTrader.Core.Services.TcAccountStore.Itaid(a);
-            var nm = a.Name;
             var type = HFTTrader.Core.Services.TcAccountStore.AdapterType(a.AdapterType)?.DisplayName ?? a.AdapterType;
-            list.Add(new Command($"acct.{aid}", "Accounts", $"Switch account: {nm}", type,
+            list.Add(new Command($"acct.{aid}", "Accounts", $"Switch account: {a.Name}", type,
                 "▦", "↵", () => SwitchAccount(aid)));
         }
         if (acctId != 0)

@@ -245,10 +245,10 @@ public class TradingAccountTree : ComponentBase, IDisposable
             __builder.AddMarkupContent(362, "<span class=\"nlabel\">Metrics</span>");
             __builder.CloseElement();
             // Market History only for adapter types whose feature flags enable OHLCV bars.
-            var mttype = TCAdapterRegistry.GetAdapterType(a.AdapterType);
+            var adapterType = TCAdapterRegistry.GetAdapterType(a.AdapterType);
             // A type unknown to the registry gives null here, and the comparison with true then
             // hides Market History.
-            if (mttype?.FeatureFlags.EnabledOHLCVBase == true)
+            if (adapterType?.FeatureFlags.EnabledOHLCVBase == true)
             {
                 __builder.OpenElement(363, "div");
                 __builder.AddAttribute(364, "class", indent + Sel($"acct:{itaid}:markethistory"));

@@ -240,10 +240,10 @@ public partial class StoredDataView : ComponentBase, IAsyncDisposable
             // hides the ALL STORED line.
             var st = (ticks ? Duck.ReadVenueTickCoverage(itaid) : Duck.ReadOhlcvCoverage(itaid, TCBarTimeframe.M1))
                         .FirstOrDefault(co => co.WireId == key);
-            return (RowC: c,
-                    RowF: fl.Item1,
-                    RowL: fl.Item2,
-                    RowS: st.Bars > 0 ? st : (OhlcvCoverage?)null);
+            return (Count: c,
+                    First: fl.Item1,
+                    Last: fl.Item2,
+                    Stored: st.Bars > 0 ? st : (OhlcvCoverage?)null);
         });
         if (g != _gen) return; // superseded by a newer request
         (_count, _first, _last, _stored) = (count, first, last, stored);
