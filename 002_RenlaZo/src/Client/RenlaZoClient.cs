@@ -88,7 +88,7 @@ namespace RenlaZo.Client
         // Message buffers, reused across every send / receive.
         private readonly byte[] _txBuf = new byte[TxBufferBytes];
         private readonly byte[] _rxBuf = new byte[RxBufferBytes];
-        private readonly FieldRef[] _fields = new FieldRef[256]; // one per field in a message
+        private readonly FieldRef[] _fields = new FieldRef[FixMessageView.MaxFields];
         private int _seqOut = 1;
         private int _seqInExpected = 1;
         /// <summary>
