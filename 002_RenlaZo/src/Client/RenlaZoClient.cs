@@ -504,9 +504,8 @@ namespace RenlaZo.Client
         // Returns with the socket published as the live session and the reader running.
         // Throws on connect, handshake, or socket-close failure; the failed socket is closed on that
         // path.
-        private Socket ConnectAndLogon(CancellationToken ct, ConnectionPacer.Slot slot)
+        private Socket ConnectAndLogon(CancellationToken ct, ConnectionPacer.Slot pacerSlot)
         {
-            var pacerSlot = slot;
             bool gateTaken = false;
             Socket attempt = null;
             bool promoted = false;
