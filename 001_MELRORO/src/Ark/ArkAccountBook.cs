@@ -158,7 +158,7 @@ internal sealed class ArkAccountBook
 
     internal void OnReflection(ArkReflection r)
     {
-        if (r.Token == FB.PrivateAccountSetting) { OnSpaceStationSetting(r.Data); return; }
+        if (r.Token == ArkBookTokens.PrivateAccountSetting) { OnSpaceStationSetting(r.Data); return; }
         if (UserId <= 0 || r.AffectedId != UserId) return;
         JToken? d = r.Data;
         string? changed = null;
@@ -169,7 +169,7 @@ internal sealed class ArkAccountBook
         // Nested reflections are handled first, outside the lock, through the same entry point.
         // Each one does its own locking and raises its own events before the outer event is
         // applied.
-        if (r.Token == FB.WSPPosMarketingClose)
+        if (r.Token == ArkBookTokens.WSPPosMarketingClose)
             foreach (ArkReflection child in NestedReflections(d?["deleteCloseMarketingReflections"]))
                 OnReflection(child);
         try
@@ -181,22 +181,22 @@ internal sealed class ArkAccountBook
                 if (_refreshDepth > 0 && IsStateToken(r.Token)) _dirtyDuringRefresh = true;
                 switch (r.Token)
                 {
-                    case FB.WSPClientMoneyMarketing: MoneyLocked(d, ArkJson.Dec(d, "trxAmount")); changed = "money"; break;
-                    case FB.WSPClientMoneyMarketingUpdate: MoneyLocked(d, ArkJson.Dec(d, "trxAmount") - ArkJson.Dec(d, "trxPrevousAmount", "trxPreviousAmount")); changed = "money"; break;
-                    case FB.WSPClientMoneyMarketingDel: MoneyLocked(d, -ArkJson.Dec(d, "trxAmount")); changed = "money"; break;
-                    case FB.RefreshUserCurrencyPolicy: reselect = ReselectLocked(d); break;
-                    case FB.TradingStatusUpdated: TradingStatusLocked(d); changed = "trading-status"; break;
-                    case FB.AddNewPosition: case FB.WSPPosAddLocked: changed = AddOpenPositionLocked(d) ? "open" : null; break;
-                    case FB.WSPPosMarketingUpdate: refresh = UpdateOpenPositionLocked(d); changed = "update-open"; break;
+                    case ArkBookTokens.WSPClientMoneyMarketing: MoneyLocked(d, ArkJson.Dec(d, "trxAmount")); changed = "money"; break;
+                    case ArkBookTokens.WSPClientMoneyMarketingUpdate: MoneyLocked(d, ArkJson.Dec(d, "trxAmount") - ArkJson.Dec(d, "trxPrevousAmount", "trxPreviousAmount")); changed = "money"; break;
+                    case ArkBookTokens.WSPClientMoneyMarketingDel: MoneyLocked(d, -ArkJson.Dec(d, "trxAmount")); changed = "money"; break;
+                    case ArkBookTokens.RefreshUserCurrencyPolicy: reselect = ReselectLocked(d); break;
+                    case ArkBookTokens.TradingStatusUpdated: TradingStatusLocked(d); changed = "trading-status"; break;
+                    case ArkBookTokens.AddNewPosition: case ArkBookTokens.WSPPosAddLocked: changed = AddOpenPositionLocked(d) ? "open" : null; break;
+                    case ArkBookTokens.WSPPosMarketingUpdate: refresh = UpdateOpenPositionLocked(d); changed = "update-open"; break;
                     // Removing the opening adds the open commission back to the balance. It
                     // mirrors the deduction made when the position was added.
-                    case FB.WSPPosMarketingClose: _balance += ArkJson.Dec(d, "openCommission"); _positions.Remove(ArkJson.Long(d, "ticketId")); changed = "delete-open"; break;
-                    case FB.WSPCLosePosition: case FB.WSPCLosePositionLocked:
+                    case ArkBookTokens.WSPPosMarketingClose: _balance += ArkJson.Dec(d, "openCommission"); _positions.Remove(ArkJson.Long(d, "ticketId")); changed = "delete-open"; break;
+                    case ArkBookTokens.WSPCLosePosition: case ArkBookTokens.WSPCLosePositionLocked:
                         // A close changes the balance by its realised profit minus its commission.
                         // For example, a profit of 50 and a commission of 2 add 48.
                         _balance += -ArkJson.Dec(d, "closeCommission") + ArkJson.Dec(d, "closeProfit");
                         ApplyCloseLocked(ArkJson.Long(d, "openTicketId"), ArkJson.Dec(d, "closeAmount")); changed = "close"; break;
-                    case FB.WSPCloseByHedgePos:
+                    case ArkBookTokens.WSPCloseByHedgePos:
                         // Both legs of the hedge close are booked to the balance before either
                         // position is reduced. A leg whose ticket is unknown still changes the
                         // balance.
@@ -209,35 +209,35 @@ internal sealed class ArkAccountBook
                             ApplyCloseLocked(ArkJson.Long(d, "openTicketId" + s), ArkJson.Dec(d, "closeAmountTicketId" + s));
                         }
                         changed = "close-by-hedge"; break;
-                    case FB.ClosePositionUpdate: refresh = UpdateClosePositionLocked(d); changed = "update-close"; break;
-                    case FB.ClosePositionDelete: refresh = DeleteClosePositionLocked(d); changed = "delete-close"; break;
+                    case ArkBookTokens.ClosePositionUpdate: refresh = UpdateClosePositionLocked(d); changed = "update-close"; break;
+                    case ArkBookTokens.ClosePositionDelete: refresh = DeleteClosePositionLocked(d); changed = "delete-close"; break;
                     // TryAdd keeps an existing entry order with the same key. The Update handlers
                     // below only replace keys already present, so an update for an unknown order
                     // is dropped.
-                    case FB.AddOrderReflection: _orders.TryAdd(ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId")), EntryFromRef(d)); changed = "entry"; break;
-                    case FB.OrderReflectionUpdate: { string k = ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId")); if (_orders.ContainsKey(k)) _orders[k] = EntryFromRef(d); changed = "entry"; break; }
-                    case FB.OrderReflectionDelete: _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId"))); changed = "entry"; break;
-                    case FB.AddSltpOrderReflection: _orders.TryAdd(ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId")), SltpFrom(d)); changed = "sltp"; break;
-                    case FB.SltpOrderReflectionUpdate: { string k = ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId")); if (_orders.ContainsKey(k)) _orders[k] = SltpFrom(d); changed = "sltp"; break; }
-                    case FB.SltpOrderReflectionDelete: _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId"))); changed = "sltp"; break;
-                    case FB.ClientPendingOrderReflection:
+                    case ArkBookTokens.AddOrderReflection: _orders.TryAdd(ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId")), EntryFromRef(d)); changed = "entry"; break;
+                    case ArkBookTokens.OrderReflectionUpdate: { string k = ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId")); if (_orders.ContainsKey(k)) _orders[k] = EntryFromRef(d); changed = "entry"; break; }
+                    case ArkBookTokens.OrderReflectionDelete: _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.Entry, ArkJson.Long(d, "orderID", "orderId"))); changed = "entry"; break;
+                    case ArkBookTokens.AddSltpOrderReflection: _orders.TryAdd(ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId")), SltpFrom(d)); changed = "sltp"; break;
+                    case ArkBookTokens.SltpOrderReflectionUpdate: { string k = ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId")); if (_orders.ContainsKey(k)) _orders[k] = SltpFrom(d); changed = "sltp"; break; }
+                    case ArkBookTokens.SltpOrderReflectionDelete: _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.Sltp, ArkJson.Long(d, "orderID", "orderId"))); changed = "sltp"; break;
+                    case ArkBookTokens.ClientPendingOrderReflection:
                         foreach (JObject po in ((d as JObject)?["pendingOpenPositions"] as JArray ?? []).OfType<JObject>())
                         { ArkOrder o = PendingOpenFrom(po); if (!_orders.ContainsKey(o.Key)) _orders[o.Key] = o; }
                         foreach (JObject po in ((d as JObject)?["pendingClosePositions"] as JArray ?? []).OfType<JObject>())
                         { ArkOrder o = PendingCloseFrom(po); if (!_orders.ContainsKey(o.Key)) _orders[o.Key] = o; }
                         changed = "pending"; break;
-                    case FB.ClientPendingOrderDelete:
+                    case ArkBookTokens.ClientPendingOrderDelete:
                         handled = [];
                         foreach (JObject po in ((d as JObject)?["pendingOpenPositions"] as JArray ?? []).OfType<JObject>()) { _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.PendingOpen, ArkJson.Long(po, "id"))); handled.Add(ArkJson.Long(po, "id")); }
                         foreach (JObject po in ((d as JObject)?["pendingClosePositions"] as JArray ?? []).OfType<JObject>()) { _orders.Remove(ArkOrder.KeyFor(ArkOrderKind.PendingClose, ArkJson.Long(po, "id"))); handled.Add(ArkJson.Long(po, "id")); }
                         changed = "pending"; break;
-                    case FB.ClientPendingOrderUpdate:
+                    case ArkBookTokens.ClientPendingOrderUpdate:
                         foreach (JObject po in ((d as JObject)?["pendingOpenPositions"] as JArray ?? []).OfType<JObject>())
                             if (_orders.TryGetValue(ArkOrder.KeyFor(ArkOrderKind.PendingOpen, ArkJson.Long(po, "id")), out ArkOrder? o)) o.Amount = ArkJson.Dec(po, "amount") - ArkJson.Dec(po, "acceptedAmount") - ArkJson.Dec(po, "closedAmount");
                         foreach (JObject po in ((d as JObject)?["pendingClosePositions"] as JArray ?? []).OfType<JObject>())
                             if (_orders.TryGetValue(ArkOrder.KeyFor(ArkOrderKind.PendingClose, ArkJson.Long(po, "id")), out ArkOrder? o)) o.Amount = ArkJson.Dec(po, "closeAmount") - ArkJson.Dec(po, "acceptedCloseAmount");
                         changed = "pending"; break;
-                    case FB.OrderTaken: case FB.OrderSLTaken:
+                    case ArkBookTokens.OrderTaken: case ArkBookTokens.OrderSLTaken:
                         hit = HitLocked(r.Token, d); break;
                 }
                 if (changed != null) Touch();
@@ -249,7 +249,7 @@ internal sealed class ArkAccountBook
         if (hit != null) { ArkLog.Info($"ARK order hit: {hit}"); Safe(() => OrderHit?.Invoke(hit)); }
         if (handled != null) Safe(() => PendingHandled?.Invoke(handled));
         // The liquidation alert is raised even though the switch has no case for this token.
-        if (r.Token == FB.UserClosedByServer)
+        if (r.Token == ArkBookTokens.UserClosedByServer)
             RaiseAlert(r.Token, "Account liquidated at point " + ArkJson.Dec(d, "userLiquidationPoint")
                 .ToString(CultureInfo.InvariantCulture));
         if (changed != null) Raise(changed);
@@ -263,7 +263,7 @@ internal sealed class ArkAccountBook
         {
             switch (r.Token)
             {
-                case FB.CurrencyPolicyUpdated:
+                case ArkBookTokens.CurrencyPolicyUpdated:
                     {
                         List<long>? changed;
                         lock (_gate)
@@ -278,7 +278,7 @@ internal sealed class ArkAccountBook
                         Raise("currency-policy");
                         break;
                     }
-                case FB.PoliciesUpdateCurrency:
+                case ArkBookTokens.PoliciesUpdateCurrency:
                     {
                         if (!_symbols.TryGet(r.AffectedId, out Currency? cur) || r.Data is not JObject d) return;
                         lock (_gate)
@@ -299,14 +299,14 @@ internal sealed class ArkAccountBook
                         Raise("currency");
                         break;
                     }
-                case FB.TradingStatusUpdated:
+                case ArkBookTokens.TradingStatusUpdated:
                     lock (_gate) TradingStatusLocked(r.Data);
                     Raise("trading-status");
                     break;
-                case FB.GenericPolicyUpdated:
+                case ArkBookTokens.GenericPolicyUpdated:
                     OnGenericPolicyUpdate(r.AffectedId, r.Data);
                     break;
-                case FB.PrivateAccountSetting:
+                case ArkBookTokens.PrivateAccountSetting:
                     OnSpaceStationSetting(r.Data);
                     break;
             }
@@ -316,15 +316,15 @@ internal sealed class ArkAccountBook
 
     /// <summary>
     /// These tokens change balance, positions or orders and so make a snapshot taken during a
-    /// refresh stale. The two ranges depend on the numeric order of the FB constants, so any token
+    /// refresh stale. The two ranges depend on the numeric order of the ArkBookTokens constants, so any token
     /// added between their bounds joins the set.
     /// </summary>
-    private static bool IsStateToken(int t) => t is >= FB.WSPClientMoneyMarketing and <= FB.WSPClientMoneyMarketingDel
-        or FB.AddNewPosition or FB.WSPPosMarketingUpdate or FB.WSPPosMarketingClose or FB.WSPCLosePosition
-        or FB.ClosePositionUpdate or FB.ClosePositionDelete or FB.WSPPosAddLocked or FB.WSPCLosePositionLocked
-        or FB.WSPCloseByHedgePos
-        or >= FB.AddOrderReflection and <= FB.SltpOrderReflectionDelete
-        or >= FB.ClientPendingOrderReflection and <= FB.ClientPendingOrderUpdate;
+    private static bool IsStateToken(int t) => t is >= ArkBookTokens.WSPClientMoneyMarketing and <= ArkBookTokens.WSPClientMoneyMarketingDel
+        or ArkBookTokens.AddNewPosition or ArkBookTokens.WSPPosMarketingUpdate or ArkBookTokens.WSPPosMarketingClose or ArkBookTokens.WSPCLosePosition
+        or ArkBookTokens.ClosePositionUpdate or ArkBookTokens.ClosePositionDelete or ArkBookTokens.WSPPosAddLocked or ArkBookTokens.WSPCLosePositionLocked
+        or ArkBookTokens.WSPCloseByHedgePos
+        or >= ArkBookTokens.AddOrderReflection and <= ArkBookTokens.SltpOrderReflectionDelete
+        or >= ArkBookTokens.ClientPendingOrderReflection and <= ArkBookTokens.ClientPendingOrderUpdate;
 
     internal void OnGenericPolicyUpdate(long policyId, JToken? data)
     {
@@ -382,7 +382,7 @@ internal sealed class ArkAccountBook
     private ArkOrderHit? HitLocked(int token, JToken? d)
     {
         long id = ArkJson.Long(d, "orderId", "orderID");
-        if (token == FB.OrderTaken)
+        if (token == ArkBookTokens.OrderTaken)
         {
             _orders.TryGetValue(ArkOrder.KeyFor(ArkOrderKind.Entry, id), out ArkOrder? ord);
             int type = (int)ArkJson.Long(d, "orderType");

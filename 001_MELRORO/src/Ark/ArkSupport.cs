@@ -81,7 +81,7 @@ internal static class ArkNumberExtensions
 }
 
 /// <summary>The reflection token names the account book reads, over the wire codes of ArkAccountTokens.</summary>
-internal static class FB
+internal static class ArkBookTokens
 {
     internal const int RefreshUserCurrencyPolicy = ArkAccountTokens.UpdateClientOffice;
     internal const int WSPClientMoneyMarketing = ArkAccountTokens.NewMoneyTransaction;
