@@ -1,5 +1,5 @@
 // Stands in for the Lighter exchange's native signer "lighter-signer" (the exchange's Go c-shared library, not served
-// here), with the nine exports LighterSignerNative (001_MELRORO/src/Modules/Lighter/LighterSignerNative.cs) declares.
+// here), with the nine exports LighterSignerNative (MELRORO/Modules/Lighter/LighterSignerNative.cs) declares.
 // It signs nothing: each Sign* returns the transaction's fields as JSON, without a signature, for the stand-in venue
 // (stubs/Venues/LighterVenue.cs) to act on. Every string it returns is malloc'd; .NET frees it.
 #include <ctype.h>

@@ -1,4 +1,4 @@
-// Stand-in for the HFFast feed server (proprietary, unknown host; FBE final frames of 006_comdordeviksimpleFinal):
+// Stand-in for the HFFast feed server (proprietary, unknown host; FBE final frames of com.dordevik.simple.Final):
 // answers every GetSymbolRequest with the routing numbers of TCSymbolRoutingInternalItemMapper and pushes NewMdNotify
 // quotes for them four times a second, each price a small random step with ask above bid.
 using System.Collections.Concurrent;
