@@ -366,8 +366,7 @@ namespace MELRORO
             {
                 try
                 {
-                    var cfgs = System.Text.Json.JsonSerializer.Deserialize<List<TCSymbolConfig>>(record.SymbolsJson);
-                    return cfgs;
+                    return System.Text.Json.JsonSerializer.Deserialize<List<TCSymbolConfig>>(record.SymbolsJson);
                 }
                 catch
                 {
@@ -663,8 +662,7 @@ namespace MELRORO
 
                 // Run validation on a background task so adapters that ignore the CancellationToken
                 // can still be abandoned by the outer await when our timeout fires.
-                var result = await Task.Run(async () => await adapter.ValidateConnectionAsync(cts.Token), cts.Token).WaitAsync(cts.Token);
-                return result;
+                return await Task.Run(async () => await adapter.ValidateConnectionAsync(cts.Token), cts.Token).WaitAsync(cts.Token);
             }
             catch (OperationCanceledException)
             {

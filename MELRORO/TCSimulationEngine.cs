@@ -346,7 +346,7 @@ public class TCSimulationEngine : IDisposable
     {
         // Benchmark symbols tick at their own fixed rates; all others at the default.
 
-        int ticksPerSec = symbolKey switch
+        return symbolKey switch
         {
             Benchmark1KSymbolKey => 1_000,
             Benchmark10KSymbolKey => 10_000,
@@ -355,8 +355,6 @@ public class TCSimulationEngine : IDisposable
             Benchmark1MLNSymbolKey => 1_000_000,
             _ => DefaultTicksPerSecond
         };
-
-        return ticksPerSec;
     }
 
     // --- Subscription API ---

@@ -672,13 +672,13 @@ namespace MELRORO
         /// </summary>
         private static readonly Lazy<Dictionary<string, TCSymbolMappingConfigEntry>> s_mappingByCanonical = new Lazy<Dictionary<string, TCSymbolMappingConfigEntry>>(() =>
         {
-            Dictionary<string, TCSymbolMappingConfigEntry> dictionary = new Dictionary<string, TCSymbolMappingConfigEntry>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, TCSymbolMappingConfigEntry> byCanonicalName = new Dictionary<string, TCSymbolMappingConfigEntry>(StringComparer.OrdinalIgnoreCase);
             // This loop goes in registration order, and TryAdd keeps the first entry when a name
             // repeats. A later duplicate would never be returned by GetMappingIsmidAndDigits, yet
             // it would still make ApplyAutoSubscribeFromMapping throw.
-            foreach (TCSymbolMappingConfigEntry item3 in TCSymbolMapper.s_mappingConfig.Value)
-                dictionary.TryAdd(item3.CanonicalName, item3);
-            return dictionary;
+            foreach (TCSymbolMappingConfigEntry entry in TCSymbolMapper.s_mappingConfig.Value)
+                byCanonicalName.TryAdd(entry.CanonicalName, entry);
+            return byCanonicalName;
         }, LazyThreadSafetyMode.ExecutionAndPublication);
 
         /// <summary>
@@ -700,8 +700,7 @@ namespace MELRORO
                 // that text carries no options. The pair patterns have no inline (?i), so a Regex
                 // rebuilt from their text alone is case-sensitive. The index, metal, energy, farm
                 // and crypto patterns stay case-insensitive through their (?i) prefix.
-                TCSymbolMappingConfigEntry item = new TCSymbolMappingConfigEntry(name, r.ToString(), ismid, digits, autoSubscribe);
-                list.Add(item);
+                list.Add(new TCSymbolMappingConfigEntry(name, r.ToString(), ismid, digits, autoSubscribe));
             }
             // Ids are grouped by kind. Currency pairs run from 1001, indices from 2001, metals,
             // energy and farm goods from 3001, and cryptocurrencies from 4001, with gaps inside

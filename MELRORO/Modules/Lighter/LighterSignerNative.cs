@@ -111,34 +111,28 @@ namespace MELRORO.Modules.Lighter
 
         private static string GetPlatformLibraryName()
         {
-            string fileName;
-
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // On Windows and macOS this chooses one binary without checking the process
                 // architecture.
-                fileName = "lighter-signer-windows-amd64.dll";
-                return fileName;
+                return "lighter-signer-windows-amd64.dll";
             }
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                fileName = "lighter-signer-darwin-arm64.dylib";
-                return fileName;
+                return "lighter-signer-darwin-arm64.dylib";
             }
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 // Linux is the only platform where the architecture picks the binary; anything
                 // other than x64 or Arm64 throws.
-                fileName = RuntimeInformation.ProcessArchitecture switch
+                return RuntimeInformation.ProcessArchitecture switch
                 {
                     Architecture.X64 => "lighter-signer-linux-amd64.so",
                     Architecture.Arm64 => "lighter-signer-linux-arm64.so",
                     _ => throw new PlatformNotSupportedException(),
                 };
-
-                return fileName;
             }
 
             throw new PlatformNotSupportedException("Unsupported OS for lighter-signer.");

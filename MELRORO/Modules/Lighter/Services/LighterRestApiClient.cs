@@ -24,7 +24,7 @@ public class LighterRestApiClient : ILighterRestApiClient
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient
+        return new HttpClient
         {
             DefaultRequestHeaders =
             {
@@ -34,7 +34,6 @@ public class LighterRestApiClient : ILighterRestApiClient
                 }
             }
         };
-        return client;
     }
 
     public LighterRestApiClient(string url)
@@ -51,15 +50,15 @@ public class LighterRestApiClient : ILighterRestApiClient
         await using var stream = await response.Content.ReadAsStreamAsync();
         // A JSON "null" body gives null here. That case is reported with code -1 so it stays
         // distinct from any API status code.
-        var symbols = await JsonSerializer.DeserializeAsync<NonceResponse>(stream) ??
+        var nonceResponse = await JsonSerializer.DeserializeAsync<NonceResponse>(stream) ??
                       throw new LighterNonceException("Nonce response was null.", -1);
 
         // The API can answer HTTP 200 and still report failure in its body code. Only a body code
         // of 200 counts as success.
-        if (symbols.Code != 200)
-            throw new LighterNonceException("Unexpected error during fetching Nonce Value",symbols.Code);
+        if (nonceResponse.Code != 200)
+            throw new LighterNonceException("Unexpected error during fetching Nonce Value",nonceResponse.Code);
 
-        return symbols.Nonce;
+        return nonceResponse.Nonce;
     }
 
 
