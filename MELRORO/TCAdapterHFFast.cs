@@ -128,8 +128,7 @@ namespace MELRORO
 
         private async Task<List<TCSymbolInfo>?> GetSymbols()
         {
-            var GetSymbolRequest = com.dordevik.simple.Final.GetSymbolRequest.Default;
-            return (await _protoClient!.Request(GetSymbolRequest)).Symbols.Select(MapProtoSymbolToSymbolInfo).ToList();
+            return (await _protoClient!.Request(com.dordevik.simple.Final.GetSymbolRequest.Default)).Symbols.Select(MapProtoSymbolToSymbolInfo).ToList();
         }
 
         /// <summary>
