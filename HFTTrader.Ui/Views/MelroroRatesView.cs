@@ -479,13 +479,6 @@ public class MelroroRatesView : ComponentBase, IAsyncDisposable
         return at.TryGetValue(l, out var v) ? Fmt.N0((long)v) : "—";
     }
 
-    internal void SetCrosshair(IReadOnlyDictionary<string, double>? bySymbol)
-    {
-        _atCrosshair = bySymbol is null
-            ? null
-            : _lines.Where(l => bySymbol.ContainsKey(l.Symbol)).ToDictionary(l => l, l => bySymbol[l.Symbol]);
-    }
-
     // The picker's rows: every line, or the ones matching the filter.
     internal IEnumerable<Line> PickRows => _pickQuery.Length == 0 ? _lines : _lines.Where(Matches);
 
