@@ -408,7 +408,7 @@ namespace MELRORO
         /// </summary>
         [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:NASDAQ|NASDAQ[\\s\\/\\._-]?100|NDAQ[\\s\\/\\._-]?100|NDAQ|NDX|NDX[\\s\\/\\._-]?100|US[\\s\\/\\._-]?100|US[\\s\\/\\._-]?TECH|NAS[\\s\\/\\._-]?100|USTEC|TECH[\\s\\/\\._-]?100|USTECH|US[\\s\\/\\._-]?NDX|NQ[\\s\\/\\._-]?100|NQ|MNQ)[\\s\\/\\._-]?(?:USD|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex NdxRegex();
-        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:SPX|SPX[\\s\\/\\._-]?500|US[\\s\\/\\._-]?500|S&?P[\\s\\/\\._-]?500|SP[\\s\\/\\._-]?500|ES|MES|E[\\s\\/\\._-]?MINI[\\s\\/\\._-]?S&?P)[\\s\\/\\._-]?(?:USD|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:SPX|SPX[\\s\\/\\._-]?500|US[\\s\\/\\._-]?500|S&?P[\\s\\/\\._-]?500|SP[\\s\\/\\._-]?500|ES(?![\\s\\/\\._-]?35)|MES|E[\\s\\/\\._-]?MINI[\\s\\/\\._-]?S&?P)[\\s\\/\\._-]?(?:USD|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex SpxRegex();
         /// <summary>
         /// The Wall Street and Dow Jones word aliases allow only spaces or dots between words, not
@@ -445,9 +445,10 @@ namespace MELRORO
         /// <summary>
         /// Besides the UK 100 spellings, this pattern accepts the single letter "Z" and bare "UK".
         /// Any name that fits either of these, with a listed suffix or a dot, underscore or dash
-        /// tail, resolves to UK100 unless an earlier check already took it.
+        /// tail, resolves to UK100 unless an earlier check already took it. The farm codes ZC, ZR
+        /// and ZM and the Brent spellings UK.OIL, UK_OIL and UK-OIL are left to their own patterns.
         /// </summary>
-        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:UK[\\s\\/\\._-]?100|FTSE[\\s\\/\\._-]?100|FTSE|GB[\\s\\/\\._-]?100|GBR[\\s\\/\\._-]?100|UKX|Z|UK)[\\s\\/\\._-]?(?:GBP|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:UK[\\s\\/\\._-]?100|FTSE[\\s\\/\\._-]?100|FTSE|GB[\\s\\/\\._-]?100|GBR[\\s\\/\\._-]?100|UKX|Z(?![CRM])|UK(?![\\s\\/\\._-]?OIL))[\\s\\/\\._-]?(?:GBP|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex Uk100Regex();
         [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:NL[\\s\\/\\._-]?25|AEX|NETH[\\s\\/\\._-]?25|NETHERLANDS[\\s\\/\\._-]?25|NTH[\\s\\/\\._-]?25|AMS[\\s\\/\\._-]?25|EOE)[\\s\\/\\._-]?(?:EUR|raw|pro|std|ecn|stp|sb|cash|cfd|fut|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex Nl25Regex();
@@ -597,7 +598,7 @@ namespace MELRORO
         /// that slot also accepts "perp" and "perpetual". Every quote resolves to the same ...USD
         /// name, so "BTC/USDT.perp" and "XBTEUR" both give "BTCUSD".
         /// </summary>
-        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:BTC|XBT|BITCOIN)[\\s\\/\\._-]?(?:USD[T]?|EUR)?[\\s\\/\\._-]?(?:raw|pro|std|ecn|stp|sb|perp|perpetual|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+        [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:BTC|XBT|BITCOIN(?![\\s\\/\\._-]?CASH))[\\s\\/\\._-]?(?:USD[T]?|EUR)?[\\s\\/\\._-]?(?:raw|pro|std|ecn|stp|sb|perp|perpetual|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex BtcusdRegex();
         [System.Text.RegularExpressions.GeneratedRegex("(?i)^[\\.#\\$@+~]?(?:ETH|XET|ETHEREUM|ETHER)[\\s\\/\\._-]?(?:USD[T]?|EUR)?[\\s\\/\\._-]?(?:raw|pro|std|ecn|stp|sb|perp|perpetual|[imrezkbcx])?[\\d]{0,2}(?:[._-][\\w]+)*[+!']*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial System.Text.RegularExpressions.Regex EthusdRegex();

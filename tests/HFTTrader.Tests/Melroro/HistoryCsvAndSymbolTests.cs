@@ -30,6 +30,10 @@ public class HistoryCsvAndSymbolTests
     [InlineData("USDJPYm", "USDJPY")]
     [InlineData("GOLD", "XAUUSD")]
     [InlineData("Banana42x", null)]
+    [InlineData("ES35", "SPN35")]
+    [InlineData("ZC", "CORN")]
+    [InlineData("UK.OIL", "XBRUSD")]
+    [InlineData("BITCOIN_CASH", "BCHUSD")]
     public void BrokerSpellingsMapToCanonicalNames(string broker, string? canonical)
     {
         var name = TCSymbolMapper.GetCanonicalName(broker);
