@@ -78,7 +78,7 @@ public class TCAdapterManager : IDisposable
     {
         var now = DateTime.UtcNow;
         // This check and the timestamp update happen outside the lock, so two overlapping
-        // callbacks can both pass it.
+        // callbacks can both pass it; the second then skips at TryEnter below.
         if ((now - _lastProcessTime).TotalMilliseconds < MinCallIntervalMs)
         {
             return;
@@ -86,8 +86,13 @@ public class TCAdapterManager : IDisposable
         _lastProcessTime = now;
 
         // Holding the lock during processing means Add/Remove wait until every adapter has
-        // finished its tick.
-        lock (_lockObject)
+        // finished its tick. A callback that finds the lock taken skips this tick instead of
+        // queueing behind it.
+        if (!System.Threading.Monitor.TryEnter(_lockObject))
+        {
+            return;
+        }
+        try
         {
             foreach (var adapter in _adapters)
             {
@@ -110,6 +115,10 @@ public class TCAdapterManager : IDisposable
                         Message: ex.Message));
                 }
             }
+        }
+        finally
+        {
+            System.Threading.Monitor.Exit(_lockObject);
         }
     }
 
