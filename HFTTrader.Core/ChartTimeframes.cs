@@ -20,6 +20,25 @@ public static class ChartTimeframes
         _ => null,
     };
 
+    /// <summary>
+    /// Start of the bar that holds <paramref name="utc"/>, bucketed as the bar query's time_bucket
+    /// does: weeks start on Monday, months on the 1st, the rest on whole multiples of their width.
+    /// </summary>
+    public static DateTime BarStart(string key, DateTime utc) => key switch
+    {
+        "1M" => new DateTime(utc.Year, utc.Month, 1, 0, 0, 0, DateTimeKind.Utc),
+        "1W" => DateTime.SpecifyKind(utc.Date.AddDays(-(((int)utc.DayOfWeek + 6) % 7)), DateTimeKind.Utc),
+        _ => new DateTime(utc.Ticks - utc.Ticks % (key switch
+        {
+            "5m" => TimeSpan.FromMinutes(5),
+            "15m" => TimeSpan.FromMinutes(15),
+            "1h" => TimeSpan.FromHours(1),
+            "4h" => TimeSpan.FromHours(4),
+            "1D" => TimeSpan.FromDays(1),
+            _ => TimeSpan.FromMinutes(1),
+        }).Ticks, DateTimeKind.Utc),
+    };
+
     /// <summary>Key order = the menu's order.</summary>
     public static readonly (ChartTimeframe Value, string Key, string Display)[] All =
     [

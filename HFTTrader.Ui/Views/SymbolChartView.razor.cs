@@ -574,9 +574,24 @@ public partial class SymbolChartView : ComponentBase, IAsyncDisposable
                 {
                     var last = _barData[^1];
                     double mid = row.Mid;
-                    // A tick before the newest bar's start leaves the bar untouched. A later one
-                    // stretches High or Low and becomes the Close.
-                    if (ToMs(row.Ts) >= last.Time)
+                    // A tick past the newest bar's period opens the next bar. A tick before the
+                    // newest bar's start leaves the bar untouched. One inside it stretches High or
+                    // Low and becomes the Close.
+                    long start = ToMs(ChartTimeframes.BarStart(St.TickChartTimeframe, row.Ts));
+                    if (start > last.Time)
+                    {
+                        var next = new CandlestickData<long>
+                        {
+                            Time = start,
+                            Open = mid,
+                            High = mid,
+                            Low = mid,
+                            Close = mid,
+                        };
+                        _barData.Add(next);
+                        await _candleSeries.Update(next);
+                    }
+                    else if (ToMs(row.Ts) >= last.Time)
                     {
                         var bar = new CandlestickData<long>
                         {

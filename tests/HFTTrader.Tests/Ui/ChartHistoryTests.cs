@@ -48,6 +48,23 @@ public class ChartHistoryTests
     }
 
     [Fact]
+    public void AQuoteAfterTheNewestCandlesMinuteOpensTheNextCandle()
+    {
+        using var h = new CoreHost();
+        using var ctx = UiServices.Context(h);
+        var old = DateTime.UtcNow.Date.AddDays(-1).AddHours(10);
+        h.Sink.SaveOhlcvBars(77, "EURUSD", "EURUSD", TCBarTimeframe.M1, old, old.AddMinutes(1), [new TCOHLCVPrice(old, 1.1, 1.2, 1.0, 1.15, 5)], "venue");
+        var cut = ctx.Render<SymbolChartView>(p => p.Add(v => v.AccountId, 77L).Add(v => v.Symbol, "EURUSD"));
+        cut.Do(() => cut.FindAll(".mpill").Single(m => m.TextContent == "M1").Click());
+        cut.WaitForAssertion(() => Assert.Contains("\"open\"", Candles(ctx).LastOrDefault()), Patience);
+
+        h.Md.OnTick(77, new HFTTrader.Core.SymbolInfo("EURUSD", "EURUSD", 5), 1.3, 1.3002);
+        var oldMs = new DateTimeOffset(old).ToUnixTimeMilliseconds();
+        cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "lightweightChartsBlazor.update"
+            && long.Parse(System.Text.RegularExpressions.Regex.Match((string)i.Arguments[2]!, "\"time\":(\\d+)").Groups[1].Value) > oldMs), Patience);
+    }
+
+    [Fact]
     public void DownloadedDayShowsCoverageExportsAndOpensAsTableAndChart()
     {
         using var h = new CoreHost();
